@@ -1,0 +1,348 @@
+using System;
+using System.Collections.Generic;
+using LORDALIX.Logging;
+using Newtonsoft.Json.Linq;
+
+namespace LORDALIX.MsGraph
+{
+    public class cMsGraphResultPermission: cMsGraphResultBase
+    {
+        // ////////////////////////////////////////////////////////////////////////////
+        public enum ePermissionRole
+        {
+            owner,
+            read,
+            write
+        }
+
+        /// <summary>
+        /// Role names are matched case-insensitively, and any name other than "owner" or "write" is
+        /// treated as read.
+        /// </summary>
+        static public ePermissionRole getRole(string s)
+        {
+            switch (s.ToLowerInvariant())
+            {
+                case "owner":
+                    return ePermissionRole.owner;
+                case "write":
+                    return ePermissionRole.write;
+                default:
+                    return ePermissionRole.read;
+
+            }
+
+        }
+        // ////////////////////////////////////////////////////////////////////////////
+        public cMsGraphResultFileObject Item { get; private set; } = null;
+
+        public class cMsGraphPermissionIdentity
+        {
+            public enum eIdentityType
+            {
+                unknown,
+                user,
+                device,
+                application
+            }
+            public eIdentityType IdentityType { get; private set; } = eIdentityType.unknown;
+
+            public string ID { get; private set; } = null;
+            public string EMail { get; private set; } = null;
+            public string DisplayName { get; private set; } = null;
+
+            /// <summary>
+            /// Only one identity kind is taken, checked in the order user, device, application. If
+            /// an exception is thrown, it is logged and the remaining properties stay null.
+            /// </summary>
+            public cMsGraphPermissionIdentity( dynamic Result )
+            {
+                dynamic d = null;
+                try
+                {
+                    // A user entry wins even when a device or application entry is also present.
+                    if (Result.TryGetValue("user", out JToken user))
+                    {
+                        d = Result.user;
+                        IdentityType = eIdentityType.user;
+                    }
+                    else
+                    {
+                        if (Result.TryGetValue("device", out JToken device))
+                        {
+                            d = Result.device;
+                            IdentityType = eIdentityType.device;
+                        }
+                        else
+                        {
+                            if (Result.TryGetValue("application", out JToken application))
+                            {
+                                d = Result.application;
+                                IdentityType = eIdentityType.application;
+                            }
+                        }
+                    }
+
+
+                    /////////////////////////////////////////////
+                    // collected result data
+                    if (d != null)
+                    {
+                        if (d.TryGetValue("displayName", out JToken dn))
+                            DisplayName = d.displayName;
+                    }
+
+                    if (d.TryGetValue("id", out JToken id))
+                        ID = d.id;
+
+                    if (d.TryGetValue("email", out JToken em))
+                        EMail = d.email;
+                }
+                catch (Exception E) { cLogManager.LogException(E); }
+            }
+        }
+
+        public List<cMsGraphPermissionIdentity> Identities { get; private set; } = new List<cMsGraphPermissionIdentity>();
+        public List<ePermissionRole> Roles { get; private set; } = new List<ePermissionRole>();
+        public bool isInherited { get; private set; } = false;
+        /// <summary>
+        /// Exceptions are logged rather than thrown, so a partially read entry still yields an
+        /// object. Roles stays empty when the entry has no "roles" array.
+        /// </summary>
+        public cMsGraphResultPermission( cMsGraphResultFileObject Item, cMsGraphResultBase Result) : base( Result )
+        {
+            JToken d = null;
+
+            try
+            {
+                this.Item = Item;
+
+                if ( Result.Result.TryGetValue("roles", out d))
+                {
+                    // The role list is replaced rather than appended to, and its capacity is taken
+                    // from the array size.
+                    Roles = new List<ePermissionRole>(Result.Result.roles.Count);
+                    foreach (var s in Result.Result.roles)
+                        Roles.Add(getRole(s.ToString()));
+                }
+
+                // Any "inheritedFrom" key marks the entry as inherited, whatever its value.
+                if (Result.Result.TryGetValue("inheritedFrom", out d))
+                {
+                    isInherited = true;
+
+                }
+
+            }
+            catch( Exception E)
+            {
+                cLogManager.LogException(E);
+            }
+        }
+
+        // ////////////////////////////////////////////////////////////////////////////
+        static public cMsGraphResultPermission CreateInstance( cMsGraphResultFileObject Item, cMsGraphResultBase Result)
+        {
+            if (cMsGraphResultPermission.PermissionDirect.Check(Result.Result))
+                return new PermissionDirect(Item, Result);
+
+            if (cMsGraphResultPermission.PermissionLink.Check(Result.Result))
+                return new PermissionLink(Item, Result);
+
+            // general instance, e.g. inherited
+            return new cMsGraphResultPermission(Item, Result);
+        }
+
+        // ////////////////////////////////////////////////////////////////////////////
+        public class PermissionLink : cMsGraphResultPermission
+        {
+            // ////////////////////////////////////////////////////////////////////////////
+            public string Scope { get; private set; } = null;
+            public string Type { get; private set; } = null;
+            /// <summary>
+            /// Stored as the raw text of the JSON value, not parsed into a bool.
+            /// </summary>
+            public string PreventsDownload { get; private set; } = null;
+            public string WebUrl { get; private set; } = null;
+
+            /// <summary>
+            /// Link fields stay null when the "link" object or any of its keys is absent.
+            /// </summary>
+            public PermissionLink(cMsGraphResultFileObject Item, cMsGraphResultBase Result) : base(Item, Result)
+            {
+                JToken d = null;
+                dynamic l = null;
+                try
+                {
+                    if (Result.Result.TryGetValue("link", out d))
+                    {
+                        l = Result.Result.link;
+                        if (l.TryGetValue("type", out JToken t))
+                        {
+                            Type = l.type;
+                        }
+                        if (l.TryGetValue("scope", out JToken s))
+                        {
+                            Scope = l.scope;
+                        }
+                        if (l.TryGetValue("preventsDownload", out JToken pd))
+                        {
+                            PreventsDownload = l.preventsDownload;
+                        }
+
+                        if (l.TryGetValue("webUrl", out JToken u))
+                        {
+                            WebUrl = l.webUrl;
+                        }
+                    }
+
+                    if (Result.Result.TryGetValue("grantedToIdentities", out JToken mt))
+                    {
+                        // Identities is cleared before it is filled, so it holds only the link's
+                        // grantees.
+                        Identities.Clear();
+                        foreach (dynamic pi in Result.Result.grantedToIdentities)
+                        {
+                            // Each grantee is read on its own, so one bad entry is logged and
+                            // skipped without dropping the rest.
+                            try
+                            {
+                                cMsGraphPermissionIdentity i = new cMsGraphPermissionIdentity(pi);
+                                if (i != null)
+                                    Identities.Add(i);
+                            }
+                            catch (Exception E) { cLogManager.LogException(E); }
+                        }
+                    }
+                }
+                catch (Exception E) { cLogManager.LogException(E); }
+
+            }
+
+            /// <summary>
+            /// Any "link" key qualifies the entry as a link. A failing lookup is logged and counts
+            /// as not a link.
+            /// </summary>
+            static public bool Check(dynamic Result)
+            {
+                JToken d = null;
+                try
+                {
+                    if (Result.TryGetValue("link", out d))
+                        return true;
+                }
+                catch (Exception E) { cLogManager.LogException(E); }
+
+                return false;
+            }
+
+        }
+
+        // ////////////////////////////////////////////////////////////////////////////
+        public class PermissionDirect: cMsGraphResultPermission
+        {
+            // ////////////////////////////////////////////////////////////////////////////
+            public PermissionDirect(cMsGraphResultFileObject Item, cMsGraphResultBase Result) : base(Item, Result)
+            {
+                JToken d = null;
+
+                try
+                {
+                    if (Result.Result.TryGetValue("grantedTo", out d))
+                    {
+                        // Replaces any identities with the single grantee of this direct
+                        // permission.
+                        cMsGraphPermissionIdentity p = new cMsGraphPermissionIdentity(Result.Result.grantedTo);
+                        Identities.Clear();
+                        Identities.Add(p);
+                    }
+                }
+                catch (Exception E)
+                {
+                    cLogManager.LogException(E);
+                }
+
+            }
+
+            /// <summary>
+            /// Counts as direct only when "grantedTo" holds a user. A "grantedTo" with only a
+            /// device or application falls through to the link or general case.
+            /// </summary>
+            static public bool Check(dynamic Result)
+            {
+                JToken d = null;
+                try
+                {
+                    if (Result.TryGetValue("grantedTo", out d))
+                    {
+
+                        if (Result.grantedTo.TryGetValue("user", out JToken user))
+                            return true;
+
+                    }
+                }
+                catch (Exception E) { cLogManager.LogException(E); }
+
+                return false;
+            }
+        }
+
+        // ////////////////////////////////////////////////////////////////////////////
+        public enum eDriveReceipientType
+        {
+            email,
+            alias,
+            objectId
+        }
+
+        // ////////////////////////////////////////////////////////////////////////////
+        public async System.Threading.Tasks.Task<bool> Delete(cMsGraphSharepoint SP )
+        {
+            try
+            {
+                bool RetVal = await SP.DeleteFileObjectPermission( this );
+                return RetVal;
+            }
+            catch( Exception E)
+            {
+                cLogManager.LogException(E);
+            }
+
+            return false;
+        }
+
+        /// <summary>
+        /// A direct permission is deleted outright, and the recipient arguments are ignored. For a
+        /// link, only the named recipient is revoked, and a non-null result counts as success. Any
+        /// other permission, such as an inherited one, always yields false.
+        /// </summary>
+        public async System.Threading.Tasks.Task<bool> RevokeGrant(cMsGraphSharepoint SP, eDriveReceipientType RecipientType, string RecipientID)
+        {
+            try
+            {
+                if (this is PermissionDirect)
+                {
+                    bool RetVal = await SP.DeleteFileObjectPermission(this);
+                    return RetVal;
+
+                }
+                else
+                {
+                    if (this is PermissionLink)
+                    {
+                        cMsGraphResultPermission RetVal = await SP.RevokeFileObjectPermissionGrant(this, RecipientType, RecipientID);
+                        if (RetVal != null)
+                            return true;
+                    }
+                }
+
+            }
+            catch (Exception E)
+            {
+                cLogManager.LogException(E);
+            }
+
+            return false;
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace ZalmeNo
+{
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    public class DataArea_Enums
+    {
+    }
+}
