@@ -42,12 +42,12 @@ namespace LORDALIX.LIAM {
         // The file name uses the enum name, not its number. Unknown gives "LiamUnknown.dll".
         string DllName = System.IO.Path.Combine(Path, string.Format("Liam{0}.dll", ProviderData.ProviderType));
         if (!File.Exists(DllName)) {
-          cLogManager.LogEntry("Couldn not found Data Provider library '" + DllName + "'", LogLevels.logError);
+          cLogManager.LogEntry("Couldn not found Data Provider library '" + DllName + "'", LogLevels.Error);
           return null;
         }
         Assembly MyLoadDll = Assembly.LoadFrom(DllName);
         if (MyLoadDll == null) {
-          cLogManager.LogEntry("Could not load Data Provider library '" + DllName + "'", LogLevels.logError);
+          cLogManager.LogEntry("Could not load Data Provider library '" + DllName + "'", LogLevels.Error);
           return null;
         }
         Type[] ts = MyLoadDll.GetTypes();
@@ -55,12 +55,12 @@ namespace LORDALIX.LIAM {
         // method that takes a configuration and provider data.
         Type ty = MyLoadDll.GetType("LORDALIX.LIAM.LiamInitializer");
         if (ty == null) {
-          cLogManager.LogEntry("Could not found class 'LORDALIX.LIAM.LiamInitializer' in library '" + DllName + "'", LogLevels.logError);
+          cLogManager.LogEntry("Could not found class 'LORDALIX.LIAM.LiamInitializer' in library '" + DllName + "'", LogLevels.Error);
           return null;
         }
         MethodInfo mi = ty.GetMethod("CreateInstance");
         if (mi == null) {
-          cLogManager.LogEntry("Could not found method 'CreateInstance' in class 'LORDALIX.LIAM.LiamInitializer' in library '" + DllName + "'", LogLevels.logError);
+          cLogManager.LogEntry("Could not found method 'CreateInstance' in class 'LORDALIX.LIAM.LiamInitializer' in library '" + DllName + "'", LogLevels.Error);
           return null;
         }
         // Invoked with a null target, so CreateInstance has to be static; a non-static method
@@ -74,7 +74,7 @@ namespace LORDALIX.LIAM {
         return Provider;
       }
       catch (Exception E) {
-        cLogManager.LogException(E, LogLevels.logError);
+        cLogManager.LogException(E, LogLevels.Error);
         return null;
       }
       finally {
@@ -185,12 +185,12 @@ namespace LORDALIX.LIAM {
         if (Depth <= 0) return RetVal;
         foreach (cLiamDataAreaBase Entry in Items) {
           // Each item is awaited in turn, so children are fetched one item at a time and appended
-          // in input order.
-          List<cLiamDataAreaBase> Childs = await Entry.getChildrenAsync(Depth + 1);
+          // in input order. Each item is asked for one level less, so the depth runs out.
+          List<cLiamDataAreaBase> Childs = await Entry.getChildrenAsync(Depth - 1);
           if (Childs != null) RetVal.AddRange(Childs);
         }
       }
-      catch (Exception E) { cLogManager.LogException(E, LogLevels.logError); }
+      catch (Exception E) { cLogManager.LogException(E, LogLevels.Error); }
       finally { cLogManager.LogMethodEnd(CM); }
       return RetVal;
     }

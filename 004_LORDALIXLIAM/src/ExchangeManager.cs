@@ -191,7 +191,7 @@ namespace LORDALIX.LIAM
                     "', Alias='" + alias +
                     "', DisplayName='" + displayName +
                     "', PrimarySmtpAddress='" + primarySmtpAddress + "'",
-                    LogLevels.Information);
+                    LogLevels.Info);
 
                 // Rollengruppen anlegen und Managed-By setzen
                 var fullAccessGroup = EnsureSecurityGroup(eLiamAccessRoles.LiamAdObject_SharedMailbox_FullAccess, name);
@@ -309,7 +309,7 @@ namespace LORDALIX.LIAM
                         alias,
                         creationResult.ObjectGuid,
                         creationResult.Groups.Count),
-                    LogLevels.Information);
+                    LogLevels.Info);
 
                 return Tuple.Create(creationResult.ObjectGuid, creationResult.Groups);
             }
@@ -371,7 +371,7 @@ namespace LORDALIX.LIAM
                     "', Alias='" + alias +
                     "', DisplayName='" + displayName +
                     "', PrimarySmtpAddress='" + primarySmtpAddress + "'",
-                    LogLevels.Information);
+                    LogLevels.Info);
 
                 // 1) Rollengruppen anlegen und ManagedBy setzen
                 var memberGroup = EnsureSecurityGroup(eLiamAccessRoles.LiamAdObject_DistributionGroup_Member, name);
@@ -480,7 +480,7 @@ namespace LORDALIX.LIAM
                         alias,
                         creationResult.ObjectGuid,
                         creationResult.Groups.Count),
-                    LogLevels.Information);
+                    LogLevels.Info);
 
                 return Tuple.Create(creationResult.ObjectGuid, creationResult.Groups);
             }

@@ -110,7 +110,7 @@ namespace LORDALIX.LIAM
             // non-empty code after any failure. Callers can rely on empty meaning no error.
             lastErrorCode = string.IsNullOrWhiteSpace(code) ? "EXCH_UNKNOWN_ERROR" : code;
             lastErrorMessage = message ?? string.Empty;
-            cLogManager.LogEntry($"[{lastErrorCode}] {lastErrorMessage}", LogLevels.logERROR);
+            cLogManager.LogEntry($"[{lastErrorCode}] {lastErrorMessage}", LogLevels.Error);
         }
 
         public override async Task<bool> LogonAsync()
@@ -146,7 +146,7 @@ namespace LORDALIX.LIAM
 
                     if (testMailboxes != null)
                     {
-                        cLogManager.LogEntry("Successfully connected to Exchange", LogLevels.logINFO);
+                        cLogManager.LogEntry("Successfully connected to Exchange", LogLevels.Info);
                         isLoggedOn = true;
                         // The error is cleared again so that a successful logon never leaves
                         // behind an error from the probe call.
@@ -451,7 +451,7 @@ namespace LORDALIX.LIAM
                 // it, no lookup is attempted.
                 if (activeDirectoryBase.adContext == null)
                 {
-                    cLogManager.LogEntry("Active Directory context not initialized", LogLevels.logERROR);
+                    cLogManager.LogEntry("Active Directory context not initialized", LogLevels.Error);
                     return null;
                 }
 

@@ -147,7 +147,7 @@ namespace LORDALIX.LIAM
                 // membership change happens for it.
                 if (Role != eLiamAccessRoles.Owner)
                 {
-                    cLogManager.LogEntry($"Only Owner role is supported for distribution groups, requested: {Role}", LogLevels.LOGLEVEL_WARNING);
+                    cLogManager.LogEntry($"Only Owner role is supported for distribution groups, requested: {Role}", LogLevels.Warning);
                     return new cLiamPermissionResult() { Valid = false };
                 }
 
@@ -160,7 +160,7 @@ namespace LORDALIX.LIAM
             }
             catch (Exception E)
             {
-                cLogManager.LogException(E, LogLevels.LOGLEVEL_ERROR);
+                cLogManager.LogException(E, LogLevels.Error);
                 return new cLiamPermissionResult() { Valid = false };
             }
             finally
@@ -178,7 +178,7 @@ namespace LORDALIX.LIAM
             {
                 if (Role != eLiamAccessRoles.Owner)
                 {
-                    cLogManager.LogEntry($"Only Owner role is supported for distribution groups, requested: {Role}", LogLevels.LOGLEVEL_WARNING);
+                    cLogManager.LogEntry($"Only Owner role is supported for distribution groups, requested: {Role}", LogLevels.Warning);
                     return false;
                 }
 
@@ -214,7 +214,7 @@ namespace LORDALIX.LIAM
                 // "S-1-0-0".
                 if (nc == null)
                 {
-                    cLogManager.LogEntry("Naming convention for DL-Member not found", LogLevels.LOGLEVEL_WARNING);
+                    cLogManager.LogEntry("Naming convention for DL-Member not found", LogLevels.Warning);
                     return;
                 }
 
@@ -229,7 +229,7 @@ namespace LORDALIX.LIAM
                     // with several such members the last one enumerated wins; the same holds for
                     // OwnerGroupIdentifier below.
                     MemberGroupSid = groupMemberSid;
-                    cLogManager.LogEntry("Found DL-member group " + samAccountName + " (SID: " + groupMemberSid + ") for distribution list " + DisplayName, LogLevels.LOGLEVEL_DEBUGVERBOSE);
+                    cLogManager.LogEntry("Found DL-member group " + samAccountName + " (SID: " + groupMemberSid + ") for distribution list " + DisplayName, LogLevels.Debug);
 
                     string distinguishedName = groupMemberObj.Properties["DistinguishedName"]?.Value?.ToString();
                     if(!string.IsNullOrEmpty(distinguishedName))
@@ -241,7 +241,7 @@ namespace LORDALIX.LIAM
                         if(ownerGroup != null)
                         {
                             OwnerGroupIdentifier = ownerGroup.sid;
-                            cLogManager.LogEntry("Found owner group " + ownerGroup.TechnicalName + " (SID: " + ownerGroup.sid +") for distribution list " + DisplayName, LogLevels.LOGLEVEL_DEBUGVERBOSE);
+                            cLogManager.LogEntry("Found owner group " + ownerGroup.TechnicalName + " (SID: " + ownerGroup.sid +") for distribution list " + DisplayName, LogLevels.Debug);
                         }
                     }
                 }

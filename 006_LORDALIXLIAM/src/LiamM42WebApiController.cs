@@ -111,7 +111,7 @@ where ";
                     MethodBase M = MethodBase.GetCurrentMethod();
                     cLogManager.LogMethodBegin(M);
 
-                    cLogManager.DefaultLogger.LogAssemblyInfo(myAssembly, LogLevels.linfo);
+                    cLogManager.DefaultLogger.LogAssemblyInfo(myAssembly, LogLevels.Info);
 
                     IsInitialized = true;
 
@@ -147,18 +147,18 @@ where ";
             try
             {
                 Guid classID = SPSDataEngineSchemaReader.ClassGetIDFromName(constFragmentNameAddonConfigClassBase);
-                cLogManager.LogEntry(string.Format("Addon Config class ID: {0}", classID), LogLevels.ldebug);
+                cLogManager.LogEntry(string.Format("Addon Config class ID: {0}", classID), LogLevels.Debug);
 
                 var tblAddonConfig = FragmentRequestBase.SimpleLoad(classID, "license", "UsedInTypeLORDALIX_LIAMConfigurationType is not null");
                 if (tblAddonConfig?.Rows == null || tblAddonConfig.Rows.Count <= 0)
                 {
-                    cLogManager.LogEntry(string.Format("Addon Config fragment not found: ClassID={0}", classID), LogLevels.ldebug);
+                    cLogManager.LogEntry(string.Format("Addon Config fragment not found: ClassID={0}", classID), LogLevels.Debug);
                     return null;
                 }
 
                 string LicenseString = tblAddonConfig.Rows[0]["license"].getStringFromObject("");
 
-                cLogManager.LogEntry("Addon Config license: " + LicenseString, LogLevels.ldebug);
+                cLogManager.LogEntry("Addon Config license: " + LicenseString, LogLevels.Debug);
 
                 return LicenseString;
             }
@@ -450,53 +450,53 @@ where ";
             try
             {
                 Guid classID = SPSDataEngineSchemaReader.ClassGetIDFromName(constFragmentNameConfigProviderMain);
-                cLogManager.LogEntry(string.Format("Config provider class ID: {0}", classID), LogLevels.ldebug);
+                cLogManager.LogEntry(string.Format("Config provider class ID: {0}", classID), LogLevels.Debug);
 
                 var spsFragment = FragmentRequest.GetSPSFragment(classID, providerConfigClassID);
                 if (spsFragment == null)
                 {
-                    cLogManager.LogEntry(string.Format("Provider config fragment not found: ClassID={0}, FragmentId={1}", classID, providerConfigClassID), LogLevels.ldebug);
+                    cLogManager.LogEntry(string.Format("Provider config fragment not found: ClassID={0}, FragmentId={1}", classID, providerConfigClassID), LogLevels.Debug);
                     return false;
                 }
                 objectId = spsFragment.ObjectID;
                 if (objectId == Guid.Empty)
                 {
-                    cLogManager.LogEntry(string.Format("Provider config fragment not found: ClassID={0}, FragmentId={1}", classID, providerConfigClassID), LogLevels.ldebug);
+                    cLogManager.LogEntry(string.Format("Provider config fragment not found: ClassID={0}, FragmentId={1}", classID, providerConfigClassID), LogLevels.Debug);
                     return false;
                 }
                 tblMain = spsFragment.FragmentTable;
 
-                cLogManager.LogEntry(string.Format("Config provider object ID: {0}", objectId), LogLevels.ldebug);
+                cLogManager.LogEntry(string.Format("Config provider object ID: {0}", objectId), LogLevels.Debug);
 
                 classID = SPSDataEngineSchemaReader.ClassGetIDFromName(constFragmentNameConfigProviderBase);
-                cLogManager.LogEntry(string.Format("Config provider base class ID: {0}", classID), LogLevels.ldebug);
+                cLogManager.LogEntry(string.Format("Config provider base class ID: {0}", classID), LogLevels.Debug);
 
                 Guid[] selectedObjectIds = new Guid[] { objectId };
                 tblBase = FragmentRequestBase.SimpleLoad(classID, "Account, Password", AsqlHelper.BuildInCondition("[Expression-ObjectID]", selectedObjectIds));
                 if (tblBase?.Rows == null || tblBase.Rows.Count <= 0)
                 {
-                    cLogManager.LogEntry(string.Format("Provider config base fragment not found: ClassId={0}, ObjectId={1}", classID, objectId), LogLevels.ldebug);
+                    cLogManager.LogEntry(string.Format("Provider config base fragment not found: ClassId={0}, ObjectId={1}", classID, objectId), LogLevels.Debug);
                     return false;
                 }
 
                 classID = SPSDataEngineSchemaReader.ClassGetIDFromName(constFragmentNameConfigProviderAdditionalAttributes);
-                cLogManager.LogEntry(string.Format("Config provider additional config class ID: {0}", classID), LogLevels.ldebug);
+                cLogManager.LogEntry(string.Format("Config provider additional config class ID: {0}", classID), LogLevels.Debug);
 
                 tblAdditionalAttr = FragmentRequestBase.SimpleLoad(classID, "Name, Value", AsqlHelper.BuildInCondition("[Expression-ObjectID]", selectedObjectIds));
                 if (tblAdditionalAttr == null)
                 {
-                    cLogManager.LogEntry(string.Format("Provider additional config class fragment not found: ClassId={0}, ObjectId={1}", classID, objectId), LogLevels.ldebug);
+                    cLogManager.LogEntry(string.Format("Provider additional config class fragment not found: ClassId={0}, ObjectId={1}", classID, objectId), LogLevels.Debug);
                     return false;
                 }
 
                 classID = SPSDataEngineSchemaReader.ClassGetIDFromName(constFragmentNameCustomTagBase);
-                cLogManager.LogEntry(string.Format("Custom Tag class ID: {0}", classID), LogLevels.ldebug);
+                cLogManager.LogEntry(string.Format("Custom Tag class ID: {0}", classID), LogLevels.Debug);
 
                 tblCustomTags = FragmentRequestBase.SimpleLoad(classID, "Key, Name", string.Format("[Expression-ObjectID]='{0}'", objectId))
                     ?? new DataTable();
 
                 classID = SPSDataEngineSchemaReader.ClassGetIDFromName(constFragmentNameConfigNamingConvention);
-                cLogManager.LogEntry(string.Format("Naming convention config class ID: {0}", classID), LogLevels.ldebug);
+                cLogManager.LogEntry(string.Format("Naming convention config class ID: {0}", classID), LogLevels.Debug);
 
                 tblNamingConvention = FragmentRequestBase.SimpleLoad(
                     classID,
@@ -699,8 +699,8 @@ where ";
                     out string sanitizedJson);
                 if (ProviderData == null) return null;
 
-                cLogManager.LogEntry("Provider configuration (sanitized JSON, copy for diagnostics tool):", LogLevels.linfo);
-                cLogManager.LogEntry(sanitizedJson, LogLevels.linfo);
+                cLogManager.LogEntry("Provider configuration (sanitized JSON, copy for diagnostics tool):", LogLevels.Info);
+                cLogManager.LogEntry(sanitizedJson, LogLevels.Info);
 
                 cLiamProviderBase RetVal = CreateProviderInstance(new cLiamConfiguration(), ProviderData);
                 return RetVal;
@@ -729,7 +729,7 @@ where ";
 
                 if (!cLORDALIXLicenseM42ESM.Instance.IsValid)
                 {
-                    cLogManager.LogEntry("Error: License not valid", LogLevels.lerror);
+                    cLogManager.LogEntry("Error: License not valid", LogLevels.Error);
                     return false;
                 }
 
@@ -770,7 +770,7 @@ where ";
                 if (cLORDALIXLicenseM42ESM.Instance == null) LoadLicensingInformation(false);
                 if (!cLORDALIXLicenseM42ESM.Instance.IsValid)
                 {
-                    cLogManager.LogEntry("Error: License not valid", LogLevels.lerror);
+                    cLogManager.LogEntry("Error: License not valid", LogLevels.Error);
                     return Content(HttpStatusCode.Forbidden, "License not valid");
                 }
 
@@ -832,7 +832,7 @@ where ";
                     if (RetVal != null)
                     {
                         // erfolgreich
-                        cLogManager.LogEntry("provider already cached", LogLevels.ldebug);
+                        cLogManager.LogEntry("provider already cached", LogLevels.Debug);
                         return RetVal;
                     }
                 }
@@ -852,7 +852,7 @@ where ";
                 {
                     cLogManager.LogEntry(
                         string.Format("Provider configuration '{0}' could not be materialized.", ProviderConfigClassID),
-                        LogLevels.lwarn);
+                        LogLevels.Warning);
                     return null;
                 }
                 bool validLogon = await DataProvider.LogonAsync();
@@ -885,25 +885,25 @@ where ";
 
                 if (!cLORDALIXLicenseM42ESM.Instance.IsValid)
                 {
-                    cLogManager.LogEntry("Error: License not valid", LogLevels.lerror);
+                    cLogManager.LogEntry("Error: License not valid", LogLevels.Error);
                     return Guid.Empty;
                 }
 
                 ProviderCacheEntry Provider = GetCacheByObjectID(ObjectID);
                 if (Provider != null)
                 {
-                    cLogManager.LogEntry("provider already cached", LogLevels.ldebug);
+                    cLogManager.LogEntry("provider already cached", LogLevels.Debug);
                     return Provider.ID;
                 }
 
                 Guid TypeID = SPSDataEngineSchemaReader.TypeGetIDFromName(constTypeNameConfigProvider);
-                cLogManager.LogEntry(string.Format("Config provider class ID: {0}", TypeID), LogLevels.ldebug);
+                cLogManager.LogEntry(string.Format("Config provider class ID: {0}", TypeID), LogLevels.Debug);
 
                 SPSObject spsObject = ObjectRequest.GetSPSObject(TypeID, ObjectID);
 
                 if (spsObject == null)
                 {
-                    cLogManager.LogEntry(string.Format("Provider config type not found: TypeID={0}, ObjectID={1}", TypeID, ObjectID), LogLevels.ldebug);
+                    cLogManager.LogEntry(string.Format("Provider config type not found: TypeID={0}, ObjectID={1}", TypeID, ObjectID), LogLevels.Debug);
                     return Guid.Empty;
                 }
 
@@ -911,7 +911,7 @@ where ";
 
                 if (tblMain == null)
                 {
-                    cLogManager.LogEntry(string.Format("Provider config class not found: Type={0}, ObjectID={1}", constFragmentNameConfigProviderMain, ObjectID), LogLevels.ldebug);
+                    cLogManager.LogEntry(string.Format("Provider config class not found: Type={0}, ObjectID={1}", constFragmentNameConfigProviderMain, ObjectID), LogLevels.Debug);
                     return Guid.Empty;
                 }
 
@@ -919,7 +919,7 @@ where ";
 
                 if (tblBase == null)
                 {
-                    cLogManager.LogEntry(string.Format("Provider config class not found: Type={0}, ObjectID={1}", constFragmentNameConfigProviderBase, ObjectID), LogLevels.ldebug);
+                    cLogManager.LogEntry(string.Format("Provider config class not found: Type={0}, ObjectID={1}", constFragmentNameConfigProviderBase, ObjectID), LogLevels.Debug);
                     return Guid.Empty;
                 }
 
@@ -927,7 +927,7 @@ where ";
 
                 if (tblAdditionalAttributes == null)
                 {
-                    cLogManager.LogEntry(string.Format("Provider additional config class not found: Type={0}, ObjectID={1}", constFragmentNameConfigProviderAdditionalAttributes, ObjectID), LogLevels.ldebug);
+                    cLogManager.LogEntry(string.Format("Provider additional config class not found: Type={0}, ObjectID={1}", constFragmentNameConfigProviderAdditionalAttributes, ObjectID), LogLevels.Debug);
                     return Guid.Empty;
                 }
 
@@ -962,14 +962,14 @@ where ";
             {
                 if (!LoadLicensingInformation(false))
                 {
-                    cLogManager.LogEntry("Error: License not valid", LogLevels.lerror);
+                    cLogManager.LogEntry("Error: License not valid", LogLevels.Error);
                     return "";
                 }
 
                 ProviderCacheEntry ProviderEntry = await getDataProvider(ProviderConfigClassID);
                 if (ProviderEntry == null)
                 {
-                    cLogManager.LogEntry(string.Format("Could not initialize Provider config class with ID {0}", ProviderConfigClassID), LogLevels.lwarn);
+                    cLogManager.LogEntry(string.Format("Could not initialize Provider config class with ID {0}", ProviderConfigClassID), LogLevels.Warning);
                     return null;
                 }
 
@@ -977,7 +977,7 @@ where ";
 
                 if (lstDataAreas == null || lstDataAreas.Count == 0)
                 {
-                    cLogManager.LogEntry(string.Format("No data areas found for Provider config class with ID {0}", ProviderConfigClassID), LogLevels.lwarn);
+                    cLogManager.LogEntry(string.Format("No data areas found for Provider config class with ID {0}", ProviderConfigClassID), LogLevels.Warning);
                     return null;
                 }
 
@@ -1038,14 +1038,14 @@ where ";
             {
                 if (!LoadLicensingInformation(false))
                 {
-                    cLogManager.LogEntry("Error: License not valid", LogLevels.lerror);
+                    cLogManager.LogEntry("Error: License not valid", LogLevels.Error);
                     return new List<SecurityGroupEntry>();
                 }
 
                 var ProviderEntry = await getDataProvider(ProviderConfigClassID, false);
                 if (ProviderEntry == null)
                 {
-                    cLogManager.LogEntry(string.Format("Could not initialize Provider config class with ID {0}", ProviderConfigClassID), LogLevels.lwarn);
+                    cLogManager.LogEntry(string.Format("Could not initialize Provider config class with ID {0}", ProviderConfigClassID), LogLevels.Warning);
                     return new List<SecurityGroupEntry>();
                 }
 
@@ -1053,7 +1053,7 @@ where ";
 
                 if (lstSecurityGroups == null || lstSecurityGroups.Count == 0)
                 {
-                    cLogManager.LogEntry(string.Format("No security groups found for Provider config class with ID {0}", ProviderConfigClassID), LogLevels.lwarn);
+                    cLogManager.LogEntry(string.Format("No security groups found for Provider config class with ID {0}", ProviderConfigClassID), LogLevels.Warning);
                     return new List<SecurityGroupEntry>();
                 }
                 List<SecurityGroupEntry> SGs = new List<SecurityGroupEntry>();
@@ -1113,14 +1113,14 @@ where ";
             {
                 if (!LoadLicensingInformation(false))
                 {
-                    cLogManager.LogEntry("Error: License not valid", LogLevels.lerror);
+                    cLogManager.LogEntry("Error: License not valid", LogLevels.Error);
                     return Enumerable.Empty<DataAreaEntry>();
                 }
 
                 ProviderCacheEntry ProviderEntry = await getDataProvider(ProviderConfigClassID);
                 if (ProviderEntry == null)
                 {
-                    cLogManager.LogEntry(string.Format("Could not initialize Provider config class with ID {0}", ProviderConfigClassID), LogLevels.lwarn);
+                    cLogManager.LogEntry(string.Format("Could not initialize Provider config class with ID {0}", ProviderConfigClassID), LogLevels.Warning);
                     return Enumerable.Empty<DataAreaEntry>();
                 }
 
@@ -1128,7 +1128,7 @@ where ";
 
                 if (lstDataAreas == null || lstDataAreas.Count == 0)
                 {
-                    cLogManager.LogEntry(string.Format("No data areas found for Provider config class with ID {0}", ProviderConfigClassID), LogLevels.lwarn);
+                    cLogManager.LogEntry(string.Format("No data areas found for Provider config class with ID {0}", ProviderConfigClassID), LogLevels.Warning);
                     return Enumerable.Empty<DataAreaEntry>();
                 }
 
@@ -1179,21 +1179,21 @@ where ";
                 string ProviderID = cLIAMHelper.getUidItem(ref UID);
                 if (!Guid.TryParse(ProviderID, out Guid ProviderGuid))
                 {
-                    cLogManager.LogEntry("No valid Provider config class ID in UID: " + UID, LogLevels.lwarn);
+                    cLogManager.LogEntry("No valid Provider config class ID in UID: " + UID, LogLevels.Warning);
                     return null;
                 }
 
                 ProviderCacheEntry ProviderEntry = await getDataProvider(ProviderGuid);
                 if (ProviderEntry == null)
                 {
-                    cLogManager.LogEntry(string.Format("Could not initialize Provider config class with ID {0}", ProviderGuid), LogLevels.lwarn);
+                    cLogManager.LogEntry(string.Format("Could not initialize Provider config class with ID {0}", ProviderGuid), LogLevels.Warning);
                     return null;
                 }
 
                 cLiamDataAreaBase DA = await ProviderEntry.Provider.LoadDataArea(UID);
                 if (DA == null)
                 {
-                    cLogManager.LogEntry(string.Format("Could not load data area with UID '{0}' from provider with ID '{1}'", UID, ProviderGuid), LogLevels.lwarn);
+                    cLogManager.LogEntry(string.Format("Could not load data area with UID '{0}' from provider with ID '{1}'", UID, ProviderGuid), LogLevels.Warning);
                     return null;
                 }
 
@@ -1221,7 +1221,7 @@ where ";
             {
                 if (!LoadLicensingInformation(false))
                 {
-                    cLogManager.LogEntry("Error: License not valid", LogLevels.lerror);
+                    cLogManager.LogEntry("Error: License not valid", LogLevels.Error);
                     return new List<LiamDataAreaEntry>();
                 }
 
@@ -1234,7 +1234,7 @@ where ";
                 List<cLiamDataAreaBase> Childs = await DA.getChildrenAsync(0);
                 if (Childs == null)
                 {
-                    cLogManager.LogEntry("Error while resolving data area children for UID: " + UID, LogLevels.lwarn);
+                    cLogManager.LogEntry("Error while resolving data area children for UID: " + UID, LogLevels.Warning);
                     return new List<LiamDataAreaEntry>();
                 }
 
@@ -1271,7 +1271,7 @@ where ";
             {
                 if (!LoadLicensingInformation(false))
                 {
-                    cLogManager.LogEntry("Error: License not valid", LogLevels.lerror);
+                    cLogManager.LogEntry("Error: License not valid", LogLevels.Error);
                     return new List<LiamDataAreaEntry>();
                 }
 
@@ -1283,11 +1283,11 @@ where ";
                 List<cLiamDataAreaBase> lstChilds = await DA.dataArea.getChildrenAsync(-1);
                 if (lstChilds == null)
                 {
-                    cLogManager.LogEntry("Error getting children of data area with UID: " + DA.dataArea.UID, LogLevels.lwarn);
+                    cLogManager.LogEntry("Error getting children of data area with UID: " + DA.dataArea.UID, LogLevels.Warning);
                     return new List<LiamDataAreaEntry>();
                 }
 
-                cLogManager.LogEntry(string.Format("Number of children: {0}", lstChilds.Count), LogLevels.ldebug);
+                cLogManager.LogEntry(string.Format("Number of children: {0}", lstChilds.Count), LogLevels.Debug);
 
                 List<LiamDataAreaEntry> RetVal = lstChilds.Select(ChildEntry =>
                         new LiamDataAreaEntry()
@@ -1324,39 +1324,39 @@ where ";
             try
             {
                 Guid ClassID = SPSDataEngineSchemaReader.ClassGetIDFromName(constFragmentNameDataAreaMain);
-                cLogManager.LogEntry(string.Format("Data area class ID: {0}", ClassID), LogLevels.ldebug);
+                cLogManager.LogEntry(string.Format("Data area class ID: {0}", ClassID), LogLevels.Debug);
 
                 var FragDataArea = FragmentRequest.GetSPSFragment(ClassID, DataAreaClassID, "DataAreaConfiguration,technicalName, Owner.uniqueID as ownerRef");
                 if (FragDataArea == null)
                 {
-                    cLogManager.LogEntry(string.Format("Data area fragment not found: ClassID={0}, FragmentId={1}", ClassID, DataAreaClassID), LogLevels.ldebug);
+                    cLogManager.LogEntry(string.Format("Data area fragment not found: ClassID={0}, FragmentId={1}", ClassID, DataAreaClassID), LogLevels.Debug);
                     return null;
                 }
 
                 Guid ConfigID = ((object)FragDataArea["DataAreaConfiguration"]).getGuidFromObject();
                 if (ConfigID == Guid.Empty)
                 {
-                    cLogManager.LogEntry("DataAreaConfiguration value not found.", LogLevels.lwarn);
+                    cLogManager.LogEntry("DataAreaConfiguration value not found.", LogLevels.Warning);
                     return null;
                 }
 
-                cLogManager.LogEntry(string.Format("Config provider class ID: {0}", ConfigID), LogLevels.ldebug);
+                cLogManager.LogEntry(string.Format("Config provider class ID: {0}", ConfigID), LogLevels.Debug);
 
                 ProviderCacheEntry ConfigProviderEntry = await getDataProvider(ConfigID);
                 if (ConfigProviderEntry == null)
                 {
-                    cLogManager.LogEntry(string.Format("Could not load Config Provider from cache with ID: {0}", ConfigID), LogLevels.ldebug);
+                    cLogManager.LogEntry(string.Format("Could not load Config Provider from cache with ID: {0}", ConfigID), LogLevels.Debug);
                     return null;
                 }
 
                 string UID = ((object)FragDataArea["technicalName"]).getStringFromObject("");
-                cLogManager.LogEntry("Data area UID: " + UID, LogLevels.ldebug);
+                cLogManager.LogEntry("Data area UID: " + UID, LogLevels.Debug);
 
                 cLiamDataAreaBase DA = await ConfigProviderEntry.Provider.LoadDataArea(UID);
 
                 if (DA == null)
                 {
-                    cLogManager.LogEntry("Could not find LIAM data area with UID: " + UID, LogLevels.ldebug);
+                    cLogManager.LogEntry("Could not find LIAM data area with UID: " + UID, LogLevels.Debug);
                     return null;
                 }
                 DA.OwnerRef = ((object)FragDataArea["ownerRef"]).getStringFromObject("");
@@ -1389,7 +1389,7 @@ where ";
             {
                 if (!LoadLicensingInformation(false))
                 {
-                    cLogManager.LogEntry("Error: License not valid", LogLevels.lerror);
+                    cLogManager.LogEntry("Error: License not valid", LogLevels.Error);
                     return new List<cLiamUserInfo>();
                 }
 
@@ -1400,11 +1400,11 @@ where ";
                 List<cLiamUserInfo> lstOwners = await DAResult.dataArea.GetOwnersAsync();
                 if (lstOwners == null)
                 {
-                    cLogManager.LogEntry("Error getting owners of data area with UID: " + DAResult.dataArea.UID, LogLevels.lwarn);
+                    cLogManager.LogEntry("Error getting owners of data area with UID: " + DAResult.dataArea.UID, LogLevels.Warning);
                     return new List<cLiamUserInfo>();
                 }
 
-                cLogManager.LogEntry(string.Format("Number of owners: {0}", lstOwners.Count), LogLevels.ldebug);
+                cLogManager.LogEntry(string.Format("Number of owners: {0}", lstOwners.Count), LogLevels.Debug);
 
                 return lstOwners;
             }
@@ -1440,13 +1440,13 @@ where ";
 
                     List<string> lstUPN = new List<string>() { user.UserPrincipalName };
                     string strSQLAD = AsqlHelper.BuildInCondition("UserPrincipalName", lstUPN);
-                    cLogManager.LogEntry("ASql Filter: " + strSQLAD, LogLevels.ldebug);
+                    cLogManager.LogEntry("ASql Filter: " + strSQLAD, LogLevels.Debug);
 
                     DataTable tblAccountAD = FragmentRequestBase.SimpleLoad(ClassIDAccount, "[Expression-ObjectID] as Id, UserPrincipalName", strSQLAD);
 
                     if (tblAccountAD?.Rows == null)
                     {
-                        cLogManager.LogEntry("No AD account entry list found with UserPrincipalName='" + user.UserPrincipalName + "'", LogLevels.lwarn);
+                        cLogManager.LogEntry("No AD account entry list found with UserPrincipalName='" + user.UserPrincipalName + "'", LogLevels.Warning);
                         continue;
                     }
 
@@ -1455,7 +1455,7 @@ where ";
                         Guid EOID = ((object)rowAccountAD["ID"]).getGuidFromObject();
                         if (EOID == Guid.Empty)
                         {
-                            cLogManager.LogEntry("No expression object ID found for AccountAd entry", LogLevels.lwarn);
+                            cLogManager.LogEntry("No expression object ID found for AccountAd entry", LogLevels.Warning);
                             continue;
                         }
 
@@ -1467,21 +1467,21 @@ where ";
 
                         if (tblAccountBase?.Rows == null || tblAccountBase.Rows.Count == 0)
                         {
-                            cLogManager.LogEntry(string.Format("Account class base fragment not found: ClassId={0}, ObjectId={1}", ClassIDAccountBase, EOID), LogLevels.ldebug);
+                            cLogManager.LogEntry(string.Format("Account class base fragment not found: ClassId={0}, ObjectId={1}", ClassIDAccountBase, EOID), LogLevels.Debug);
                             continue;
                         }
 
                         Guid OwnerID = ((object)tblAccountBase.Rows[0]["Owner"]).getGuidFromObject();
                         if (OwnerID == Guid.Empty)
                         {
-                            cLogManager.LogEntry(string.Format("Could not get Owner ID for account class base: ObjectId={0}", EOID), LogLevels.ldebug);
+                            cLogManager.LogEntry(string.Format("Could not get Owner ID for account class base: ObjectId={0}", EOID), LogLevels.Debug);
                             continue;
                         }
 
                         var spsFragment = FragmentRequest.GetSPSFragment(ClassIDUser, OwnerID);
                         if (spsFragment == null)
                         {
-                            cLogManager.LogEntry(string.Format("User class base entry not found: ClassID={0}, FragmentId={1}", ClassIDUser, OwnerID), LogLevels.ldebug);
+                            cLogManager.LogEntry(string.Format("User class base entry not found: ClassID={0}, FragmentId={1}", ClassIDUser, OwnerID), LogLevels.Debug);
                             continue;
                         }
 
@@ -1496,14 +1496,14 @@ where ";
 
                         if (tblCommon?.Rows == null || tblCommon.Rows.Count == 0)
                         {
-                            cLogManager.LogEntry(string.Format("Common class base fragment not found: ClassId={0}, ObjectId={1}", ClassIDCommon, ObjectID), LogLevels.ldebug);
+                            cLogManager.LogEntry(string.Format("Common class base fragment not found: ClassId={0}, ObjectId={1}", ClassIDCommon, ObjectID), LogLevels.Debug);
                             continue;
                         }
 
                         int State = ((object)tblCommon.Rows[0]["State"]).getIntFromObject();
-                        cLogManager.LogEntry(string.Format("User found: ID={0}, ObjectID={1}, State={2}", PersonID, ObjectID, State), LogLevels.ldebug);
+                        cLogManager.LogEntry(string.Format("User found: ID={0}, ObjectID={1}, State={2}", PersonID, ObjectID, State), LogLevels.Debug);
                         if (State == 2023) lstPersons.Add(PersonID); 
-                        else cLogManager.LogEntry("User is not active", LogLevels.ldebug);
+                        else cLogManager.LogEntry("User is not active", LogLevels.Debug);
                     }
                 }
 
@@ -1564,7 +1564,7 @@ where ";
             {
                 if (!LoadLicensingInformation(false))
                 {
-                    cLogManager.LogEntry("Error: License not valid", LogLevels.lerror);
+                    cLogManager.LogEntry("Error: License not valid", LogLevels.Error);
                     return new cLiamPermissionResult()
                     {
                         Valid = false
@@ -1622,7 +1622,7 @@ where ";
             {
                 if (!LoadLicensingInformation(false))
                 {
-                    cLogManager.LogEntry("Error: License not valid", LogLevels.lerror);
+                    cLogManager.LogEntry("Error: License not valid", LogLevels.Error);
                     return new RevokePermissionResponse { success = false, error = "License not valid" };
                 }
 
@@ -1671,7 +1671,7 @@ where ";
             {
                 if (!LoadLicensingInformation(false))
                 {
-                    cLogManager.LogEntry("Error: License not valid", LogLevels.lerror);
+                    cLogManager.LogEntry("Error: License not valid", LogLevels.Error);
                     return new cLiamPermissionResult()
                     {
                         Valid = false
@@ -1710,7 +1710,7 @@ where ";
             {
                 if (!LoadLicensingInformation(false))
                 {
-                    cLogManager.LogEntry("Error: License not valid", LogLevels.lerror);
+                    cLogManager.LogEntry("Error: License not valid", LogLevels.Error);
                     return false;
                 }
 
@@ -1800,12 +1800,12 @@ where ";
                 List<string> moduleIds = modules.Keys.Select(k => k.ToString()).ToList();
 
                 Guid ClassID = SPSDataEngineSchemaReader.ClassGetIDFromName(constFragmentNameDataAreaTargetPickupType);
-                cLogManager.LogEntry(string.Format("Addon Config class ID: {0}", ClassID), LogLevels.ldebug);
+                cLogManager.LogEntry(string.Format("Addon Config class ID: {0}", ClassID), LogLevels.Debug);
 
                 var tblModules = FragmentRequestBase.SimpleLoad(ClassID, "Id, Value", AsqlHelper.BuildInCondition<string>("ID", moduleIds));
                 if (tblModules?.Rows == null || tblModules.Rows.Count == 0)
                 {
-                    cLogManager.LogEntry(string.Format("Addon Config fragment not found: ClassID={0}", ClassID), LogLevels.ldebug);
+                    cLogManager.LogEntry(string.Format("Addon Config fragment not found: ClassID={0}", ClassID), LogLevels.Debug);
                     return null;
                 }
 
@@ -1846,60 +1846,60 @@ where ";
         private Guid GetPrimaryAccountId(Guid PersonId)
         {
             Guid ClassID = SPSDataEngineSchemaReader.ClassGetIDFromName(constFragmentNameUserBase);
-            cLogManager.LogEntry(string.Format("Data area class ID: {0}", ClassID), LogLevels.ldebug);
+            cLogManager.LogEntry(string.Format("Data area class ID: {0}", ClassID), LogLevels.Debug);
 
             var FragUser = FragmentRequest.GetSPSFragment(ClassID, PersonId);
             if (FragUser == null)
             {
-                cLogManager.LogEntry(string.Format("Data area fragment not found: ClassID={0}, FragmentId={1}", ClassID, PersonId), LogLevels.ldebug);
+                cLogManager.LogEntry(string.Format("Data area fragment not found: ClassID={0}, FragmentId={1}", ClassID, PersonId), LogLevels.Debug);
                 return Guid.Empty;
             }
 
             Guid myAccountId = ((object)FragUser["PrimaryAccount"]).getGuidFromObject();
             if (myAccountId == Guid.Empty)
-                cLogManager.LogEntry("Account value not found.", LogLevels.lwarn);
+                cLogManager.LogEntry("Account value not found.", LogLevels.Warning);
             else
-                cLogManager.LogEntry(string.Format("Account class ID: {0}", myAccountId), LogLevels.ldebug);
+                cLogManager.LogEntry(string.Format("Account class ID: {0}", myAccountId), LogLevels.Debug);
             return myAccountId;
         }
 
         private Guid GetAccountEOID(Guid myAccountId)
         {
             Guid ClassID = SPSDataEngineSchemaReader.ClassGetIDFromName(constFragmentNameAccountBase);
-            cLogManager.LogEntry(string.Format("Data area class ID: {0}", ClassID), LogLevels.ldebug);
+            cLogManager.LogEntry(string.Format("Data area class ID: {0}", ClassID), LogLevels.Debug);
 
             var FragUser = FragmentRequest.GetSPSFragment(ClassID, myAccountId);
             if (FragUser == null)
             {
-                cLogManager.LogEntry(string.Format("Data area fragment not found: ClassID={0}, FragmentId={1}", ClassID, myAccountId), LogLevels.ldebug);
+                cLogManager.LogEntry(string.Format("Data area fragment not found: ClassID={0}, FragmentId={1}", ClassID, myAccountId), LogLevels.Debug);
                 return Guid.Empty;
             }
 
             Guid eoid = ((object)FragUser["Expression-ObjectId"]).getGuidFromObject();
             if (eoid == Guid.Empty)
-                cLogManager.LogEntry("Account EOID value not found.", LogLevels.lwarn);
+                cLogManager.LogEntry("Account EOID value not found.", LogLevels.Warning);
             else
-                cLogManager.LogEntry(string.Format("Account EOID: {0}", eoid), LogLevels.ldebug);
+                cLogManager.LogEntry(string.Format("Account EOID: {0}", eoid), LogLevels.Debug);
             return eoid;
         }
         
         private string GetUserPrincipalNameFromEOID(Guid accountEoid)
         {
             Guid ClassID = SPSDataEngineSchemaReader.ClassGetIDFromName(constFragmentNameAccountAd);
-            cLogManager.LogEntry(string.Format("Data area class ID: {0}", ClassID), LogLevels.ldebug);
+            cLogManager.LogEntry(string.Format("Data area class ID: {0}", ClassID), LogLevels.Debug);
 
             DataTable tblAccountAD = FragmentRequestBase.SimpleLoad(ClassID, "UserPrincipalName", string.Format("[Expression-ObjectId]='{0}'", accountEoid));
 
             if (tblAccountAD?.Rows == null || tblAccountAD.Rows.Count == 0)
             {
-                cLogManager.LogEntry(string.Format("No AD account entry list found with eoid='{0}'", accountEoid), LogLevels.lwarn);
+                cLogManager.LogEntry(string.Format("No AD account entry list found with eoid='{0}'", accountEoid), LogLevels.Warning);
                 return null;
             }
 
             string sUPN = tblAccountAD.Rows[0]["UserPrincipalName"].getStringFromObject("");
             if (string.IsNullOrEmpty(sUPN))
             {
-                cLogManager.LogEntry("No UserPrincipalName found for AccountAd entry", LogLevels.lwarn);
+                cLogManager.LogEntry("No UserPrincipalName found for AccountAd entry", LogLevels.Warning);
                 return null;
             }
 

@@ -73,7 +73,7 @@ namespace LORDALIX.MsGraph
             }
             catch (System.Exception E)
             {
-                cLogManager.LogException(E, Logging.LogLevels.logERROR);
+                cLogManager.LogException(E, Logging.LogLevels.Error);
                 return null;
             }
             finally
@@ -95,7 +95,7 @@ namespace LORDALIX.MsGraph
             }
             catch (System.Exception E)
             {
-                cLogManager.LogException(E, Logging.LogLevels.logERROR);
+                cLogManager.LogException(E, Logging.LogLevels.Error);
                 return null;
             }
             finally

@@ -104,7 +104,7 @@ namespace LORDALIX.LIAM
                 // returning null when either is missing.
                 if (!cLORDALIXLicenseM42ESM.Instance.IsValid || !cLORDALIXLicenseM42ESM.Instance.Modules.ContainsKey(LiamInitializer.msTeamsModuleId))
                 {
-                    cLogManager.LogEntry("Error: License not valid", LogLevels.LogError);
+                    cLogManager.LogEntry("Error: License not valid", LogLevels.Error);
                     return null;
                 }
 
@@ -191,14 +191,14 @@ namespace LORDALIX.LIAM
             {
                 if (!cLORDALIXLicenseM42ESM.Instance.IsValid || !cLORDALIXLicenseM42ESM.Instance.Modules.ContainsKey(LiamInitializer.msTeamsModuleId))
                 {
-                    cLogManager.LogEntry("Error: License not valid", LogLevels.LogError);
+                    cLogManager.LogEntry("Error: License not valid", LogLevels.Error);
                     return null;
                 }
 
                 cMsGraphSharepoint SP = Provider?.MsSharepoint;
                 if (SP == null)
                 {
-                    cLogManager.LogEntry("Could not get Sharepoint class from Provider for Team '" + this.TechnicalName + "'", LogLevels.LogWarning);
+                    cLogManager.LogEntry("Could not get Sharepoint class from Provider for Team '" + this.TechnicalName + "'", LogLevels.Warning);
                     return null;
                 }
 
@@ -211,12 +211,12 @@ namespace LORDALIX.LIAM
                 // list.
                 if (lstMembers == null)
                 {
-                    cLogManager.LogEntry("Could not get owner list for Team '" + this.TechnicalName + "'", LogLevels.LogWarning);
+                    cLogManager.LogEntry("Could not get owner list for Team '" + this.TechnicalName + "'", LogLevels.Warning);
                     return null;
                 }
                 List<cLiamUserInfo> RetVal = new List<cLiamUserInfo>(lstMembers.Count);
 
-                cLogManager.LogEntry(String.Format("Owners for Team found: {0}", lstMembers.Count), LogLevels.LogDebug);
+                cLogManager.LogEntry(String.Format("Owners for Team found: {0}", lstMembers.Count), LogLevels.Debug);
                 foreach (cMsGraphResultUser MemberEntry in lstMembers.Values)
                 {
                     cLiamUserInfo User = new cLiamUserInfo()
@@ -254,7 +254,7 @@ namespace LORDALIX.LIAM
             {
                 if (!cLORDALIXLicenseM42ESM.Instance.IsValid || !cLORDALIXLicenseM42ESM.Instance.Modules.ContainsKey(LiamInitializer.msTeamsModuleId))
                 {
-                    cLogManager.LogEntry("Error: License not valid", LogLevels.LogError);
+                    cLogManager.LogEntry("Error: License not valid", LogLevels.Error);
                     return null;
                 }
                 List<cLiamPermissionInfo> RetVal = new List<cLiamPermissionInfo>();
@@ -303,7 +303,7 @@ namespace LORDALIX.LIAM
             cLogManager.LogMethodBegin(CM);
             if (!cLORDALIXLicenseM42ESM.Instance.IsValid || !cLORDALIXLicenseM42ESM.Instance.Modules.ContainsKey(LiamInitializer.msTeamsModuleId))
             {
-                cLogManager.LogEntry("Error: License not valid", LogLevels.LogError);
+                cLogManager.LogEntry("Error: License not valid", LogLevels.Error);
                 return null;
             }
             cLiamPermissionResult result = new cLiamPermissionResult();
@@ -319,7 +319,7 @@ namespace LORDALIX.LIAM
                 cMsGraphResultUser UserInfo = await this.Provider.MsSharepoint.RequestUserInfoAsync(User.UserPrincipalName);
                 if (String.IsNullOrEmpty(UserInfo?.ID))
                 {
-                    cLogManager.LogEntry("Could not find user " + User.UserPrincipalName, LogLevels.LogError);
+                    cLogManager.LogEntry("Could not find user " + User.UserPrincipalName, LogLevels.Error);
                     return null;
                 }
 
@@ -348,7 +348,7 @@ namespace LORDALIX.LIAM
             cLogManager.LogMethodBegin(CM);
             if (!cLORDALIXLicenseM42ESM.Instance.IsValid || !cLORDALIXLicenseM42ESM.Instance.Modules.ContainsKey(LiamInitializer.msTeamsModuleId))
             {
-                cLogManager.LogEntry("Error: License not valid", LogLevels.LogError);
+                cLogManager.LogEntry("Error: License not valid", LogLevels.Error);
                 return false;
             }
             // Read access has no team role to remove, so revoke reports false without any call.
@@ -364,7 +364,7 @@ namespace LORDALIX.LIAM
                 // lookup below still passes UserInfo.ID.
                 if (String.IsNullOrEmpty(UserInfo?.ODataId))
                 {
-                    cLogManager.LogEntry("Could not find user " + User.UserPrincipalName, LogLevels.LogError);
+                    cLogManager.LogEntry("Could not find user " + User.UserPrincipalName, LogLevels.Error);
                     return false;
                 }
                 bool retVal = false;
@@ -448,7 +448,7 @@ namespace LORDALIX.LIAM
 			{
                 if (!cLORDALIXLicenseM42ESM.Instance.IsValid || !cLORDALIXLicenseM42ESM.Instance.Modules.ContainsKey(LiamInitializer.msTeamsModuleId))
                 {
-                    cLogManager.LogEntry("Error: License not valid", LogLevels.LogError);
+                    cLogManager.LogEntry("Error: License not valid", LogLevels.Error);
                     return null;
                 }
 				if (this.MsChannel == null) return null;

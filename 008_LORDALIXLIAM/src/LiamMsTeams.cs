@@ -67,7 +67,7 @@ namespace LORDALIX.LIAM
 		{
 			if (!cLORDALIXLicenseM42ESM.Instance.IsValid || !cLORDALIXLicenseM42ESM.Instance.Modules.ContainsKey(LiamInitializer.msTeamsModuleId))
 			{
-				cLogManager.LogEntry("Error: License not valid", LogLevels.logERROR);
+				cLogManager.LogEntry("Error: License not valid", LogLevels.Error);
 				SetLastError("License not valid");
 				return false;
 			}
@@ -112,7 +112,7 @@ namespace LORDALIX.LIAM
 			}
 			catch (Exception E)
 			{
-				cLogManager.LogException(E, LogLevels.logERROR);
+				cLogManager.LogException(E, LogLevels.Error);
 				SetLastError(E.Message);
 			}
 			finally
@@ -203,7 +203,7 @@ namespace LORDALIX.LIAM
             }
 			catch (Exception E)
 			{
-				cLogManager.LogException(E, LogLevels.logERROR);
+				cLogManager.LogException(E, LogLevels.Error);
 				SetLastError(E.Message);
             }
             finally
@@ -327,7 +327,7 @@ namespace LORDALIX.LIAM
 				// UID throws inside the try and yields null.
 				if (!cLORDALIXLicenseM42ESM.Instance.IsValid || !cLORDALIXLicenseM42ESM.Instance.Modules.ContainsKey(LiamInitializer.msTeamsModuleId))
 				{
-					cLogManager.LogEntry("Error: License not valid", LogLevels.logERROR);
+					cLogManager.LogEntry("Error: License not valid", LogLevels.Error);
 					return null;
 				}
 
@@ -361,7 +361,7 @@ namespace LORDALIX.LIAM
 			}
 			catch (Exception E)
 			{
-				cLogManager.LogException(E, LogLevels.logERROR);
+				cLogManager.LogException(E, LogLevels.Error);
 			}
 			finally
 			{

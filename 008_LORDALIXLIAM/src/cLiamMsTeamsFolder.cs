@@ -73,7 +73,7 @@ namespace LORDALIX.LIAM
         // false without touching Graph when either is missing.
         if (!cLORDALIXLicenseM42ESM.Instance.IsValid || !cLORDALIXLicenseM42ESM.Instance.Modules.ContainsKey(LiamInitializer.msTeamsModuleId))
         {
-          cLogManager.LogEntry("Error: License not valid", LogLevels.logERROR);
+          cLogManager.LogEntry("Error: License not valid", LogLevels.Error);
           return null;
         }
 
@@ -166,7 +166,7 @@ namespace LORDALIX.LIAM
       {
         if (!cLORDALIXLicenseM42ESM.Instance.IsValid || !cLORDALIXLicenseM42ESM.Instance.Modules.ContainsKey(LiamInitializer.msTeamsModuleId))
         {
-          cLogManager.LogEntry("Error: License not valid", LogLevels.logERROR);
+          cLogManager.LogEntry("Error: License not valid", LogLevels.Error);
           return null;
         }
 
@@ -275,7 +275,7 @@ namespace LORDALIX.LIAM
       {
         if (!cLORDALIXLicenseM42ESM.Instance.IsValid || !cLORDALIXLicenseM42ESM.Instance.Modules.ContainsKey(LiamInitializer.msTeamsModuleId))
         {
-          cLogManager.LogEntry("Error: License not valid", LogLevels.logERROR);
+          cLogManager.LogEntry("Error: License not valid", LogLevels.Error);
           return null;
         }
 
@@ -327,7 +327,7 @@ namespace LORDALIX.LIAM
       {
         if (!cLORDALIXLicenseM42ESM.Instance.IsValid || !cLORDALIXLicenseM42ESM.Instance.Modules.ContainsKey(LiamInitializer.msTeamsModuleId))
         {
-          cLogManager.LogEntry("Error: License not valid", LogLevels.logERROR);
+          cLogManager.LogEntry("Error: License not valid", LogLevels.Error);
           return false;
         }
 

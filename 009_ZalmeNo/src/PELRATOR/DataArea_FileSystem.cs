@@ -169,8 +169,8 @@ namespace PELRATOR
             var logPath = System.IO.Path.Combine(appDataLogPath, "Logs");
             cLogManagerFile.CreateInstance(System.IO.Path.Combine(logPath, "LIAM.log"));
             
-            cLogManager.DefaultLogger.LogEntry( LogLevels.logINFO, "=================================================");
-            cLogManager.DefaultLogger.LogEntry( LogLevels.logINFO, $"LIAM engine v{System.Reflection.Assembly.GetExecutingAssembly().GetName().Version } started");
+            cLogManager.DefaultLogger.LogEntry( LogLevels.Info, "=================================================");
+            cLogManager.DefaultLogger.LogEntry( LogLevels.Info, $"LIAM engine v{System.Reflection.Assembly.GetExecutingAssembly().GetName().Version } started");
         }
         private void FillMatchingGroups()
         {
@@ -192,14 +192,14 @@ namespace PELRATOR
                 // every name.
                 this.groupWildCard_Traverse = Helper.ReplaceTags(((groupPermissionStrategy == PermissionGroupStrategy.AGUDLP) ? (this.groupTraverseWildcard.Replace("{{PREFIX}}", this.groupPrefix).Replace("{{SCOPETAG}}", this.groupGTag)) : (this.groupTraverseWildcard.Replace("{{PREFIX}}", this.groupPrefix).Replace("{{SCOPETAG}}", this.groupDLTag))).Replace("{{GROUPTYPEPOSTFIX}}", this.groupTraverseTag), this.groupCustomTags);
 
-                cLogManager.DefaultLogger.LogEntry(LogLevels.logCONFIG, "Owner regex: " + this.groupWildCard_Owner);
-                cLogManager.DefaultLogger.LogEntry(LogLevels.logCONFIG, "Write regex: " + this.groupWildCard_Write);
-                cLogManager.DefaultLogger.LogEntry(LogLevels.logCONFIG, "Read regex: " + this.groupWildCard_Read);
-                cLogManager.DefaultLogger.LogEntry(LogLevels.logCONFIG, "Traverse regex: " + this.groupWildCard_Traverse);
+                cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "Owner regex: " + this.groupWildCard_Owner);
+                cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "Write regex: " + this.groupWildCard_Write);
+                cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "Read regex: " + this.groupWildCard_Read);
+                cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "Traverse regex: " + this.groupWildCard_Traverse);
             }
             catch (Exception ex)
             {
-                cLogManager.DefaultLogger.LogException( ex, LogLevels.logERROR);
+                cLogManager.DefaultLogger.LogException( ex, LogLevels.Error);
                 throw;
             }
             finally {
@@ -230,14 +230,14 @@ namespace PELRATOR
                 {
                     if (Connection != null) Connection.Dispose();
                     
-                    cLogManager.DefaultLogger.LogEntry(LogLevels.logCONFIG, "Establishing connection to " + this.startDir + 
+                    cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "Establishing connection to " + this.startDir + 
                         ", User: " + this.username + ", Password: " + Helper.MaskAllButLastAndFirst(new NetworkCredential("", this.password).Password));
                     // The share connection must stay open for the whole traversal, because
                     // directory and ACL access under startDir goes through it. The using block
                     // disposes it when the analysis ends.
                     using (cNetworkConnection NativeConnection = Connection = new cNetworkConnection(this.startDir, this.username, new NetworkCredential("", this.password).Password))
                     {
-                        cLogManager.DefaultLogger.LogEntry(LogLevels.logCONFIG, "Creating Domain Context: " + this.domainName);
+                        cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "Creating Domain Context: " + this.domainName);
                         // This context is used by BuildRootStructure to resolve ACL SIDs to
                         // groups, so it must exist before the traversal starts.
                         ctx = new PrincipalContext(ContextType.Domain, this.domainName, this.username, new NetworkCredential("", this.password).Password);
@@ -262,7 +262,7 @@ namespace PELRATOR
             }
             catch (Exception ex)
             {
-                cLogManager.DefaultLogger.LogException( ex, LogLevels.logERROR);
+                cLogManager.DefaultLogger.LogException( ex, LogLevels.Error);
                 result.resultErrorId = (int)ReturnValues.fehlerWhileFileSystemGET;
                 result.resultMessage = "Fehler beim Ermitteln der Dateistruktur \n" + ex.Message;
             }
@@ -319,7 +319,7 @@ namespace PELRATOR
                 // children are recorded. With maxDepth 2, grandchildren at level 2 are also
                 // recorded.
                 currentDepth++;
-                cLogManager.DefaultLogger.LogEntry(LogLevels.logCONFIG, $"Current folder: {currentDirectory}, Level: {currentDepth}, Subdirectories: {directories.Length }");
+                cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, $"Current folder: {currentDirectory}, Level: {currentDepth}, Subdirectories: {directories.Length }");
 
                 foreach (var directory in directories)
                 {
@@ -342,7 +342,7 @@ namespace PELRATOR
                     // back as SIDs, so each one can be looked up by SID in the domain context.
                     var rules = acl.GetAccessRules(true, false, typeof(SecurityIdentifier));
                     
-                    cLogManager.DefaultLogger.LogEntry(LogLevels.logCONFIG, $"Current folder: {directory}, Access Control Rules: {rules.Count }");
+                    cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, $"Current folder: {directory}, Access Control Rules: {rules.Count }");
                     foreach (FileSystemAccessRule rule in rules)
                     {
                         // Rules for this SID are skipped without a directory lookup.
@@ -364,25 +364,25 @@ namespace PELRATOR
                             if (Regex.IsMatch(g.SamAccountName, this.groupWildCard_Owner, RegexOptions.IgnoreCase))
                             {
                                 f.Owner = rule.IdentityReference.Value;
-                                cLogManager.DefaultLogger.LogEntry(LogLevels.logCONFIG, $"ACL on folder: {directory}, matching Owner: {g.Name}");
+                                cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, $"ACL on folder: {directory}, matching Owner: {g.Name}");
                             }
                             else if (Regex.IsMatch(g.SamAccountName, this.groupWildCard_Write, RegexOptions.IgnoreCase))
                             {
-                                cLogManager.DefaultLogger.LogEntry(LogLevels.logCONFIG, $"ACL on folder: {directory}, matching Write: {g.Name}");
+                                cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, $"ACL on folder: {directory}, matching Write: {g.Name}");
                                 f.Write = rule.IdentityReference.Value;
                             }
                             else if (Regex.IsMatch(g.SamAccountName, this.groupWildCard_Read, RegexOptions.IgnoreCase))
                             {
-                                cLogManager.DefaultLogger.LogEntry(LogLevels.logCONFIG, $"ACL on folder: {directory}, matching Read: {g.Name}");
+                                cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, $"ACL on folder: {directory}, matching Read: {g.Name}");
                                 f.Read = rule.IdentityReference.Value;
                             }
                             else if (Regex.IsMatch(g.SamAccountName, this.groupWildCard_Traverse, RegexOptions.IgnoreCase))
                             {
-                                cLogManager.DefaultLogger.LogEntry(LogLevels.logCONFIG, $"ACL on folder: {directory}, matching Traverse: {g.Name}");
+                                cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, $"ACL on folder: {directory}, matching Traverse: {g.Name}");
                                 f.Traverse = rule.IdentityReference.Value;
                             }
                             else
-                                cLogManager.DefaultLogger.LogEntry(LogLevels.logCONFIG, $"No match for: {g.Name}");
+                                cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, $"No match for: {g.Name}");
                         }
                     }
 
@@ -396,7 +396,7 @@ namespace PELRATOR
                     }
                     // This line is logged once per child folder, whether or not recursion
                     // happened.
-                    cLogManager.DefaultLogger.LogEntry(LogLevels.logCONFIG, $"Max level ({maxDepth}) reached"); 
+                    cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, $"Max level ({maxDepth}) reached"); 
                  }
                 //this is the Root
                 
@@ -405,7 +405,7 @@ namespace PELRATOR
             }
             catch (Exception ex)
             {
-                cLogManager.DefaultLogger.LogException(ex, LogLevels.logERROR);
+                cLogManager.DefaultLogger.LogException(ex, LogLevels.Error);
                 // Exceptions are logged at each level and passed up; BuildRootStructureWrapper
                 // turns them into an error token.
                 throw ex;
@@ -451,7 +451,7 @@ namespace PELRATOR
             {
                 result.resultErrorId = (int)ReturnValues.fehlerADGroupsGET;
                 result.resultMessage = "Fehler Ermitteln der AD-Gruppen \n" + ex.Message;
-                cLogManager.DefaultLogger.LogException( ex, LogLevels.logERROR);
+                cLogManager.DefaultLogger.LogException( ex, LogLevels.Error);
             }
             finally
             {
@@ -469,7 +469,7 @@ namespace PELRATOR
 
                 var secGroups = new ZalmeNo.SecurityGroups();
                 string ldapPath = $"LDAP://{this.domainName}/{this.groupLDAPPath}";
-                cLogManager.DefaultLogger.LogEntry(LogLevels.logCONFIG, "Connecting to LDAP using: Domain: " + domainName + 
+                cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "Connecting to LDAP using: Domain: " + domainName + 
                     ", LDAPPath: " + ldapPath +
                     ", User: " + username + ", Password: " + Helper.MaskAllButLastAndFirst(new NetworkCredential("", password).Password)
                     );
@@ -477,9 +477,9 @@ namespace PELRATOR
                 // This replaces any context left over from an earlier call. The context is needed
                 // to read each group's scope by SID.
                 this.ctx = new PrincipalContext(ContextType.Domain, this.domainName, this.username, new NetworkCredential("", password).Password);
-                cLogManager.DefaultLogger.LogEntry(LogLevels.logCONFIG, "1 " + ctx.ConnectedServer);
-                cLogManager.DefaultLogger.LogEntry(LogLevels.logCONFIG, "2 " + ctx.UserName);
-                cLogManager.DefaultLogger.LogEntry(LogLevels.logCONFIG, "3 " + ctx.ValidateCredentials(username, new NetworkCredential("", password).Password).ToString());
+                cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "1 " + ctx.ConnectedServer);
+                cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "2 " + ctx.UserName);
+                cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "3 " + ctx.ValidateCredentials(username, new NetworkCredential("", password).Password).ToString());
 
                 DirectoryEntry deRoot = new DirectoryEntry()
                 {
@@ -488,14 +488,14 @@ namespace PELRATOR
                     Password = new NetworkCredential(username, this.password).Password,
                     AuthenticationType = AuthenticationTypes.Secure | AuthenticationTypes.Sealing
                 };
-                cLogManager.DefaultLogger.LogEntry(LogLevels.logCONFIG, "4 " + deRoot.NativeGuid);
-                cLogManager.DefaultLogger.LogEntry(LogLevels.logCONFIG, "5 " + deRoot.Path);
+                cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "4 " + deRoot.NativeGuid);
+                cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "5 " + deRoot.Path);
 
                 // The configured filter is inserted inside its own parentheses, so it must be a
                 // single filter term without outer parentheses. For example, "cn=FS_*" gives
                 // "(&(cn=FS_*)(objectClass=group))".
                 var ldapQuery = $"(&({groupLDAPFilter})(objectClass=group))";
-                cLogManager.DefaultLogger.LogEntry(LogLevels.logCONFIG, "6 " + ldapQuery);
+                cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "6 " + ldapQuery);
 
                 var searcher = new DirectorySearcher(deRoot)
                 {
@@ -504,10 +504,10 @@ namespace PELRATOR
                 // A non-zero page size makes the searcher use paged results, so result sets larger
                 // than the server's per-request limit are still returned completely.
                 searcher.PageSize = 100000;
-                cLogManager.DefaultLogger.LogEntry(LogLevels.logCONFIG, "7 " + searcher.Filter);
+                cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "7 " + searcher.Filter);
 
                 var results = searcher.FindAll();
-                cLogManager.DefaultLogger.LogEntry(LogLevels.logCONFIG, "8 " + results.Count.ToString());
+                cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "8 " + results.Count.ToString());
   
                 if (results.Count > 0)
                 {
@@ -561,7 +561,7 @@ namespace PELRATOR
                                 if (!secGroups.IAM_SecurityGroups.Any(s => s.technicalName.Equals(iSec.technicalName)))
                                 {
                                     secGroups.IAM_SecurityGroups.Add(iSec);
-                                    cLogManager.DefaultLogger.LogEntry(LogLevels.logCONFIG, "Found security group: " + iSec.technicalName);
+                                    cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "Found security group: " + iSec.technicalName);
                                 }
 
                             }
@@ -572,7 +572,7 @@ namespace PELRATOR
                             if (!secGroups.IAM_SecurityGroups.Any(s => s.technicalName.Equals(sec.technicalName)))
                             {
                                 secGroups.IAM_SecurityGroups.Add(sec);
-                                cLogManager.DefaultLogger.LogEntry(LogLevels.logCONFIG, "Found security group: " + sec.technicalName);
+                                cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "Found security group: " + sec.technicalName);
                             }
                         }
                     }
@@ -583,12 +583,12 @@ namespace PELRATOR
                 results.Dispose();
 
                 this.SetSecGroupXML(secGroups);
-                cLogManager.DefaultLogger.LogEntry(LogLevels.logCONFIG, $"{secGroups.IAM_SecurityGroups.Count} AD groups retrieved with following lDAPQuery {groupLDAPFilter}");
+                cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, $"{secGroups.IAM_SecurityGroups.Count} AD groups retrieved with following lDAPQuery {groupLDAPFilter}");
 
             }
             catch (Exception ex)
             {
-                cLogManager.DefaultLogger.LogException( ex, LogLevels.logERROR);
+                cLogManager.DefaultLogger.LogException( ex, LogLevels.Error);
                 throw ex;
             }
             finally
@@ -650,7 +650,7 @@ namespace PELRATOR
             }
             catch (Exception ex)
             {
-                cLogManager.DefaultLogger.LogException( ex, LogLevels.logERROR);
+                cLogManager.DefaultLogger.LogException( ex, LogLevels.Error);
                 throw ex;
             }
             finally
@@ -683,7 +683,7 @@ namespace PELRATOR
             }
             catch (Exception ex)
             {
-                cLogManager.DefaultLogger.LogException( ex, LogLevels.logERROR);
+                cLogManager.DefaultLogger.LogException( ex, LogLevels.Error);
                 throw ex;
             }
             finally

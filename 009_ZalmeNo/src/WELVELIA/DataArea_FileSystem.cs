@@ -254,7 +254,7 @@ namespace WELVELIA {
 
                 // Every early return below still reports error id 0; the reason appears only in
                 // the log.
-                cLogManager.DefaultLogger.LogEntry(LogLevels.Verbose, $"DomainName: {domainName}, Username: {username}");
+                cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, $"DomainName: {domainName}, Username: {username}");
 
                 // Überprüfung der erforderlichen Variablen
                 if (string.IsNullOrEmpty(domainName) || string.IsNullOrEmpty(username) || password == null)
@@ -270,7 +270,7 @@ namespace WELVELIA {
                     username,
                     new System.Net.NetworkCredential(string.Empty, password).Password
                 );
-                cLogManager.DefaultLogger.LogEntry(LogLevels.Verbose, "PrincipalContext erfolgreich erstellt.");
+                cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "PrincipalContext erfolgreich erstellt.");
 
                 // Überprüfung von newDataArea
                 if (newDataArea == null)
@@ -286,20 +286,20 @@ namespace WELVELIA {
 
                 // Ermittlung des neuen Verzeichnisses und des Parent-Verzeichnisses
                 var newFolderInfo = new DirectoryInfo(newDataArea.IAM_Folders[0].technicalName);
-                cLogManager.DefaultLogger.LogEntry(LogLevels.Verbose, $"Neues Verzeichnis: {newFolderInfo.FullName}");
+                cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, $"Neues Verzeichnis: {newFolderInfo.FullName}");
                 DirectoryInfo parent = newFolderInfo.Parent;
                 if (parent == null)
                 {
                     cLogManager.DefaultLogger.LogEntry(LogLevels.Error, "Parent-Verzeichnis ist null.");
                     return result;
                 }
-                cLogManager.DefaultLogger.LogEntry(LogLevels.Verbose, $"Parent-Verzeichnis: {parent.FullName}");
+                cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, $"Parent-Verzeichnis: {parent.FullName}");
 
                 // Berechnung des Levels (lvl) anhand der relativen Trennzeichen
                 int lvl = DataArea
                     .GetRelativePath(parent.FullName, baseFolder)
                     .Count(n => n == Path.DirectorySeparatorChar);
-                cLogManager.DefaultLogger.LogEntry(LogLevels.Verbose, $"Ebene (lvl): {lvl}");
+                cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, $"Ebene (lvl): {lvl}");
 
                 // Überprüfung der Templates
                 if (templates == null)
@@ -316,7 +316,7 @@ namespace WELVELIA {
                     cLogManager.DefaultLogger.LogEntry(LogLevels.Error, "traverseGroupTemplate ist null.");
                     return result;
                 }
-                cLogManager.DefaultLogger.LogEntry(LogLevels.Verbose, "traverseGroupTemplate gefunden");
+                cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "traverseGroupTemplate gefunden");
 
                 // Überprüfung der Wildcard- und NamingTemplates
                 if (traverseGroupTemplate.WildcardTemplate == null)
@@ -324,14 +324,14 @@ namespace WELVELIA {
                     cLogManager.DefaultLogger.LogEntry(LogLevels.Error, "WildcardTemplate von traverseGroupTemplate ist null.");
                     return result;
                 }
-                cLogManager.DefaultLogger.LogEntry(LogLevels.Verbose, $"traverseGroupTemplate.WildcardTemplate: {traverseGroupTemplate.WildcardTemplate}");
+                cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, $"traverseGroupTemplate.WildcardTemplate: {traverseGroupTemplate.WildcardTemplate}");
 
                 if (traverseGroupTemplate.NamingTemplate == null)
                 {
                     cLogManager.DefaultLogger.LogEntry(LogLevels.Error, "NamingTemplate von traverseGroupTemplate ist null.");
                     return result;
                 }
-                cLogManager.DefaultLogger.LogEntry(LogLevels.Verbose, $"traverseGroupTemplate.NamingTemplate: {traverseGroupTemplate.NamingTemplate}");
+                cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, $"traverseGroupTemplate.NamingTemplate: {traverseGroupTemplate.NamingTemplate}");
 
                 // Weitere Überprüfungen bezüglich baseFolder
                 if (string.IsNullOrEmpty(baseFolder))
@@ -341,7 +341,7 @@ namespace WELVELIA {
                 }
 
                 GroupPrincipal groupPrincipal = null;
-                cLogManager.DefaultLogger.LogEntry(LogLevels.Verbose, $"createTraverseGroupLvl: {createTraverseGroupLvl}");
+                cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, $"createTraverseGroupLvl: {createTraverseGroupLvl}");
                 if (createTraverseGroupLvl == -1)
                 {
                     cLogManager.DefaultLogger.LogEntry(LogLevels.Error, "createTraverseGroupLvl ist auf -1 gesetzt.");
@@ -351,19 +351,19 @@ namespace WELVELIA {
                 // Iteriere rückwärts über die Verzeichnisebenen
                 for (int curLvl = lvl; curLvl >= createTraverseGroupLvl; curLvl--)
                 {
-                    cLogManager.DefaultLogger.LogEntry(LogLevels.Verbose, $"Verarbeite Ebene {curLvl}.");
+                    cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, $"Verarbeite Ebene {curLvl}.");
                     if (parent == null)
                     {
                         cLogManager.DefaultLogger.LogEntry(LogLevels.Error, "Parent ist null innerhalb der Schleife.");
                         break;
                     }
-                    cLogManager.DefaultLogger.LogEntry(LogLevels.Verbose, "Hole ACL für Ordner: " + parent.FullName);
+                    cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "Hole ACL für Ordner: " + parent.FullName);
                     AuthorizationRuleCollection accessRules = null;
                     try
                     {
                         accessRules = parent.GetAccessControl(AccessControlSections.Access)
                             .GetAccessRules(true, true, typeof(NTAccount));
-                        cLogManager.DefaultLogger.LogEntry(LogLevels.Verbose, "ACLs erfolgreich abgerufen.");
+                        cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "ACLs erfolgreich abgerufen.");
                     }
                     catch (Exception acex)
                     {
@@ -380,7 +380,7 @@ namespace WELVELIA {
                         // Ermittlung des relativen Pfades
                         var removedBasePath = DataArea.GetRelativePath(parent.FullName, baseFolder).Trim(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                         removedBasePath = removedBasePath.Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar);
-                        cLogManager.DefaultLogger.LogEntry(LogLevels.Verbose, "relativePath vor Normalisierung: " + removedBasePath);
+                        cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "relativePath vor Normalisierung: " + removedBasePath);
 
                         // Normalisierung der Pfadsegmente
                         var segments = removedBasePath.Split(new[] { Path.DirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries);
@@ -388,7 +388,7 @@ namespace WELVELIA {
                         // The sanitized segments are joined with "_". For example, segments A and
                         // B give "A_B"; no segments give an empty string.
                         var normalizedRelativePath = normalizedSegments.Length > 0 ? string.Join("_", normalizedSegments) : string.Empty;
-                        cLogManager.DefaultLogger.LogEntry(LogLevels.Verbose, "relativePath nach Normalisierung: " + normalizedRelativePath);
+                        cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "relativePath nach Normalisierung: " + normalizedRelativePath);
 
                         // Lokales Verzeichnis bestimmen (letztes normalisiertes Element, Fallback: Ordnername)
                         var currentDirKey = (normalizedSegments.Length > 0)
@@ -399,7 +399,7 @@ namespace WELVELIA {
                         {
                             // Nutze den ausgelagerten Template-Substitutionsweg
                             traverseRegex = Helper.ApplyTemplatePlaceholders(traverseGroupTemplate.WildcardTemplate, true, normalizedRelativePath, normalizedSegments, currentDirKey);
-                            cLogManager.DefaultLogger.LogEntry(LogLevels.Verbose, "traverseRegex: " + traverseRegex);
+                            cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "traverseRegex: " + traverseRegex);
                         }
                         catch (Exception ex)
                         {
@@ -417,22 +417,22 @@ namespace WELVELIA {
                             {
                                 principalName = parts[1];
                             }
-                            cLogManager.DefaultLogger.LogEntry(LogLevels.Verbose, "Suche GroupPrincipal für: " + principalName);
+                            cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "Suche GroupPrincipal für: " + principalName);
                             GroupPrincipal gp = GroupPrincipal.FindByIdentity(principalContext, principalName);
                             if (gp != null)
                             {
-                                cLogManager.DefaultLogger.LogEntry(LogLevels.Verbose, "Gefundene Gruppe: " + gp.Name);
+                                cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "Gefundene Gruppe: " + gp.Name);
                             }
                             else
                             {
-                                cLogManager.DefaultLogger.LogEntry(LogLevels.Verbose, "Keine Gruppe gefunden für: " + principalName);
+                                cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "Keine Gruppe gefunden für: " + principalName);
                             }
                             // The match ignores case. The first matching ACL entry wins, and the
                             // loop stops there.
                             if (gp != null && Regex.IsMatch(gp.Name, traverseRegex, RegexOptions.IgnoreCase))
                             {
                                 parentTraverseGroup = gp;
-                                cLogManager.DefaultLogger.LogEntry(LogLevels.Verbose, "parentTraverseGroup gesetzt: " + parentTraverseGroup.Name);
+                                cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "parentTraverseGroup gesetzt: " + parentTraverseGroup.Name);
                             }
 
                             if (parentTraverseGroup != null)
@@ -444,7 +444,7 @@ namespace WELVELIA {
                         // new ones are never created.
                         if (parentTraverseGroup == null &&  !traverseGroupTemplate.NamingTemplate.Equals(string.Empty) )
                         {
-                            cLogManager.DefaultLogger.LogEntry(LogLevels.Verbose, "Erstelle neue TraverseGroup.");
+                            cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "Erstelle neue TraverseGroup.");
                             if (newSecurityGroups == null)
                             {
                                 cLogManager.DefaultLogger.LogEntry(LogLevels.Error, "newSecurityGroups ist null.");
@@ -466,7 +466,7 @@ namespace WELVELIA {
                                         technicalName = "CN=" + Helper.ReplaceLoopTag(genTraverseName, curloop) + "," + groupOUPath,
                                         Scope = traverseGroupTemplate.Scope
                                     };
-                                    cLogManager.DefaultLogger.LogEntry(LogLevels.Verbose, $"Erstellte TraverseGroup: {newTraverseGroup.Name} (Loop: {curloop})");
+                                    cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, $"Erstellte TraverseGroup: {newTraverseGroup.Name} (Loop: {curloop})");
                                     curloop++;
                                 }
                                 catch (Exception ex)
@@ -490,11 +490,11 @@ namespace WELVELIA {
                                 // granted; parentTraverseGroup stays null for this level.
                                 if (parent.Parent != null)
                                 {
-                                    cLogManager.DefaultLogger.LogEntry(LogLevels.Verbose, "Parent.Parent ist nicht null. Erstelle AD-Gruppe.");
+                                    cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "Parent.Parent ist nicht null. Erstelle AD-Gruppe.");
                                     try
                                     {
                                         newSecurityGroups.CreateADGroup(groupOUPath, newTraverseGroup);
-                                        cLogManager.DefaultLogger.LogEntry(LogLevels.Verbose, "AD-Gruppe erstellt: " + newTraverseGroup.Name);
+                                        cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "AD-Gruppe erstellt: " + newTraverseGroup.Name);
                                     }
                                     catch (Exception ex)
                                     {
@@ -520,7 +520,7 @@ namespace WELVELIA {
                                             InheritanceFlags.None,
                                             PropagationFlags.None,
                                             AccessControlType.Allow));
-                                        cLogManager.DefaultLogger.LogEntry(LogLevels.Verbose, "Setze Traverse-ACL auf: " + parent.FullName + " für " + parentTraverseGroup.DistinguishedName);
+                                        cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "Setze Traverse-ACL auf: " + parent.FullName + " für " + parentTraverseGroup.DistinguishedName);
                                         parent.SetAccessControl(dirSecurity);
 
                                     }
@@ -532,7 +532,7 @@ namespace WELVELIA {
                                 }
                                 else
                                 {
-                                    cLogManager.DefaultLogger.LogEntry(LogLevels.Verbose, "Parent.Parent ist null. Traverse-ACL kann nicht gesetzt werden.");
+                                    cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "Parent.Parent ist null. Traverse-ACL kann nicht gesetzt werden.");
                                 }
                             }
                         }
@@ -542,8 +542,8 @@ namespace WELVELIA {
                             // of the new folder, since lvl is recomputed at the end of each pass.
                             if (curLvl == lvl)
                             {
-                                cLogManager.DefaultLogger.LogEntry(LogLevels.Verbose, "Verarbeite SecurityGroups bei oberster Ebene.");
-                                cLogManager.DefaultLogger.LogEntry(LogLevels.Verbose, "Warte 3min.");
+                                cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "Verarbeite SecurityGroups bei oberster Ebene.");
+                                cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "Warte 3min.");
                                 // Waits 180000 ms (3 minutes) before the new groups are looked up
                                 // by UID. This blocks the calling thread.
                                 System.Threading.Thread.Sleep(180000);
@@ -559,7 +559,7 @@ namespace WELVELIA {
                                     {
                                         if (group == null)
                                         {
-                                            cLogManager.DefaultLogger.LogEntry(LogLevels.Verbose, "GroupPrincipal nicht gefunden für UID: " + currentSecGroup.UID);
+                                            cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "GroupPrincipal nicht gefunden für UID: " + currentSecGroup.UID);
                                             continue;
                                         }
                                         // Only Global-scope groups of the new area are added to
@@ -570,7 +570,7 @@ namespace WELVELIA {
                                             {
                                                 if (!parentTraverseGroup.Members.Contains(group))
                                                 {
-                                                    cLogManager.DefaultLogger.LogEntry(LogLevels.Verbose, "Füge " + group.DistinguishedName + " zur Traverse-Gruppe " + parentTraverseGroup.DistinguishedName + " hinzu");
+                                                    cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "Füge " + group.DistinguishedName + " zur Traverse-Gruppe " + parentTraverseGroup.DistinguishedName + " hinzu");
                                                     parentTraverseGroup.Members.Add(group);
                                                     parentTraverseGroup.Save();
                                                 }
@@ -597,7 +597,7 @@ namespace WELVELIA {
                                     {
                                         if (!parentTraverseGroup.Members.Contains(groupPrincipal))
                                         {
-                                            cLogManager.DefaultLogger.LogEntry(LogLevels.Verbose, "Füge " + groupPrincipal.DistinguishedName + " zur Traverse-Gruppe " + parentTraverseGroup.DistinguishedName + " hinzu");
+                                            cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "Füge " + groupPrincipal.DistinguishedName + " zur Traverse-Gruppe " + parentTraverseGroup.DistinguishedName + " hinzu");
                                             parentTraverseGroup.Members.Add(groupPrincipal);
                                             parentTraverseGroup.Save();
                                         }
@@ -614,7 +614,7 @@ namespace WELVELIA {
                                 // The group is saved again even when no member was added in this
                                 // pass; a failure is only logged.
                                 parentTraverseGroup.Save();
-                                cLogManager.DefaultLogger.LogEntry(LogLevels.Verbose, "parentTraverseGroup gespeichert: " + parentTraverseGroup.Name);
+                                cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "parentTraverseGroup gespeichert: " + parentTraverseGroup.Name);
                             }
                             catch (Exception ex)
                             {
@@ -623,7 +623,7 @@ namespace WELVELIA {
                         }
                         else
                         {
-                            cLogManager.DefaultLogger.LogEntry(LogLevels.Verbose, "parentTraverseGroup ist null.");
+                            cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "parentTraverseGroup ist null.");
                         }
                         // Wechsel in das nächsthöhere Verzeichnis
                         parent = parent.Parent;
@@ -631,11 +631,11 @@ namespace WELVELIA {
                         {
                             lvl = DataArea.GetRelativePath(parent.FullName, baseFolder)
                                 .Count(n => n == Path.DirectorySeparatorChar);
-                            cLogManager.DefaultLogger.LogEntry(LogLevels.Verbose, $"Neue Ebene (lvl) nach Aktualisierung: {lvl}");
+                            cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, $"Neue Ebene (lvl) nach Aktualisierung: {lvl}");
                         }
                         else
                         {
-                            cLogManager.DefaultLogger.LogEntry(LogLevels.Verbose, "Parent nach Aktualisierung ist null.");
+                            cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "Parent nach Aktualisierung ist null.");
                         }
                     }
                 }
@@ -699,7 +699,7 @@ namespace WELVELIA {
                     return result;
                 }
 
-                cLogManager.DefaultLogger.LogEntry(LogLevels.Verbose, "Creating folder: " + newDataArea.IAM_Folders[0].technicalName);
+                cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "Creating folder: " + newDataArea.IAM_Folders[0].technicalName);
 
                 DirectoryInfo dirInfo = Directory.CreateDirectory(newDataArea.IAM_Folders[0].technicalName);
                 newDataArea.IAM_Folders[0].UID = ZalmeNo.DataArea.GetUniqueDataAreaID(dirInfo.FullName);

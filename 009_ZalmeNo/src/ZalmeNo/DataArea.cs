@@ -48,7 +48,7 @@ namespace ZalmeNo
             }
             catch (Exception ex)
             {
-                cLogManager.DefaultLogger.LogException(ex, LORDALIX.Logging.LogLevels.logERROR);
+                cLogManager.DefaultLogger.LogException(ex, LORDALIX.Logging.LogLevels.Error);
                 throw;
             }
             finally
@@ -76,7 +76,7 @@ namespace ZalmeNo
             }
             catch (Exception ex)
             {
-                cLogManager.DefaultLogger.LogException(ex, LORDALIX.Logging.LogLevels.logERROR);
+                cLogManager.DefaultLogger.LogException(ex, LORDALIX.Logging.LogLevels.Error);
                 throw;
             }
             finally
@@ -103,14 +103,14 @@ namespace ZalmeNo
                 // The rule is always Allow with object and container inheritance; the ControlType
                 // argument is not applied here.
                 dSecurity.AddAccessRule(new FileSystemAccessRule(Account, Rights, InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit, PropagationFlags.None, AccessControlType.Allow));
-                cLogManager.DefaultLogger.LogEntry(LogLevels.logINFO, String.Format("Set ACL for folder: {0} for {1}", newFolderTechnicalName, Account));
+                cLogManager.DefaultLogger.LogEntry(LogLevels.Info, String.Format("Set ACL for folder: {0} for {1}", newFolderTechnicalName, Account));
                 // Nothing reaches the disk until SetAccessControl writes the modified descriptor
                 // back.
                 dInfo.SetAccessControl(dSecurity);
             }
             catch (Exception ex)
             {
-                cLogManager.DefaultLogger.LogException(ex, LORDALIX.Logging.LogLevels.logERROR);
+                cLogManager.DefaultLogger.LogException(ex, LORDALIX.Logging.LogLevels.Error);
                 throw;
             }
             finally
@@ -141,7 +141,7 @@ namespace ZalmeNo
             }
             catch (Exception ex)
             {
-                cLogManager.DefaultLogger.LogException(ex, LORDALIX.Logging.LogLevels.logERROR);
+                cLogManager.DefaultLogger.LogException(ex, LORDALIX.Logging.LogLevels.Error);
                 throw;
             }
             finally

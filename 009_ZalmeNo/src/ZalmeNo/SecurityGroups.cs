@@ -113,7 +113,7 @@ namespace ZalmeNo
             }
             catch (Exception ex)
             {
-                cLogManager.DefaultLogger.LogException(ex, LORDALIX.Logging.LogLevels.logERROR);
+                cLogManager.DefaultLogger.LogException(ex, LORDALIX.Logging.LogLevels.Error);
                 throw;
             }
             finally
@@ -155,7 +155,7 @@ namespace ZalmeNo
             }
             catch (Exception ex)
             {
-                cLogManager.DefaultLogger.LogException(ex, LORDALIX.Logging.LogLevels.logERROR);
+                cLogManager.DefaultLogger.LogException(ex, LORDALIX.Logging.LogLevels.Error);
                 throw;
             }
             finally
@@ -331,14 +331,14 @@ namespace ZalmeNo
                         secGroup.Name = secGroup.Name.ReplaceLoopTag(loop);
                         secGroup.technicalName = secGroup.technicalName.ReplaceLoopTag(loop);
 
-                        cLogManager.DefaultLogger.LogEntry(LogLevels.logINFO, "Security group generated: " + secGroup.technicalName);
+                        cLogManager.DefaultLogger.LogEntry(LogLevels.Info, "Security group generated: " + secGroup.technicalName);
 
                     }
 
             }
             catch (Exception ex)
             {
-                cLogManager.DefaultLogger.LogException(ex, LORDALIX.Logging.LogLevels.logERROR);
+                cLogManager.DefaultLogger.LogException(ex, LORDALIX.Logging.LogLevels.Error);
                 throw;
             }
             finally
@@ -391,7 +391,7 @@ namespace ZalmeNo
             }
             catch (Exception ex)
             {
-                cLogManager.DefaultLogger.LogException(ex, LORDALIX.Logging.LogLevels.logERROR);
+                cLogManager.DefaultLogger.LogException(ex, LORDALIX.Logging.LogLevels.Error);
                 throw;
             }
             finally
@@ -415,7 +415,7 @@ namespace ZalmeNo
             }
             catch (Exception ex)
             {
-                cLogManager.DefaultLogger.LogException(ex, LORDALIX.Logging.LogLevels.logERROR);
+                cLogManager.DefaultLogger.LogException(ex, LORDALIX.Logging.LogLevels.Error);
                 throw;
             }
             finally
@@ -441,7 +441,7 @@ namespace ZalmeNo
                     //Get the Domain Context path
                     DirectoryEntry adGroupEntry = new DirectoryEntry("LDAP://" + domainName + "/" + ouPath, username, new NetworkCredential("", password).Password, AuthenticationTypes.Secure | AuthenticationTypes.Sealing);
 
-                    cLogManager.DefaultLogger.LogEntry(LogLevels.logINFO, "Creating ad entry with CN / sAmAccountName: " + secGroup.Name.ToUpper());
+                    cLogManager.DefaultLogger.LogEntry(LogLevels.Info, "Creating ad entry with CN / sAmAccountName: " + secGroup.Name.ToUpper());
 
                     // CN and sAMAccountName both use the uppercased name so the later existence
                     // check finds them.
@@ -454,28 +454,28 @@ namespace ZalmeNo
                     {
                         foreach (UserPrincipal user in users)
                         {
-                            cLogManager.DefaultLogger.LogEntry(LogLevels.logINFO, "Adding member: " + user.DistinguishedName);
+                            cLogManager.DefaultLogger.LogEntry(LogLevels.Info, "Adding member: " + user.DistinguishedName);
                             adDEGroup.Properties["member"].Add(user.DistinguishedName);
                         }
                     }
 
                     if (!String.IsNullOrEmpty(secGroup.description))
                     {
-                        cLogManager.DefaultLogger.LogEntry(LogLevels.logINFO, "Setting description: " + secGroup.description);
+                        cLogManager.DefaultLogger.LogEntry(LogLevels.Info, "Setting description: " + secGroup.description);
                         adDEGroup.Properties["description"].Value = secGroup.description;
                     }                        
 
                     // Only Global maps to a global group type; every other scope becomes
                     // domain-local.
                     GroupScopeValues groupType = (secGroup.Scope == GroupScope.Global) ? GroupScopeValues.Global : GroupScopeValues.DomainLocal;
-                    cLogManager.DefaultLogger.LogEntry(LogLevels.logINFO, String.Format("Setting groupType to: {0}", groupType));
+                    cLogManager.DefaultLogger.LogEntry(LogLevels.Info, String.Format("Setting groupType to: {0}", groupType));
                     adDEGroup.Properties["groupType"].Value = groupType;
 
                     if (secGroup.Scope == GroupScope.Local)
                     {
                         foreach (var memberGroup in secGroup.memberGroups)
                         {
-                            cLogManager.DefaultLogger.LogEntry(LogLevels.logINFO, "Adding member: " + memberGroup.technicalName);
+                            cLogManager.DefaultLogger.LogEntry(LogLevels.Info, "Adding member: " + memberGroup.technicalName);
                             adDEGroup.Properties["member"].Add(memberGroup.technicalName);
                         }
                     }
@@ -485,7 +485,7 @@ namespace ZalmeNo
                     DirectoryEntry userGroupAdEntry = new DirectoryEntry("LDAP://" + domainName + "/CN =" + secGroup.Name.ToUpper() + "," +ouPath, username, new NetworkCredential("", password).Password, AuthenticationTypes.Secure | AuthenticationTypes.Sealing);
                     string SID = getSID(userGroupAdEntry);
 
-                    cLogManager.DefaultLogger.LogEntry(LogLevels.logINFO, "Security group created in ad: " + secGroup.technicalName);
+                    cLogManager.DefaultLogger.LogEntry(LogLevels.Info, "Security group created in ad: " + secGroup.technicalName);
 
                     secGroup.UID = SID;
                     return userGroupAdEntry;
@@ -500,7 +500,7 @@ namespace ZalmeNo
             }
             catch (Exception ex)
             {
-                cLogManager.DefaultLogger.LogException(ex, LORDALIX.Logging.LogLevels.logERROR);
+                cLogManager.DefaultLogger.LogException(ex, LORDALIX.Logging.LogLevels.Error);
                 throw;
             }
             finally

@@ -150,7 +150,7 @@ namespace LiamTestTeams
 				}
 				return RetVal;
 			}
-			catch (Exception E) { cLogManager.LogException(E, LogLevels.logERROR, "ResolveAsync"); }
+			catch (Exception E) { cLogManager.LogException(E, LogLevels.Error, "ResolveAsync"); }
 
 			return null;
 		}
@@ -329,7 +329,7 @@ namespace LiamTestTeams
 						if (RetVal != null) return true;
 					}
 			}
-			catch (Exception E) { cLogManager.LogException(E, LogLevels.logERROR, "AddPermission"); }
+			catch (Exception E) { cLogManager.LogException(E, LogLevels.Error, "AddPermission"); }
 			return false;
 		}
 
@@ -345,7 +345,7 @@ namespace LiamTestTeams
 						return RetVal;
 					}
 			}
-			catch (Exception E) { cLogManager.LogException(E, LogLevels.logERROR, "RemovePermissionByValue"); }
+			catch (Exception E) { cLogManager.LogException(E, LogLevels.Error, "RemovePermissionByValue"); }
 			return false;
 		}
 
@@ -439,7 +439,7 @@ namespace LiamTestTeams
 
 				return text + type;
 			}
-			catch (Exception E) { cLogManager.LogException(E, LogLevels.logERROR, "ToString"); }
+			catch (Exception E) { cLogManager.LogException(E, LogLevels.Error, "ToString"); }
 
 			return "";
 		}
@@ -493,7 +493,7 @@ namespace LiamTestTeams
 					return RetVal;
 				}
 			}
-			catch (Exception E) { cLogManager.LogException(E, LogLevels.logERROR, "RemovePermissionDirect"); }
+			catch (Exception E) { cLogManager.LogException(E, LogLevels.Error, "RemovePermissionDirect"); }
 			return false;
 		}
 

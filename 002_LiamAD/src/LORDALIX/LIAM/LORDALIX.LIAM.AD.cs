@@ -56,7 +56,7 @@ namespace LORDALIX.LIAM
             // the flag skips this check.
             if (!cLORDALIXLicenseM42ESM.Instance.IsValid || !cLORDALIXLicenseM42ESM.Instance.Modules.ContainsKey(adModuleId))
             {
-                cLogManager.LogEntry("Error: License not valid", LogLevels.logERROR);
+                cLogManager.LogEntry("Error: License not valid", LogLevels.Error);
                 return false;
             }
 
@@ -108,7 +108,7 @@ namespace LORDALIX.LIAM
                 // GroupPath or failed group query returns null, so callers can tell the two apart.
                 if (!cLORDALIXLicenseM42ESM.Instance.IsValid || !cLORDALIXLicenseM42ESM.Instance.Modules.ContainsKey(adModuleId))
                 {
-                    cLogManager.LogEntry("Error: License not valid", LogLevels.logERROR);
+                    cLogManager.LogEntry("Error: License not valid", LogLevels.Error);
                     return new List<cLiamDataAreaBase>();
                 }
                 // Logon runs before the GroupPath check, so a missing path still costs a logon
@@ -173,7 +173,7 @@ namespace LORDALIX.LIAM
             {
                 if (!cLORDALIXLicenseM42ESM.Instance.IsValid || !cLORDALIXLicenseM42ESM.Instance.Modules.ContainsKey(adModuleId))
                 {
-                    cLogManager.LogEntry("Error: License not valid", LogLevels.logERROR);
+                    cLogManager.LogEntry("Error: License not valid", LogLevels.Error);
                     return new List<cLiamDataAreaBase>();
                 }
                 if (!await LogonAsync(false))
@@ -254,7 +254,7 @@ namespace LORDALIX.LIAM
 
                 if (!cLORDALIXLicenseM42ESM.Instance.IsValid || !cLORDALIXLicenseM42ESM.Instance.Modules.ContainsKey(adModuleId))
                 {
-                    cLogManager.LogEntry("Error: License not valid", LogLevels.logERROR);
+                    cLogManager.LogEntry("Error: License not valid", LogLevels.Error);
                     return null;
                 }
 
@@ -334,7 +334,7 @@ namespace LORDALIX.LIAM
                 cActiveDirectoryBase AD = Provider?.activeDirectoryBase;
                 if (AD == null)
                 {
-                    cLogManager.LogEntry($"Could not get ad class from Provider for folder '{TechnicalName}'", LogLevels.logWARN);
+                    cLogManager.LogEntry($"Could not get ad class from Provider for folder '{TechnicalName}'", LogLevels.Warning);
                     return null;
                 }
 
@@ -354,13 +354,13 @@ namespace LORDALIX.LIAM
                 // collection still yields an empty list.
                 if (lstMembers == null)
                 {
-                    cLogManager.LogEntry($"Could not get owner list for folder '{TechnicalName}'", LogLevels.logWARN);
+                    cLogManager.LogEntry($"Could not get owner list for folder '{TechnicalName}'", LogLevels.Warning);
                     return null;
                 }
 
                 var RetVal = new List<cLiamUserInfo>(lstMembers.Count);
 
-                cLogManager.LogEntry($"Owners for folder found: {lstMembers.Count}", LogLevels.logINFORM);
+                cLogManager.LogEntry($"Owners for folder found: {lstMembers.Count}", LogLevels.Info);
                 foreach (var MemberEntry in lstMembers.Values)
                 {
                     cLiamUserInfo User = new cLiamUserInfo

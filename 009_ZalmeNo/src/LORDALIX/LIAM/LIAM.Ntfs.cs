@@ -114,7 +114,7 @@ namespace LORDALIX.LIAM
                 var AD = Provider?.activeDirectoryBase;
                 if (AD == null)
                 {
-                    cLogManager.LogEntry($"Could not get ad class from Provider for folder '{TechnicalName}'", LogLevels.logERROR);
+                    cLogManager.LogEntry($"Could not get ad class from Provider for folder '{TechnicalName}'", LogLevels.Error);
                     return null;
                 }
 
@@ -127,12 +127,12 @@ namespace LORDALIX.LIAM
                 var lstMembers = owners && !string.IsNullOrEmpty(OwnerGroupIdentifier) ? await AD.GetMembersAsync(OwnerGroupIdentifier) : null;
                 if (lstMembers == null)
                 {
-                    cLogManager.LogEntry($"Could not get owner list for folder '{TechnicalName}'", LogLevels.logERROR);
+                    cLogManager.LogEntry($"Could not get owner list for folder '{TechnicalName}'", LogLevels.Error);
                     return null;
                 }
 
                 List<cLiamUserInfo> RetVal = new List<cLiamUserInfo>(lstMembers.Count);
-                cLogManager.LogEntry($"Owners for folder found: {lstMembers.Count}", LogLevels.logINFO);
+                cLogManager.LogEntry($"Owners for folder found: {lstMembers.Count}", LogLevels.Info);
 
                 foreach (var MemberEntry in lstMembers.Values)
                 {
@@ -214,7 +214,7 @@ namespace LORDALIX.LIAM
                 var grp = System.DirectoryServices.AccountManagement.GroupPrincipal.FindByIdentity(Provider.activeDirectoryBase.adContext, System.DirectoryServices.AccountManagement.IdentityType.Sid, rule.IdentityReference.Value);
                 if (grp != null)
                 {
-                    cLogManager.DefaultLogger.LogEntry(LogLevels.logINFO, "Try matching: " + grp.Name);
+                    cLogManager.DefaultLogger.LogEntry(LogLevels.Info, "Try matching: " + grp.Name);
 
                     // Roles are tested in the order owner, write, read, traverse. A group name
                     // that fits several patterns is assigned only to the first one.
@@ -296,7 +296,7 @@ namespace LORDALIX.LIAM
                     }
                     else
                     {
-                        cLogManager.DefaultLogger.LogEntry(LogLevels.logINFO, "No match for: " + grp.Name);
+                        cLogManager.DefaultLogger.LogEntry(LogLevels.Info, "No match for: " + grp.Name);
                     }
                 }
             }

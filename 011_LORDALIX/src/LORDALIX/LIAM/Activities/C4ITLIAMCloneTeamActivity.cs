@@ -98,7 +98,7 @@ namespace LORDALIX.LIAM.Activities
                     }
                     else
                     {
-                        cLogManager.LogEntry($"targetResourceId '{targetIdStr}' is not a valid Guid.", LogLevels.logWARNING);
+                        cLogManager.LogEntry($"targetResourceId '{targetIdStr}' is not a valid Guid.", LogLevels.Warning);
                         CreatedTeamId.Set(context, Guid.Empty);
                     }
                 }
@@ -107,7 +107,7 @@ namespace LORDALIX.LIAM.Activities
             {
                 // Exceptions are logged and swallowed, and Success is never set on this path. The
                 // workflow continues with the output's default value rather than faulting.
-                cLogManager.LogException(exc, LogLevels.logERROR);
+                cLogManager.LogException(exc, LogLevels.Error);
             }
             finally
             {

@@ -106,7 +106,7 @@ namespace LORDALIX.LIAM.Activities
                     else
                     {
                         Success.Set(context, false);
-                        cLogManager.LogEntry($"Distribution group creation failed [{resultErrorCode}] {resultErrorMessage}", LogLevels.logERROR);
+                        cLogManager.LogEntry($"Distribution group creation failed [{resultErrorCode}] {resultErrorMessage}", LogLevels.Error);
                     }
                 }
                 else
@@ -114,12 +114,12 @@ namespace LORDALIX.LIAM.Activities
                     Success.Set(context, false);
                     ErrorCode.Set(context, "WF_PROVIDER_INVALID");
                     ErrorMessage.Set(context, $"Provider is not a cLiamProviderExchange for config '{ConfigID.Get(context)}'.");
-                    cLogManager.LogEntry($"Distribution group creation failed [WF_PROVIDER_INVALID] Provider is not a cLiamProviderExchange for config '{ConfigID.Get(context)}'.", LogLevels.logERROR);
+                    cLogManager.LogEntry($"Distribution group creation failed [WF_PROVIDER_INVALID] Provider is not a cLiamProviderExchange for config '{ConfigID.Get(context)}'.", LogLevels.Error);
                 }
             }
             catch (Exception exc)
             {
-                cLogManager.LogException(exc, LogLevels.logERROR);
+                cLogManager.LogException(exc, LogLevels.Error);
                 // Unlike the clone and revoke activities, an exception here still yields a
                 // definite failure result with a fixed code and the exception text.
                 Success.Set(context, false);

@@ -105,7 +105,7 @@ namespace LORDALIX.LIAM.Activities
                     else
                     {
                         Success.Set(context, false);
-                        cLogManager.LogEntry($"Shared mailbox creation failed [{resultErrorCode}] {resultErrorMessage}", LogLevels.logERROR);
+                        cLogManager.LogEntry($"Shared mailbox creation failed [{resultErrorCode}] {resultErrorMessage}", LogLevels.Error);
                     }
                 }
                 else
@@ -113,12 +113,12 @@ namespace LORDALIX.LIAM.Activities
                     Success.Set(context, false);
                     ErrorCode.Set(context, "WF_PROVIDER_INVALID");
                     ErrorMessage.Set(context, $"Provider is not a cLiamProviderExchange for config '{ConfigID.Get(context)}'.");
-                    cLogManager.LogEntry($"Shared mailbox creation failed [WF_PROVIDER_INVALID] Provider is not a cLiamProviderExchange for config '{ConfigID.Get(context)}'.", LogLevels.logERROR);
+                    cLogManager.LogEntry($"Shared mailbox creation failed [WF_PROVIDER_INVALID] Provider is not a cLiamProviderExchange for config '{ConfigID.Get(context)}'.", LogLevels.Error);
                 }
             }
             catch (Exception exc)
             {
-                cLogManager.LogException(exc, LogLevels.logERROR);
+                cLogManager.LogException(exc, LogLevels.Error);
                 // An exception still produces a definite failure, with code WF_ACTIVITY_EXCEPTION
                 // and the exception message.
                 Success.Set(context, false);

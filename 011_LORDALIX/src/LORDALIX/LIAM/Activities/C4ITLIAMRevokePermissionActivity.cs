@@ -63,7 +63,7 @@ namespace LORDALIX.LIAM.Activities
             {
                 // Swallowed after logging, so Success is not assigned when revokePermission
                 // throws.
-                cLogManager.LogException(exc, LogLevels.logERROR);
+                cLogManager.LogException(exc, LogLevels.Error);
             }
             finally
             {

@@ -59,9 +59,9 @@ namespace LORDALIX.LIAM.Activities
             cLogManager.LogMethodBegin(myMethodBase);
             try
             {
-                cLogManager.LogEntry("Executing activity '" + this.GetType().Name + "':", LogLevels.logVERBOSE);
-                cLogManager.LogEntry("  Local server name: " + System.Environment.MachineName, LogLevels.logVERBOSE);
-                cLogManager.LogEntry(string.Format("  Activity input string: {0}", ConfigID.Get(context)), LogLevels.logVERBOSE);
+                cLogManager.LogEntry("Executing activity '" + this.GetType().Name + "':", LogLevels.Debug);
+                cLogManager.LogEntry("  Local server name: " + System.Environment.MachineName, LogLevels.Debug);
+                cLogManager.LogEntry(string.Format("  Activity input string: {0}", ConfigID.Get(context)), LogLevels.Debug);
 
                 // Must run before any dataProvider query below, because the executor, schema
                 // reader and data reader are fetched lazily from the workflow extension.
@@ -125,7 +125,7 @@ namespace LORDALIX.LIAM.Activities
             }
             catch (Exception exc)
             {
-                cLogManager.LogException(exc, LogLevels.logERROR);
+                cLogManager.LogException(exc, LogLevels.Error);
 
                 Success.Set(context, false);
                 ErrorCode.Set(context, "WF_ACTIVITY_EXCEPTION");
@@ -192,9 +192,9 @@ namespace LORDALIX.LIAM.Activities
             cLogManager.LogMethodBegin(myMethodBase);
             try
             {
-                cLogManager.LogEntry("Executing activity '" + this.GetType().Name + "':", LogLevels.logVERBOSE);
-                cLogManager.LogEntry("  Local server name: " + System.Environment.MachineName, LogLevels.logVERBOSE);
-                cLogManager.LogEntry(string.Format("  Activity input string: {0}", ConfigID.Get(context)), LogLevels.logVERBOSE);
+                cLogManager.LogEntry("Executing activity '" + this.GetType().Name + "':", LogLevels.Debug);
+                cLogManager.LogEntry("  Local server name: " + System.Environment.MachineName, LogLevels.Debug);
+                cLogManager.LogEntry(string.Format("  Activity input string: {0}", ConfigID.Get(context)), LogLevels.Debug);
 
                 EnsureDataProviders(context);
 
@@ -229,7 +229,7 @@ namespace LORDALIX.LIAM.Activities
             }
             catch (Exception exc)
             {
-                cLogManager.LogException(exc, LogLevels.logERROR);
+                cLogManager.LogException(exc, LogLevels.Error);
 
                 Success.Set(context, false);
                 ErrorCode.Set(context, "WF_ACTIVITY_EXCEPTION");
@@ -287,9 +287,9 @@ namespace LORDALIX.LIAM.Activities
             cLogManager.LogMethodBegin(myMethodBase);
             try
             {
-                cLogManager.LogEntry("Executing activity '" + this.GetType().Name + "':", LogLevels.logVERBOSE);
-                cLogManager.LogEntry("  Local server name: " + System.Environment.MachineName, LogLevels.logVERBOSE);
-                cLogManager.LogEntry(string.Format("  Activity input string: {0}", ConfigID.Get(context)), LogLevels.logVERBOSE);
+                cLogManager.LogEntry("Executing activity '" + this.GetType().Name + "':", LogLevels.Debug);
+                cLogManager.LogEntry("  Local server name: " + System.Environment.MachineName, LogLevels.Debug);
+                cLogManager.LogEntry(string.Format("  Activity input string: {0}", ConfigID.Get(context)), LogLevels.Debug);
 
                 EnsureDataProviders(context);
 
@@ -320,7 +320,7 @@ namespace LORDALIX.LIAM.Activities
             }
             catch (Exception exc)
             {
-                cLogManager.LogException(exc, LogLevels.logERROR);
+                cLogManager.LogException(exc, LogLevels.Error);
 
                 Success.Set(context, false);
                 ErrorCode.Set(context, "WF_ACTIVITY_EXCEPTION");
@@ -370,9 +370,9 @@ namespace LORDALIX.LIAM.Activities
             cLogManager.LogMethodBegin(myMethodBase);
             try
             {
-                cLogManager.LogEntry("Executing activity '" + this.GetType().Name + "':", LogLevels.logVERBOSE);
-                cLogManager.LogEntry("  Local server name: " + System.Environment.MachineName, LogLevels.logVERBOSE);
-                cLogManager.LogEntry(string.Format("  Activity input string: {0}", DataAreaID.Get(context)), LogLevels.logVERBOSE);
+                cLogManager.LogEntry("Executing activity '" + this.GetType().Name + "':", LogLevels.Debug);
+                cLogManager.LogEntry("  Local server name: " + System.Environment.MachineName, LogLevels.Debug);
+                cLogManager.LogEntry(string.Format("  Activity input string: {0}", DataAreaID.Get(context)), LogLevels.Debug);
 
                 EnsureDataProviders(context);
 
@@ -396,7 +396,7 @@ namespace LORDALIX.LIAM.Activities
             }
             catch (Exception exc)
             {
-                cLogManager.LogException(exc, LogLevels.logERROR);
+                cLogManager.LogException(exc, LogLevels.Error);
             }
             finally
             {
@@ -450,9 +450,9 @@ namespace LORDALIX.LIAM.Activities
             cLogManager.LogMethodBegin(myMethodBase);
             try
             {
-                cLogManager.LogEntry("Executing activity '" + this.GetType().Name + "':", LogLevels.logVERBOSE);
-                cLogManager.LogEntry("  Local server name: " + System.Environment.MachineName, LogLevels.logVERBOSE);
-                cLogManager.LogEntry(string.Format("  Activity input string: {0}", DataAreaID.Get(context)), LogLevels.logVERBOSE);
+                cLogManager.LogEntry("Executing activity '" + this.GetType().Name + "':", LogLevels.Debug);
+                cLogManager.LogEntry("  Local server name: " + System.Environment.MachineName, LogLevels.Debug);
+                cLogManager.LogEntry(string.Format("  Activity input string: {0}", DataAreaID.Get(context)), LogLevels.Debug);
 
                 EnsureDataProviders(context);
 
@@ -464,7 +464,7 @@ namespace LORDALIX.LIAM.Activities
             }
             catch(Exception exc)
             {
-                cLogManager.LogException(exc, LogLevels.logERROR);
+                cLogManager.LogException(exc, LogLevels.Error);
             }
             finally
             {

@@ -1,0 +1,24 @@
+#!/usr/bin/env bash
+# The one test command: installs what is missing (Debian packages, NuGet restore), builds the
+# whole solution, starts the stand-ins the tests need and runs all tests.
+set -euo pipefail
+cd "$(dirname "$0")"
+
+packages="mono-complete xvfb libgdiplus samba"
+missing=""
+for p in $packages; do dpkg -s "$p" >/dev/null 2>&1 || missing="$missing $p"; done
+if [ -n "$missing" ]; then
+  apt-get update -qq
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $missing
+fi
+
+dotnet build Liam.sln -nologo -v q
+
+out=$(mktemp)
+set +e
+dotnet test tests/Liam.Tests/Liam.Tests.csproj --no-build -nologo 2>&1 | tee "$out"
+status=${PIPESTATUS[0]}
+set -e
+sed -nE 's/.*Failed: +([0-9]+), Passed: +([0-9]+), Skipped: +([0-9]+).*/Tests: \2 passed, \1 failed, \3 skipped/p' "$out" | tail -n 1
+rm -f "$out"
+exit "$status"
