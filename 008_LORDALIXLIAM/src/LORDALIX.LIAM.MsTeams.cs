@@ -267,7 +267,7 @@ namespace LORDALIX.LIAM
                     cLiamPermissionInfo permission = new cLiamPermissionInfo()
                     {
                         User = owner,
-                        AccessRole = eLiamAccessRoles.MsTeamsOwner
+                        AccessRole = eLiamAccessRoles.Owner
                     };
                     RetVal.Add(permission);
                 }
@@ -278,7 +278,7 @@ namespace LORDALIX.LIAM
                     cLiamPermissionInfo permission = new cLiamPermissionInfo()
                     {
                         User = member,
-                        AccessRole = eLiamAccessRoles.MsTeamsMember
+                        AccessRole = eLiamAccessRoles.Write
                     };
                     RetVal.Add(permission);
                 }
@@ -309,7 +309,7 @@ namespace LORDALIX.LIAM
             cLiamPermissionResult result = new cLiamPermissionResult();
             // Read access is not a team role, so the grant returns an empty result without
             // touching the group.
-            if (Role == eLiamAccessRoles.MsTeamsReadAccess)
+            if (Role == eLiamAccessRoles.Read)
             {
                 return result;
             }
@@ -326,7 +326,7 @@ namespace LORDALIX.LIAM
                 // Every grant first adds plain membership; the owner link is added on top only for
                 // the owner role, and the result then reflects the owner call alone.
                 bool retVal = await this.Provider.MsSharepoint.AddGroupMembership(MsTeam, false, UserInfo);
-                if (Role == eLiamAccessRoles.MsTeamsOwner) //only promote to owner if needed
+                if (Role == eLiamAccessRoles.Owner) //only promote to owner if needed
                     retVal = await this.Provider.MsSharepoint.AddGroupMembership(MsTeam, true, UserInfo);
 
                 result.Valid = retVal;
@@ -352,7 +352,7 @@ namespace LORDALIX.LIAM
                 return false;
             }
             // Read access has no team role to remove, so revoke reports false without any call.
-            if (Role == eLiamAccessRoles.MsTeamsReadAccess)
+            if (Role == eLiamAccessRoles.Read)
             {
                 return false;
             }
@@ -370,12 +370,12 @@ namespace LORDALIX.LIAM
                 bool retVal = false;
                 // Revoking ownership removes both the owner and the member link, so the user
                 // leaves the team entirely; the result is true only if both deletions succeed.
-                if (Role == eLiamAccessRoles.MsTeamsOwner)
+                if (Role == eLiamAccessRoles.Owner)
                 {
                     retVal = await this.Provider.MsSharepoint.DeleteGroupMembership(MsTeam, true, UserInfo);
                     retVal &= await this.Provider.MsSharepoint.DeleteGroupMembership(MsTeam, false, UserInfo);
                 }
-                if (Role == eLiamAccessRoles.MsTeamsMember)
+                if (Role == eLiamAccessRoles.Write)
                 {
                     // A member who is also an owner is left in place: the member role is only
                     // removed when the owner lookup for this user comes back null or empty, so

@@ -183,7 +183,7 @@ namespace LORDALIX.LIAM
 					foreach (var Entry in DataAreas)
 					{
 						// Recursiv call add get all child object from this entry
-						List<cLiamDataAreaBase> entryChilds = await (Entry as cLiamMsTeamsTeam).getChannels(recursiv: true);
+						List<cLiamDataAreaBase> entryChilds = await (Entry as cLiamMsTeamsTeam).getChannels(OnlyPrivate: false);
 
 						if (entryChilds != null && entryChilds.Count>0)
 						{
@@ -407,8 +407,8 @@ namespace LORDALIX.LIAM
 		{
 			switch (LiamRole)
 			{
-				case eLiamAccessRoles.eReader: return cMsGraphResultPermission.ePermissionRole.read;
-				case eLiamAccessRoles.eOwner: return cMsGraphResultPermission.ePermissionRole.owner;
+				case eLiamAccessRoles.Read: return cMsGraphResultPermission.ePermissionRole.read;
+				case eLiamAccessRoles.Owner: return cMsGraphResultPermission.ePermissionRole.owner;
 				// Any role other than reader and owner is mapped to write, and getLiamRole maps
 				// every non-read, non-owner Graph role back to eContributor, so the two mappings
 				// round-trip only for reader, owner and contributor.
@@ -419,9 +419,9 @@ namespace LORDALIX.LIAM
 		{
 			switch (MsGraphRole)
 			{
-				case cMsGraphResultPermission.ePermissionRole.read: return eLiamAccessRoles.eReader;
-				case cMsGraphResultPermission.ePermissionRole.owner: return eLiamAccessRoles.eOwner;
-				default: return eLiamAccessRoles.eContributor;
+				case cMsGraphResultPermission.ePermissionRole.read: return eLiamAccessRoles.Read;
+				case cMsGraphResultPermission.ePermissionRole.owner: return eLiamAccessRoles.Owner;
+				default: return eLiamAccessRoles.Write;
 			}
 		}
 

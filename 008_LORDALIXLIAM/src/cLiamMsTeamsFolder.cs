@@ -54,7 +54,7 @@ namespace LORDALIX.LIAM
       // Example: folder "F1" on drive "D7" in channel "A|B" gives "F1 | D7 | A|B". Without any
       // channel identity the placeholder "*|*" keeps the four-part shape that Load expects.
       UID = getUID(MsFolder.ID, MsFolder.DriveID, ChannelUID ?? Channel?.UID ?? "*|*");
-      DataType = eLiamDataAreaTypes.MsTeams;
+      DataType = eLiamDataAreaTypes.MsTeamsFolder;
       SupportsPermissions = true;
     }
 
@@ -286,7 +286,7 @@ namespace LORDALIX.LIAM
         // address.
         List <cMsGraphResultPermission> RetVal =
           await MsFolder.AddPermission(Provider.MsSharepoint, Roles, 
-          cMsGraphResultPermission.eDriveReceipientType.user, User.EMail);
+          cMsGraphResultPermission.eDriveReceipientType.email, User.EMail);
         // Null means the request failed; an empty list still returns a result, but with Valid left
         // unset.
         if (RetVal == null) return null;

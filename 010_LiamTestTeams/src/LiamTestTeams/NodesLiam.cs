@@ -113,6 +113,15 @@ namespace LiamTestTeams
         cLogManager.LogMethodEnd(CM);
       }
     }
+
+    /// <summary>
+    /// Reads the last error of the provider; without a provider, the plug-in could not be loaded.
+    /// </summary>
+    public override string getLastError()
+    {
+      if (ProviderBase == null) return ("Could not load the data provider library 'Liam" + Provider?.ProviderType + ".dll'");
+      return (ProviderBase.GetLastErrorMessage() ?? "");
+    }
   }
 
 
@@ -144,9 +153,9 @@ namespace LiamTestTeams
       // Data types without a case here use the unknown icon.
       switch (DataArea.DataType)
       {
-        case eLiamDataAreaTypes.Tenant: return (0);
-        case eLiamDataAreaTypes.Group: return (1);
-        case eLiamDataAreaTypes.Role: return (3);
+        case eLiamDataAreaTypes.MsTeamsTeam: return (0);
+        case eLiamDataAreaTypes.MsTeamsChannel: return (1);
+        case eLiamDataAreaTypes.MsTeamsFolder: return (3);
       }
       return (iconIndexUnknown);
     }
@@ -382,8 +391,8 @@ namespace LiamTestTeams
       List<eLiamAccessRoles> RetVal = new List<eLiamAccessRoles>()
       {
         eLiamAccessRoles.Owner,
-        eLiamAccessRoles.Writer,
-        eLiamAccessRoles.Reader,
+        eLiamAccessRoles.Write,
+        eLiamAccessRoles.Read,
       };
 
       return (RetVal);

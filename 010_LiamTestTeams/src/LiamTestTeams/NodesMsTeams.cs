@@ -325,7 +325,7 @@ namespace LiamTestTeams
 						var Roles = new List<cMsGraphResultPermission.ePermissionRole>() { MsGraphRole };
 						// A null result counts as failure. Any non-null list, even an empty one,
 						// counts as success.
-						List<cMsGraphResultPermission> RetVal = await Fo.Folder.AddPermission(Root.MsSharepoint, Roles, cMsGraphResultPermission.eDriveReceipientType.empty, Identity, true, false, null);
+						List<cMsGraphResultPermission> RetVal = await Fo.Folder.AddPermission(Root.MsSharepoint, Roles, cMsGraphResultPermission.eDriveReceipientType.email, Identity, true, false, null);
 						if (RetVal != null) return true;
 					}
 			}
@@ -349,7 +349,7 @@ namespace LiamTestTeams
 			return false;
 		}
 
-		public override List<eLiamAccessRoles> ValidPermissionRoles() { return new List<eLiamAccessRoles>() { eLiamAccessRoles.READER, eLiamAccessRoles.WRITER }; }
+		public override List<eLiamAccessRoles> ValidPermissionRoles() { return new List<eLiamAccessRoles>() { eLiamAccessRoles.Read, eLiamAccessRoles.Write }; }
 
 		public override string getLastError() { return Root?.MsSharepoint?.Base?.LastErrorMessage ?? ""; }
 
@@ -410,9 +410,9 @@ namespace LiamTestTeams
 				string ttype = "-unknown-";
 				switch (Identity?.IdentityType)
 				{
-					case cMsGraphResultPermission.cMsGraphPermissionIdentity.eIdentityType.User: ttype = "User or group"; break;
-					case cMsGraphResultPermission.cMsGraphPermissionIdentity.eIdentityType.Application: ttype = "Application"; break;
-					case cMsGraphResultPermission.cMsGraphPermissionIdentity.eIdentityType.Device: ttype = "Device"; break;
+					case cMsGraphResultPermission.cMsGraphPermissionIdentity.eIdentityType.user: ttype = "User or group"; break;
+					case cMsGraphResultPermission.cMsGraphPermissionIdentity.eIdentityType.application: ttype = "Application"; break;
+					case cMsGraphResultPermission.cMsGraphPermissionIdentity.eIdentityType.device: ttype = "Device"; break;
 				}
 				RetVal += "\r\n\r\nIdentity type: " + ttype;
 				RetVal += "\r\nIdentity name: " + Identity?.DisplayName;
@@ -480,13 +480,13 @@ namespace LiamTestTeams
 					bool rv = await Permission.Delete(Root.MsSharepoint);
 					return rv;
 				} else {
-					cMsGraphResultPermission.eDriveReceipientType RT = cMsGraphResultPermission.eDriveReceipientType.empty;
+					cMsGraphResultPermission.eDriveReceipientType RT = cMsGraphResultPermission.eDriveReceipientType.email;
 					string RN = Identity?.EMail;
 					// The identity ID is preferred as a drive recipient. The email with the empty
 					// recipient type is the fallback when there is no ID.
 					if (!String.IsNullOrEmpty(Identity.ID))
 					{
-						RT = cMsGraphResultPermission.eDriveReceipientType.driveRecipient;
+						RT = cMsGraphResultPermission.eDriveReceipientType.objectId;
 						RN = Identity.ID;
 					}
 					bool RetVal = await Permission.RevokeGrant(Root.MsSharepoint, RT, RN);

@@ -251,7 +251,7 @@ namespace LiamTestTeams
                 // (-1) cancels silently.
                 switch (dlgInput.comboBoxRole.SelectedIndex) {
                     case 0: Role = eLiamAccessRoles.Owner; break;
-                    case 1: Role = eLiamAccessRoles.Member; break;
+                    case 1: Role = eLiamAccessRoles.Write; break;
                     case 2: Role = eLiamAccessRoles.Read; break;
                     default:
                         return;
@@ -327,7 +327,7 @@ namespace LiamTestTeams
                 // cancels without a message.
                 switch (dlgInput.comboBoxRole.SelectedIndex) {
                     case 0: Role = eLiamAccessRoles.Owner; break;
-                    case 1: Role = eLiamAccessRoles.Member; break;
+                    case 1: Role = eLiamAccessRoles.Write; break;
                     default:
                         return;
                 }

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using CustomComponents;
 
 
 namespace LORDALIX.Configuration
@@ -33,7 +32,7 @@ namespace LORDALIX.Configuration
         /// <summary>
         /// One static slot shared by the whole process; null until it is assigned.
         /// </summary>
-        static public CustomComponents.RegConfigAttribute SmallViewPositionAttribute = null;
+        static public RegConfigAttribute SmallViewPositionAttribute = null;
     }
 
     public enum enumConfigPolicy
