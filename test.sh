@@ -4,7 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 
-packages="mono-complete xvfb libgdiplus samba"
+packages="mono-complete xvfb libgdiplus samba gcc"
 missing=""
 for p in $packages; do dpkg -s "$p" >/dev/null 2>&1 || missing="$missing $p"; done
 if [ -n "$missing" ]; then
@@ -12,7 +12,16 @@ if [ -n "$missing" ]; then
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $missing
 fi
 
+# stubs/mpr: the native stand-in that LiamNtfs maps mpr.dll (share connection) to.
+mkdir -p stubs/mpr/bin && gcc -shared -fPIC -O2 -o stubs/mpr/bin/libmpr.so stubs/mpr/mpr.c
+
 dotnet build Liam.sln -nologo -v q
+
+# stubs/samba: the Samba AD DC (test domain of stubs/samba/settings.sh) the directory tests use.
+trap stubs/samba/stop.sh EXIT
+stubs/samba/start.sh
+stubs/System.Management.Automation/prepare-schema.sh
+. stubs/samba/settings.sh
 
 out=$(mktemp)
 set +e
