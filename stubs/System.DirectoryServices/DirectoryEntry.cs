@@ -72,7 +72,7 @@ namespace System.DirectoryServices
         {
             LdapConnection connection = Open(out string dn);
             try { return new PropertyCollection(Ldap.Values(connection.Read(dn))); }
-            finally { connection.Disconnect(); }
+            finally { Ldap.Close(connection); }
         }
 
         /// <summary>Adds a new entry with its class and values, or replaces the changed values of an existing one.</summary>
@@ -98,7 +98,7 @@ namespace System.DirectoryServices
                 }
                 properties = null;
             }
-            finally { connection.Disconnect(); }
+            finally { Ldap.Close(connection); }
         }
 
         public void Dispose() { }
@@ -114,7 +114,7 @@ namespace System.DirectoryServices
         public DirectoryEntry Add(string name, string schemaClassName)
         {
             LdapConnection connection = parent.Open(out string dn);
-            connection.Disconnect();
+            Ldap.Close(connection);
             return parent.Child(name + "," + dn, schemaClassName, null);
         }
 
@@ -127,7 +127,7 @@ namespace System.DirectoryServices
                 return Ldap.Search(connection, dn, LdapConnection.SCOPE_ONE, "(objectClass=*)", null)
                     .Select(e => parent.Child(e.DN, null, Ldap.Values(e))).ToList().GetEnumerator();
             }
-            finally { connection.Disconnect(); }
+            finally { Ldap.Close(connection); }
         }
     }
 

@@ -30,7 +30,7 @@ namespace System.DirectoryServices
                 return new SearchResultCollection(Ldap.Search(connection, dn, LdapConnection.SCOPE_SUB, filter, attributes)
                     .Select(e => new SearchResult(SearchRoot.Child(e.DN, null, null), Ldap.Values(e))).ToList());
             }
-            finally { connection.Disconnect(); }
+            finally { Ldap.Close(connection); }
         }
 
         public void Dispose() { }

@@ -55,12 +55,20 @@ namespace System.DirectoryServices
                 }
                 catch (LdapException e) when (e.ResultCode != LdapException.CONNECT_ERROR)
                 {
-                    connection.Disconnect();
+                    Close(connection);
                     throw;
                 }
                 catch (Exception e) { last = e; }
             }
             throw last ?? new InvalidOperationException("Directory server not found: " + server);
+        }
+
+        /// <summary>Novell's Disconnect can throw a NullReferenceException when its reader thread shuts
+        /// the connection down at the same moment; the connection is closed either way.</summary>
+        internal static void Close(LdapConnection connection)
+        {
+            try { connection.Disconnect(); }
+            catch (NullReferenceException) { }
         }
 
         /// <summary>An empty DN stands for the server's default naming context.</summary>
