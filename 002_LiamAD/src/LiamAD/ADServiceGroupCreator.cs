@@ -37,7 +37,7 @@ namespace LiamAD
         public List<Tuple<string, string, string, string>> EnsureServiceGroups(
             string serviceName,
             string description = null,
-            eLiamAccessRoleScopes gruppenbereich = eLiamAccessRoleScopes.Domain,
+            eLiamAccessRoleScopes gruppenbereich = eLiamAccessRoleScopes.DomainLocal,
             ADGroupType gruppentyp = ADGroupType.Distribution,
             IEnumerable<string> ownerSidList = null,
             IEnumerable<string> memberSidList = null)
@@ -290,7 +290,7 @@ namespace LiamAD
                     grp.Properties["sAMAccountName"].Value = groupName;
                     grp.Properties["displayName"].Value = groupName;
                     // 0x80000000 is the security-group bit; it is combined with the scope bit, for
-                    // example 0x80000000 | 0x8 for a domain-local security group.
+                    // example 0x80000000 | 0x4 for a domain-local security group.
                     int groupTypeValue = groupType == ADGroupType.Security
                                          ? unchecked((int)0x80000000)  // Security-Flag
                                          : 0;                         // Distribution
@@ -349,19 +349,19 @@ namespace LiamAD
         /// </summary>
         private int GetScopeBit(eLiamAccessRoleScopes scope)
         {
-            // Maps the scope to a groupType scope bit: 0x8 domain local, 0x2 global, 0x4
+            // Maps the scope to a groupType scope bit: 0x4 domain local, 0x2 global, 0x8
             // universal.
             switch (scope)
             {
-                case eLiamAccessRoleScopes.Domain:       // 1 = DomainLocal
-                    return 0x00000008;
-                case eLiamAccessRoleScopes.DomainTree:   // 2 = Global
-                    return 0x00000002;
-                case eLiamAccessRoleScopes.Forest:   // 3 = Universal
+                case eLiamAccessRoleScopes.DomainLocal:       // 1 = DomainLocal
                     return 0x00000004;
+                case eLiamAccessRoleScopes.Global:   // 2 = Global
+                    return 0x00000002;
+                case eLiamAccessRoleScopes.Universal:   // 3 = Universal
+                    return 0x00000008;
                 default:
                     // Any other scope value is created as domain local.
-                    return 0x00000008; // Fallback auf DomainLocal
+                    return 0x00000004; // Fallback auf DomainLocal
             }
         }
         /// <summary>

@@ -177,20 +177,20 @@ namespace PELRATOR
             cLogManager.LogMethodBegin(MethodBase.GetCurrentMethod());
             try
             {
-                // The owner template is chosen by strategy. AGUDLP takes the G template with
+                // The owner template is chosen by strategy. AGP takes the G template with
                 // groupGTag; any other strategy takes the DL template with groupDLTag.
                 // Placeholders are then replaced and custom tags applied. For example,
                 // "{{PREFIX}}_{{SCOPETAG}}_{{GROUPTYPEPOSTFIX}}" with prefix "FS", scope tag "G"
                 // and owner tag "O" becomes "FS_G_O". The result is later used as a regular
                 // expression, so regex metacharacters left in the template keep their regex
                 // meaning.
-                this.groupWildCard_Owner = Helper.ReplaceTags(((groupPermissionStrategy == PermissionGroupStrategy.AGUDLP) ? this.groupGOwnerWildcard.Replace("{{PREFIX}}", this.groupPrefix).Replace("{{SCOPETAG}}", this.groupGTag) : this.groupDLOwnerWildcard.Replace("{{PREFIX}}", this.groupPrefix).Replace("{{SCOPETAG}}", this.groupDLTag)).Replace("{{GROUPTYPEPOSTFIX}}", this.groupOwnerTag), this.groupCustomTags);
-                this.groupWildCard_Write = Helper.ReplaceTags(((groupPermissionStrategy == PermissionGroupStrategy.AGUDLP) ? this.groupGWriteWildcard.Replace("{{PREFIX}}", this.groupPrefix).Replace("{{SCOPETAG}}", this.groupGTag) : this.groupDLWriteWildcard.Replace("{{PREFIX}}", this.groupPrefix).Replace("{{SCOPETAG}}", this.groupDLTag)).Replace("{{GROUPTYPEPOSTFIX}}", this.groupWriteTag), this.groupCustomTags);
-                this.groupWildCard_Read = Helper.ReplaceTags(((groupPermissionStrategy == PermissionGroupStrategy.AGUDLP) ? this.groupGReadWildcard.Replace("{{PREFIX}}", this.groupPrefix).Replace("{{SCOPETAG}}", this.groupGTag) : this.groupDLReadWildcard.Replace("{{PREFIX}}", this.groupPrefix).Replace("{{SCOPETAG}}", this.groupDLTag)).Replace("{{GROUPTYPEPOSTFIX}}", this.groupReadTag), this.groupCustomTags);
+                this.groupWildCard_Owner = Helper.ReplaceTags(((groupPermissionStrategy == PermissionGroupStrategy.AGP) ? this.groupGOwnerWildcard.Replace("{{PREFIX}}", this.groupPrefix).Replace("{{SCOPETAG}}", this.groupGTag) : this.groupDLOwnerWildcard.Replace("{{PREFIX}}", this.groupPrefix).Replace("{{SCOPETAG}}", this.groupDLTag)).Replace("{{GROUPTYPEPOSTFIX}}", this.groupOwnerTag), this.groupCustomTags);
+                this.groupWildCard_Write = Helper.ReplaceTags(((groupPermissionStrategy == PermissionGroupStrategy.AGP) ? this.groupGWriteWildcard.Replace("{{PREFIX}}", this.groupPrefix).Replace("{{SCOPETAG}}", this.groupGTag) : this.groupDLWriteWildcard.Replace("{{PREFIX}}", this.groupPrefix).Replace("{{SCOPETAG}}", this.groupDLTag)).Replace("{{GROUPTYPEPOSTFIX}}", this.groupWriteTag), this.groupCustomTags);
+                this.groupWildCard_Read = Helper.ReplaceTags(((groupPermissionStrategy == PermissionGroupStrategy.AGP) ? this.groupGReadWildcard.Replace("{{PREFIX}}", this.groupPrefix).Replace("{{SCOPETAG}}", this.groupGTag) : this.groupDLReadWildcard.Replace("{{PREFIX}}", this.groupPrefix).Replace("{{SCOPETAG}}", this.groupDLTag)).Replace("{{GROUPTYPEPOSTFIX}}", this.groupReadTag), this.groupCustomTags);
                 // Traverse has one template for both strategies; only the scope tag differs. Its
                 // default is empty, so an empty regex is produced, and an empty regex matches
                 // every name.
-                this.groupWildCard_Traverse = Helper.ReplaceTags(((groupPermissionStrategy == PermissionGroupStrategy.AGUDLP) ? (this.groupTraverseWildcard.Replace("{{PREFIX}}", this.groupPrefix).Replace("{{SCOPETAG}}", this.groupGTag)) : (this.groupTraverseWildcard.Replace("{{PREFIX}}", this.groupPrefix).Replace("{{SCOPETAG}}", this.groupDLTag))).Replace("{{GROUPTYPEPOSTFIX}}", this.groupTraverseTag), this.groupCustomTags);
+                this.groupWildCard_Traverse = Helper.ReplaceTags(((groupPermissionStrategy == PermissionGroupStrategy.AGP) ? (this.groupTraverseWildcard.Replace("{{PREFIX}}", this.groupPrefix).Replace("{{SCOPETAG}}", this.groupGTag)) : (this.groupTraverseWildcard.Replace("{{PREFIX}}", this.groupPrefix).Replace("{{SCOPETAG}}", this.groupDLTag))).Replace("{{GROUPTYPEPOSTFIX}}", this.groupTraverseTag), this.groupCustomTags);
 
                 cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "Owner regex: " + this.groupWildCard_Owner);
                 cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "Write regex: " + this.groupWildCard_Write);

@@ -493,7 +493,7 @@ namespace WELVELIA {
                                     cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "Parent.Parent ist nicht null. Erstelle AD-Gruppe.");
                                     try
                                     {
-                                        newSecurityGroups.CreateADGroup(groupOUPath, newTraverseGroup);
+                                        newSecurityGroups.CreateADGroup(groupOUPath, newTraverseGroup, null);
                                         cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "AD-Gruppe erstellt: " + newTraverseGroup.Name);
                                     }
                                     catch (Exception ex)
@@ -708,11 +708,11 @@ namespace WELVELIA {
                 {
                     ZalmeNo.IAM_SecurityGroup iamGroup = newSecurityGroups.IAM_SecurityGroups[i];
                     var groupIdentity = new SecurityIdentifier(iamGroup.UID);
-                    // With AGDLP only domain-local groups are put on the folder ACL; with AGUDLP
+                    // With AGDLP only domain-local groups are put on the folder ACL; with AGP
                     // only global groups. Other groups get no direct folder rights.
                     if (
                             (groupPermissionStrategy == PermissionGroupStrategy.AGDLP && iamGroup.Scope == System.DirectoryServices.AccountManagement.GroupScope.Local) || 
-                            (groupPermissionStrategy == PermissionGroupStrategy.AGUDLP && iamGroup.Scope == System.DirectoryServices.AccountManagement.GroupScope.Global)
+                            (groupPermissionStrategy == PermissionGroupStrategy.AGP && iamGroup.Scope == System.DirectoryServices.AccountManagement.GroupScope.Global)
                         )
 
                         ZalmeNo.DataArea.AddDirectorySecurity(newDataArea.IAM_Folders[0].baseFolder, newDataArea.IAM_Folders[0].technicalName, groupIdentity, iamGroup.rights, AccessControlType.Allow);

@@ -57,4 +57,22 @@ namespace PELRATOR
         AGP = 0,
         AGDLP = 1,
     }
+
+    /// <summary>
+    /// Error ids of the analysis side, in the 30000 range of the create side: the same id where
+    /// the meaning is the same (missing config id, credentials, base folder; connection, AD groups,
+    /// folders).
+    /// </summary>
+    public enum ReturnValues
+    {
+        fehlerWhileFileSystemGET = 30000,
+        keinConfigID = 30001,
+        keineAnmeldeinformationen = 30002,
+        keinStartDir = 30007,
+        keinADGruppenWildcard = 30009,
+        keinLDAPGruppenFilter = 30010,
+        keinLDAPPath = 30011,
+        fehlerADGroupsGET = 30100,
+        fehlerVerzeichnisstrukturAnalysieren = 30200,
+    }
 }

@@ -11,7 +11,7 @@ using System.Text;
 using LORDALIX.Logging;
 using System.Reflection;
 using System.Net;
-using static PELRATOR;
+using PELRATOR;
 
 namespace ZalmeNo
 {
@@ -467,7 +467,7 @@ namespace ZalmeNo
 
                     // Only Global maps to a global group type; every other scope becomes
                     // domain-local.
-                    GroupScopeValues groupType = (secGroup.Scope == GroupScope.Global) ? GroupScopeValues.Global : GroupScopeValues.DomainLocal;
+                    GroupScopeValues groupType = (secGroup.Scope == GroupScope.Global) ? GroupScopeValues.Global : GroupScopeValues.Local;
                     cLogManager.DefaultLogger.LogEntry(LogLevels.Info, String.Format("Setting groupType to: {0}", groupType));
                     adDEGroup.Properties["groupType"].Value = groupType;
 

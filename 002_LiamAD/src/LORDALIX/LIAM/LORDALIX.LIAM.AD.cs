@@ -2,7 +2,6 @@ using LORDALIX.Licensing;
 using LORDALIX.Logging;
 using LORDALIX.Matrix42.ServerInfo;
 using LiamAD;
-using LiamBase;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -35,10 +34,17 @@ namespace LORDALIX.LIAM
         private readonly ADServiceGroupCreator _serviceGroupCreator;
         public readonly cActiveDirectoryBase activeDirectoryBase = new cActiveDirectoryBase();
 
+        private string lastErrorMessage = string.Empty;
+
         public cLiamProviderAD(cLiamConfiguration LiamConfiguration, cLiamProviderData ProviderData)
          : base(LiamConfiguration, ProviderData)
         {
             _serviceGroupCreator = new ADServiceGroupCreator(this);
+        }
+
+        public override string GetLastErrorMessage()
+        {
+            return lastErrorMessage;
         }
 
         /// <summary>
@@ -57,6 +63,7 @@ namespace LORDALIX.LIAM
             if (!cLORDALIXLicenseM42ESM.Instance.IsValid || !cLORDALIXLicenseM42ESM.Instance.Modules.ContainsKey(adModuleId))
             {
                 cLogManager.LogEntry("Error: License not valid", LogLevels.Error);
+                lastErrorMessage = "License not valid";
                 return false;
             }
 
@@ -90,6 +97,7 @@ namespace LORDALIX.LIAM
             catch (Exception E)
             {
                 cLogManager.LogException(E);
+                lastErrorMessage = E.Message;
             }
             finally
             {
@@ -303,6 +311,12 @@ namespace LORDALIX.LIAM
             ManagedBySID = secGroup.ManagedBySID;
         }
 
+        public override Task<List<cLiamDataAreaBase>> getChildrenAsync(int Depth = -1)
+        {
+            // An AD group has no child areas.
+            return Task.FromResult(new List<cLiamDataAreaBase>());
+        }
+
         /// <summary>
         /// Owners come from the member list read in owner mode; any failure returns null.
         /// </summary>
@@ -385,29 +399,6 @@ namespace LORDALIX.LIAM
                 cLogManager.LogMethodEnd(CM);
             }
             return null;
-        }
-    }
-
-    /// <summary>
-    /// Lighter data-area form used by the group search, without managedBy data.
-    /// </summary>
-    public class cLiamAdGroup2 : cLiamDataAreaBase
-    {
-        public readonly cLiamProviderAD Provider = null;
-        public readonly string dn = null;
-        public readonly string scope = null;
-
-
-        public cLiamAdGroup2(cLiamProviderAD Provider, cActiveDirectoryBase.cSecurityGroupResult secGroup)
-            : base(Provider)
-        {
-            DisplayName = secGroup.DisplayName;
-            UID = secGroup.ID;
-            TechnicalName = secGroup.DisplayName;
-            this.Provider = Provider;
-
-            this.dn = secGroup.Path;
-            this.scope = secGroup.Scope.ToString();
         }
     }
 }

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 
 using LORDALIX.Logging;
 using LiamNtfs;
+using LiamAD;
 using PELRATOR;
 using System.Security.Cryptography;
 using System.Text;
@@ -55,7 +56,7 @@ namespace LORDALIX.LIAM
             DisplayName = new System.IO.DirectoryInfo(NtfsFolder.Path).Name;
 
             Level = NtfsFolder.Level;
-            DataType = eLiamDataAreaTypes.DataAreaTypeNtfsFolder;
+            DataType = eLiamDataAreaTypes.NtfsFolder;
             SupportsPermissions = true;
 
             CreatedDate = NtfsFolder.CreatedDate;
@@ -173,31 +174,31 @@ namespace LORDALIX.LIAM
 
             var ownerNamingConvention =
                 Provider.NamingConventions.First(
-                    i => i.AccessRole == eLiamAccessRoles.accessRoleOwner &&
-                        ((Provider.GroupStrategy == eLiamGroupStrategies.groupStrategyAGP && i.Scope == eLiamAccessRoleScopes.accessRoleScopeGlobal) ||
-                         (Provider.GroupStrategy == eLiamGroupStrategies.groupStrategyAGDLP && i.Scope == eLiamAccessRoleScopes.accessRoleScopeAddon)
+                    i => i.AccessRole == eLiamAccessRoles.Owner &&
+                        ((Provider.GroupStrategy == eLiamGroupStrategies.Ntfs_AGP && i.Scope == eLiamAccessRoleScopes.Global) ||
+                         (Provider.GroupStrategy == eLiamGroupStrategies.Ntfs_AGDLP && i.Scope == eLiamAccessRoleScopes.DomainLocal)
                         )
                         );
 
             var writeNamingConvention =
                 Provider.NamingConventions.First(
-                    i => i.AccessRole == eLiamAccessRoles.accessRoleWrite &&
-                        ((Provider.GroupStrategy == eLiamGroupStrategies.groupStrategyAGP && i.Scope == eLiamAccessRoleScopes.accessRoleScopeGlobal) ||
-                         (Provider.GroupStrategy == eLiamGroupStrategies.groupStrategyAGDLP && i.Scope == eLiamAccessRoleScopes.accessRoleScopeAddon)
+                    i => i.AccessRole == eLiamAccessRoles.Write &&
+                        ((Provider.GroupStrategy == eLiamGroupStrategies.Ntfs_AGP && i.Scope == eLiamAccessRoleScopes.Global) ||
+                         (Provider.GroupStrategy == eLiamGroupStrategies.Ntfs_AGDLP && i.Scope == eLiamAccessRoleScopes.DomainLocal)
                         )
                         );
 
             var readNamingConvention =
                 Provider.NamingConventions.First(
-                    i => i.AccessRole == eLiamAccessRoles.accessRoleRead &&
-                        ((Provider.GroupStrategy == eLiamGroupStrategies.groupStrategyAGP && i.Scope == eLiamAccessRoleScopes.accessRoleScopeGlobal) ||
-                         (Provider.GroupStrategy == eLiamGroupStrategies.groupStrategyAGDLP && i.Scope == eLiamAccessRoleScopes.accessRoleScopeAddon)
+                    i => i.AccessRole == eLiamAccessRoles.Read &&
+                        ((Provider.GroupStrategy == eLiamGroupStrategies.Ntfs_AGP && i.Scope == eLiamAccessRoleScopes.Global) ||
+                         (Provider.GroupStrategy == eLiamGroupStrategies.Ntfs_AGDLP && i.Scope == eLiamAccessRoleScopes.DomainLocal)
                         )
                         );
 
             var traverseNamingConvention =
                 Provider.NamingConventions.First(
-                    i => i.AccessRole == eLiamAccessRoles.accessRoleTraverse
+                    i => i.AccessRole == eLiamAccessRoles.Traverse
                         );
 
             // A later rule matching the same role overwrites an earlier one, so the last match in
@@ -223,7 +224,7 @@ namespace LORDALIX.LIAM
                         OwnerGroupIdentifier = rule.IdentityReference.Value;
                         // Under AGDLP the ACL holds the domain-local group, so the global group
                         // nested in it is searched for and used as the role identifier instead.
-                        if (Provider.GroupStrategy == eLiamGroupStrategies.groupStrategyAGDLP)
+                        if (Provider.GroupStrategy == eLiamGroupStrategies.Ntfs_AGDLP)
                         {
                             // The distinguished name is escaped so that characters like
                             // parentheses in it cannot change the filter's structure.
@@ -232,7 +233,7 @@ namespace LORDALIX.LIAM
                             var res = await Provider.activeDirectoryBase.RequestSecurityGroupsListAsync(ldapFilter);
 
                             var ownerNamingConventionGlobal = Provider.NamingConventions.First(
-                                i => i.AccessRole == eLiamAccessRoles.accessRoleOwner && i.Scope == eLiamAccessRoleScopes.accessRoleScopeGlobal
+                                i => i.AccessRole == eLiamAccessRoles.Owner && i.Scope == eLiamAccessRoleScopes.Global
                             );
 
                             foreach (var memberItem in res)
@@ -249,14 +250,14 @@ namespace LORDALIX.LIAM
                     if (System.Text.RegularExpressions.Regex.IsMatch(grp.SamAccountName, writeNamingConvention.Wildcard, System.Text.RegularExpressions.RegexOptions.IgnoreCase))
                     {
                         WriteGroupIdentifier = rule.IdentityReference.Value;
-                        if (Provider.GroupStrategy == eLiamGroupStrategies.groupStrategyAGDLP)
+                        if (Provider.GroupStrategy == eLiamGroupStrategies.Ntfs_AGDLP)
                         {
                             string ldapFilter = $"memberOf={EscapeLdapFilterValue(grp.DistinguishedName)}";
 
                             var res = await Provider.activeDirectoryBase.RequestSecurityGroupsListAsync(ldapFilter);
 
                             var writeNamingConventionGlobal = Provider.NamingConventions.First(
-                                i => i.AccessRole == eLiamAccessRoles.accessRoleWrite && i.Scope == eLiamAccessRoleScopes.accessRoleScopeGlobal
+                                i => i.AccessRole == eLiamAccessRoles.Write && i.Scope == eLiamAccessRoleScopes.Global
                             );
 
                             foreach (var memberItem in res)
@@ -271,14 +272,14 @@ namespace LORDALIX.LIAM
                     if (System.Text.RegularExpressions.Regex.IsMatch(grp.SamAccountName, readNamingConvention.Wildcard, System.Text.RegularExpressions.RegexOptions.IgnoreCase))
                     {
                         ReadGroupIdentifier = rule.IdentityReference.Value;
-                        if (Provider.GroupStrategy == eLiamGroupStrategies.groupStrategyAGDLP)
+                        if (Provider.GroupStrategy == eLiamGroupStrategies.Ntfs_AGDLP)
                         {
                             string ldapFilter = $"memberOf={EscapeLdapFilterValue(grp.DistinguishedName)}";
 
                             var res = await Provider.activeDirectoryBase.RequestSecurityGroupsListAsync(ldapFilter);
 
                             var readNamingConventionGlobal = Provider.NamingConventions.First(
-                                i => i.AccessRole == eLiamAccessRoles.accessRoleRead && i.Scope == eLiamAccessRoleScopes.accessRoleScopeGlobal
+                                i => i.AccessRole == eLiamAccessRoles.Read && i.Scope == eLiamAccessRoleScopes.Global
                             );
 
                             foreach (var memberItem in res)
