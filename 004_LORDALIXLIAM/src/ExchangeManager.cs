@@ -194,9 +194,9 @@ namespace LORDALIX.LIAM
                     LogLevels.Info);
 
                 // Rollengruppen anlegen und Managed-By setzen
-                var fullAccessGroup = EnsureSecurityGroup(eLiamAccessRoles.LiamAdObject_SharedMailbox_FullAccess, name);
-                var sendAsGroup = EnsureSecurityGroup(eLiamAccessRoles.LiamAdObject_SharedMailbox_SendAs, name);
-                var ownerGroup = EnsureSecurityGroup(eLiamAccessRoles.LiamAdObject_SharedMailbox_Owner, name);
+                var fullAccessGroup = EnsureSecurityGroup(eLiamAccessRoles.ExchangeSMBFullAccess, name);
+                var sendAsGroup = EnsureSecurityGroup(eLiamAccessRoles.ExchangeSMBSendAs, name);
+                var ownerGroup = EnsureSecurityGroup(eLiamAccessRoles.ExchangeSMBOwner, name);
                 // ManagedBy is only set once all three groups exist and are visible. SetManagedBy
                 // throws if either the group or the owner group cannot be found in the OU.
                 SetManagedBy(fullAccessGroup, ownerGroup);
@@ -276,9 +276,9 @@ namespace LORDALIX.LIAM
                 // groupRoles and groupNames are parallel arrays. Index i pairs a role with the
                 // group created for it, so both must keep the same order.
                 var groupRoles = new[] {
-                    eLiamAccessRoles.LiamAdObject_SharedMailbox_FullAccess.ToString(),
-                    eLiamAccessRoles.LiamAdObject_SharedMailbox_SendAs.ToString(),
-                    eLiamAccessRoles.LiamAdObject_SharedMailbox_Owner.ToString()
+                    eLiamAccessRoles.ExchangeSMBFullAccess.ToString(),
+                    eLiamAccessRoles.ExchangeSMBSendAs.ToString(),
+                    eLiamAccessRoles.ExchangeSMBOwner.ToString()
                 };
                 var groupNames = new[] { fullAccessGroup, sendAsGroup, ownerGroup };
 
@@ -374,8 +374,8 @@ namespace LORDALIX.LIAM
                     LogLevels.Info);
 
                 // 1) Rollengruppen anlegen und ManagedBy setzen
-                var memberGroup = EnsureSecurityGroup(eLiamAccessRoles.LiamAdObject_DistributionGroup_Member, name);
-                var ownerGroup  = EnsureSecurityGroup(eLiamAccessRoles.LiamAdObject_DistributionGroup_Owner,  name);
+                var memberGroup = EnsureSecurityGroup(eLiamAccessRoles.ExchangeMLMember, name);
+                var ownerGroup  = EnsureSecurityGroup(eLiamAccessRoles.ExchangeMLOwner,  name);
                 SetManagedBy(memberGroup, ownerGroup);
 
                 cLogManager.LogEntry(
@@ -448,8 +448,8 @@ namespace LORDALIX.LIAM
                 // 3) SID & Co. für die Gruppen einsammeln
                 var groupRoles = new[]
                 {
-                    eLiamAccessRoles.LiamAdObject_DistributionGroup_Member.ToString(),
-                    eLiamAccessRoles.LiamAdObject_DistributionGroup_Owner.ToString()
+                    eLiamAccessRoles.ExchangeMLMember.ToString(),
+                    eLiamAccessRoles.ExchangeMLOwner.ToString()
                 };
                 // This is parallel to groupRoles: index 0 is the member group and index 1 is the
                 // owner group.
@@ -693,19 +693,19 @@ namespace LORDALIX.LIAM
             int groupScopeFlag;
             switch (namingConvention.Scope)
             {
-                case eLiamAccessRoleScopes.GlobalScope:
+                case eLiamAccessRoleScopes.Global:
                     groupScopeFlag = 0x00000002;
                     break;
-                case eLiamAccessRoleScopes.UniversalScope:
-                    groupScopeFlag = 0x00000004;
+                case eLiamAccessRoleScopes.Universal:
+                    groupScopeFlag = 0x00000008;
                     break;
                 case eLiamAccessRoleScopes.DomainLocal:
-                    groupScopeFlag = 0x00000008;
+                    groupScopeFlag = 0x00000004;
                     break;
-                // An unknown or new scope value falls back to domain local (0x8), the same as
+                // An unknown or new scope value falls back to domain local (0x4), the same as
                 // DomainLocal.
                 default:
-                    groupScopeFlag = 0x00000008;
+                    groupScopeFlag = 0x00000004;
                     break;
             }
 
@@ -940,17 +940,17 @@ namespace LORDALIX.LIAM
                 int groupScopeFlag;
                 switch (namingConvention.Scope)
                 {
-                    case eLiamAccessRoleScopes.GlobalScope:
+                    case eLiamAccessRoleScopes.Global:
                         groupScopeFlag = 0x00000002;
                         break;
-                    case eLiamAccessRoleScopes.UniversalScope:
-                        groupScopeFlag = 0x00000004;
-                        break;
-                    case eLiamAccessRoleScopes.DomainLocal:
+                    case eLiamAccessRoleScopes.Universal:
                         groupScopeFlag = 0x00000008;
                         break;
+                    case eLiamAccessRoleScopes.DomainLocal:
+                        groupScopeFlag = 0x00000004;
+                        break;
                     default:
-                        groupScopeFlag = 0x00000008;  
+                        groupScopeFlag = 0x00000004;  
                         break;
                 }
 

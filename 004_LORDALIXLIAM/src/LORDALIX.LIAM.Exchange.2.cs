@@ -65,7 +65,7 @@ namespace LORDALIX.LIAM
 
 			UID = getUID(primarySmtpAddress);
 			Level = 0;
-			DataType = (eLiamDataAreaTypes)eLiamDataAreaTypesExchange.SharedMailbox;
+			DataType = eLiamDataAreaTypes.ExchangeSharedMailbox;
 
 			SupportsOwners = true;
 			SupportsPermissions = true;
@@ -78,7 +78,7 @@ namespace LORDALIX.LIAM
 
 		internal static string getUID(string primarySmtpAddress)
 		{
-			return string.Format("{0}|{1}", (int)eLiamDataAreaTypesExchange.SharedMailbox, primarySmtpAddress);
+			return string.Format("{0}|{1}", (int)eLiamDataAreaTypes.ExchangeSharedMailbox, primarySmtpAddress);
 		}
 
 		public static async Task<cLiamExchangeSharedMailbox> Load(cLiamProviderExchange Provider, string primarySmtpAddress)
@@ -156,13 +156,13 @@ namespace LORDALIX.LIAM
 				// invalid without calling Exchange.
 				switch (Role)
 				{
-					case eLiamAccessRoles.User:
+					case eLiamAccessRoles.ExchangeSMBFullAccess:
 						// Membership is changed on the group named after the mailbox's
 						// DisplayName, so renaming the mailbox changes which group is targeted.
 						success = await Provider.AddMemberToGroup(DisplayName, User.UserPrincipalName, true);
 						break;
 
-					case eLiamAccessRoles.SendAs:
+					case eLiamAccessRoles.ExchangeSMBSendAs:
 						success = await Provider.exchangeManager.AddSendAsPermission(DisplayName, User.UserPrincipalName);
 						break;
 
@@ -199,11 +199,11 @@ namespace LORDALIX.LIAM
 				// the same group or send-as right.
 				switch (Role)
 				{
-					case eLiamAccessRoles.User:
+					case eLiamAccessRoles.ExchangeSMBFullAccess:
 						success = await Provider.RemoveMemberFromGroup(DisplayName, User.UserPrincipalName, true);
 						break;
 
-					case eLiamAccessRoles.SendAs:
+					case eLiamAccessRoles.ExchangeSMBSendAs:
 						success = await Provider.exchangeManager.RemoveSendAsPermission(DisplayName, User.UserPrincipalName);
 						break;
 
@@ -236,8 +236,8 @@ namespace LORDALIX.LIAM
 			cLogManager.LogMethodBegin(CM);
 			try
 			{
-				var ownerConventionSettings = Provider.NamingConventions.FirstOrDefault(i => (int)i.AccessRole == (int)eLiamAccessRolesExchange.SharedMailboxOwner);
-				var fullAccessConventionSettings = Provider.NamingConventions.FirstOrDefault(i => (int)i.AccessRole == (int)eLiamAccessRolesExchange.SharedMailboxFullAccess);
+				var ownerConventionSettings = Provider.NamingConventions.FirstOrDefault(i => (int)i.AccessRole == (int)eLiamAccessRoles.ExchangeSMBOwner);
+				var fullAccessConventionSettings = Provider.NamingConventions.FirstOrDefault(i => (int)i.AccessRole == (int)eLiamAccessRoles.ExchangeSMBFullAccess);
 
 				// Both conventions must exist before any lookup runs; if either is missing, all
 				// three group SIDs keep their placeholder.

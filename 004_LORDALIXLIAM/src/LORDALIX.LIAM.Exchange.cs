@@ -1,8 +1,7 @@
 using LORDALIX.Licensing;
 using LORDALIX.Logging;
 using LORDALIX.Matrix42.ServerInfo;
-using LiamHelper;
-using LiamNtfs;
+using LiamAD;
 using System;
 using System.DirectoryServices;
 using System.DirectoryServices.AccountManagement;
@@ -17,6 +16,17 @@ using System.Security.Principal;
 
 namespace LORDALIX.LIAM
 {
+    /// <summary>
+    /// Entry of the Exchange plug-in: cLiamProviderBase.CreateInstance calls it for ProviderType Exchange.
+    /// </summary>
+    public static class LiamInitializer
+    {
+        public static cLiamProviderBase CreateInstance(cLiamConfiguration LiamConfiguration, cLiamProviderData ProviderData)
+        {
+            return new cLiamProviderExchange(LiamConfiguration, ProviderData);
+        }
+    }
+
     public class cLiamProviderExchange : cLiamProviderBase
     {
         public static Guid exchangeModuleId = new Guid("A1E213C3-6517-EA11-4881-000C2980FD95");
@@ -52,7 +62,7 @@ namespace LORDALIX.LIAM
             credential = new PSCredential(ProviderData.Credential.Identification, securePassword);
             exchangeManager = new ExchangeManager(this, exchangeUri, credential, ProviderData.Domain, organizationalUnit);
 
-            cNtfsLogonInfo logonInfo = new cNtfsLogonInfo()
+            cADLogonInfo logonInfo = new cADLogonInfo()
             {
                 Domain = this.Domain,
                 User = this.Credential?.Identification,
@@ -314,10 +324,10 @@ namespace LORDALIX.LIAM
 
                 switch ((eLiamDataAreaTypes)dataTypeInt)
                 {
-                    case eLiamDataAreaTypes.exchangeSharedMailbox:
+                    case eLiamDataAreaTypes.ExchangeSharedMailbox:
                         return await cLiamExchangeSharedMailbox.Load(this, primarySmtpAddress);
 
-                    case eLiamDataAreaTypes.exchangeDistributionGroup:
+                    case eLiamDataAreaTypes.ExchangeDistributionGroup:
                         return await cLiamExchangeDistributionGroup.Load(this, primarySmtpAddress);
 
                     default:

@@ -209,7 +209,7 @@ namespace LORDALIX.LIAM
 
             try
             {
-                cLiamNamingConvention nc = Provider.NamingConventions.FirstOrDefault(namingConvention => namingConvention.AccessRole == eLiamAccessRoles.Member);
+                cLiamNamingConvention nc = Provider.NamingConventions.FirstOrDefault(namingConvention => namingConvention.AccessRole == eLiamAccessRoles.ExchangeMLMember);
                 // Without a naming convention for the Member role, both group identifiers stay at
                 // "S-1-0-0".
                 if (nc == null)
