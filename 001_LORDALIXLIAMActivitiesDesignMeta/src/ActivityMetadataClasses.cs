@@ -20,7 +20,7 @@ namespace LORDALIX.LIAM.Activities.Design.Metadata
             // Property names are matched as strings against the activity's members, so renaming an
             // argument on the activity without updating this string silently drops the dialog
             // editor for it.
-            builder.AddCustomAttributes(this.Activity, "ConfigId", new Attribute[] { new EditorAttribute(typeof(VariablesEditor), typeof(DialogPropertyValueEditor)), new VariablesEditorArgumentsAttribute(true, ArgumentDirection.In) });
+            builder.AddCustomAttributes(this.Activity, "ConfigID", new Attribute[] { new EditorAttribute(typeof(VariablesEditor), typeof(DialogPropertyValueEditor)), new VariablesEditorArgumentsAttribute(true, ArgumentDirection.In) });
             // The direction passed here must match the argument's direction on the activity,
             // otherwise the variable picker offers variables for the wrong binding direction.
             builder.AddCustomAttributes(this.Activity, "DataAreas", new Attribute[] { new EditorAttribute(typeof(VariablesEditor), typeof(DialogPropertyValueEditor)), new VariablesEditorArgumentsAttribute(true, ArgumentDirection.Out) });
@@ -34,7 +34,7 @@ namespace LORDALIX.LIAM.Activities.Design.Metadata
     {
         public override void RegisterMetadata(AttributeTableBuilder builder)
         {
-            builder.AddCustomAttributes(this.Activity, "ConfigId", new Attribute[] { new EditorAttribute(typeof(VariablesEditor), typeof(DialogPropertyValueEditor)), new VariablesEditorArgumentsAttribute(true, ArgumentDirection.In) });
+            builder.AddCustomAttributes(this.Activity, "ConfigID", new Attribute[] { new EditorAttribute(typeof(VariablesEditor), typeof(DialogPropertyValueEditor)), new VariablesEditorArgumentsAttribute(true, ArgumentDirection.In) });
             builder.AddCustomAttributes(this.Activity, "SecurityGroups", new Attribute[] { new EditorAttribute(typeof(VariablesEditor), typeof(DialogPropertyValueEditor)), new VariablesEditorArgumentsAttribute(true, ArgumentDirection.Out) });
         }
     }
@@ -46,9 +46,7 @@ namespace LORDALIX.LIAM.Activities.Design.Metadata
     {
         public override void RegisterMetadata(AttributeTableBuilder builder)
         {
-            // The name is spelled "ConfigID" here but "ConfigId" for the data-area and
-            // security-group activities; each string must match its own activity's property casing
-            // exactly.
+            // Each string must match the activity's property casing exactly.
             builder.AddCustomAttributes(this.Activity, "ConfigID", 
                 new Attribute[] { new EditorAttribute(typeof(VariablesEditor), typeof(DialogPropertyValueEditor)), 
                 new VariablesEditorArgumentsAttribute(true, ArgumentDirection.In) });

@@ -1,14 +1,9 @@
-using LORDALIX.Db;
 using LORDALIX.Licensing;
 using LORDALIX.Logging;
 using LORDALIX.Matrix42.ServerInfo;
-using LORDALIX.Matrix42.WebApiService;
-using LiamHelper;
 using Matrix42.Common;
 using Matrix42.Pandora.Contracts;
 using Matrix42.Pandora.Contracts.Action;
-using Matrix42.Pandora.Contracts.Entity;
-using Matrix42.Pandora.Contracts.SearchAndQuery;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -348,13 +343,13 @@ where ";
             // check type and return new instance
             switch (ProviderData.ProviderType)
             {
-                case eLiamProviderTypes.ProviderTypeMsTeams:
+                case eLiamProviderTypes.MsTeams:
                     return new cLiamProviderMsTeams(LiamConfiguration, ProviderData);
 
-                case eLiamProviderTypes.ProviderTypeNtfs:
+                case eLiamProviderTypes.Ntfs:
                     return new cLiamProviderNtfs(LiamConfiguration, ProviderData);
 
-                case eLiamProviderTypes.ProviderTypeAD:
+                case eLiamProviderTypes.ActiveDirectory:
                     return new cLiamProviderAD(LiamConfiguration, ProviderData);
 
                 default:
@@ -858,8 +853,7 @@ where ";
                 bool validLogon = await DataProvider.LogonAsync();
                 if (!validLogon) return null;
 
-                ProviderCacheEntry RetVal = AddCache(ProviderConfigClassID, ObjectID, DataProvider);
-                return RetVal;
+                return AddCache(ProviderConfigClassID, ObjectID, DataProvider);
             }
             catch (Exception E)
             {

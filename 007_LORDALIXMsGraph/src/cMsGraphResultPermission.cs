@@ -43,7 +43,8 @@ namespace LORDALIX.MsGraph
                 unknown,
                 user,
                 device,
-                application
+                application,
+                group
             }
             public eIdentityType IdentityType { get; private set; } = eIdentityType.unknown;
 
@@ -52,8 +53,8 @@ namespace LORDALIX.MsGraph
             public string DisplayName { get; private set; } = null;
 
             /// <summary>
-            /// Only one identity kind is taken, checked in the order user, device, application. If
-            /// an exception is thrown, it is logged and the remaining properties stay null.
+            /// Only one identity kind is taken, checked in the order user, device, application, group.
+            /// If an exception is thrown, it is logged and the remaining properties stay null.
             /// </summary>
             public cMsGraphPermissionIdentity( dynamic Result )
             {
@@ -79,6 +80,11 @@ namespace LORDALIX.MsGraph
                             {
                                 d = Result.application;
                                 IdentityType = eIdentityType.application;
+                            }
+                            else if (Result.TryGetValue("group", out JToken group))
+                            {
+                                d = Result.group;
+                                IdentityType = eIdentityType.group;
                             }
                         }
                     }

@@ -183,7 +183,7 @@ namespace LORDALIX.MsGraph
             try
             {   
                 string strRequest = constMsGraphTeamClone.Replace("{id}", ID);
-                cMsGraphResultBase Result = await Base.RequestAsync(strRequest, false, HTTP.eHttpMethod.POST, cloneTeamRequest);
+                cMsGraphResultBase Result = await Base.RequestAsync(strRequest, false, HTTP.eHttpMethod.post, cloneTeamRequest);
 
                 var cloneStatus = await GetOperationResult(Result.Result);
                 if (cloneStatus != null)
@@ -238,7 +238,7 @@ namespace LORDALIX.MsGraph
 
                     // Status is compared case-insensitively, so "Succeeded" and "succeeded" are
                     // treated alike.
-                    var status = result.Result.status;
+                    string status = result.Result.status;
                     if (status == null)
                     {
                         if (attempt == 5)
@@ -660,7 +660,7 @@ namespace LORDALIX.MsGraph
                 // The channel must carry both TeamID and ID, because both are part of the
                 // files-folder path.
                 string strRequest = constMsGraphTeamChannelRoot.Replace("{groupId}", Channel.TeamID).Replace("{id}", Channel.ID);
-                cMsGraphResultBase Result = await Base.RequestAsync(strRequest, false, HTTP.eHttpMethod.GET, null, true);
+                cMsGraphResultBase Result = await Base.RequestAsync(strRequest, false, HTTP.eHttpMethod.get, null, true);
                 if (Result != null)
                 {
                     cMsGraphResultChannelRoot RetVal = new cMsGraphResultChannelRoot(Channel, Result);
@@ -693,9 +693,8 @@ namespace LORDALIX.MsGraph
                 // endpoints take.
                 AddGroupMemberRequest Request = new AddGroupMemberRequest() { oDataId = user.ODataId };
 
-                cMsGraphResultBase Result = await Base.RequestAsync(strRequest, false, HTTP.eHttpMethod.POST, Request);
-                if (Result == null)
-                    return false;
+                cMsGraphResultBase Result = await Base.RequestAsync(strRequest, false, HTTP.eHttpMethod.post, Request);
+                return Result != null;
             }
             catch (Exception E)
             {
@@ -719,9 +718,8 @@ namespace LORDALIX.MsGraph
                 // endpoints, so removing an owner does not remove the membership.
                 strRequest = strRequest.Replace("{id}", group.ID).Replace("{memberId}", user.ID);
 
-                cMsGraphResultBase Result = await Base.RequestAsync(strRequest, false, HTTP.eHttpMethod.DELETE);
-                if (Result == null)
-                    return false;
+                cMsGraphResultBase Result = await Base.RequestAsync(strRequest, false, HTTP.eHttpMethod.delete);
+                return Result != null;
             }
             catch (Exception E)
             {
@@ -815,7 +813,7 @@ namespace LORDALIX.MsGraph
                 };
 
                 string strRequest = constMsGraphTeamFileObjectPermissionInvite.Replace("{driveId}", Item.DriveID).Replace("{id}", Item.ID);
-                cMsGraphResultBase Result = await Base.RequestAsync(strRequest, false, HTTP.eHttpMethod.POST, Request);
+                cMsGraphResultBase Result = await Base.RequestAsync(strRequest, false, HTTP.eHttpMethod.post, Request);
                 if (Result == null)
                     return null;
                 // Checked before reading value so that a response without that property ends in
@@ -918,7 +916,7 @@ namespace LORDALIX.MsGraph
                 string strRequest = constMsGraphTeamFileObjectPermissionDelete.Replace("{driveId}", Permission.Item.DriveID);
                 strRequest = strRequest.Replace("{itemId}", Permission.Item.ID);
                 strRequest = strRequest.Replace("{id}", Permission.ID);
-                cMsGraphResultBase Result = await Base.RequestAsync(strRequest, false, HTTP.eHttpMethod.DELETE);
+                cMsGraphResultBase Result = await Base.RequestAsync(strRequest, false, HTTP.eHttpMethod.delete);
                 if (Result != null)
                 {
                     return true;
@@ -964,7 +962,7 @@ namespace LORDALIX.MsGraph
                     grantees = Grantees
                 };
 
-                cMsGraphResultBase Result = await Base.RequestAsync(strRequest, true, HTTP.eHttpMethod.POST, RequestData);
+                cMsGraphResultBase Result = await Base.RequestAsync(strRequest, true, HTTP.eHttpMethod.post, RequestData);
                 if (Result != null)
                 {
                     cMsGraphResultPermission RetVal = new cMsGraphResultPermission(Permission.Item, Result);

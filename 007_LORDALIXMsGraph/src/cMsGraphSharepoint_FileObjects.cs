@@ -60,7 +60,7 @@ namespace LORDALIX.MsGraph
 
             // Folders is overwritten even when the request yields null, so a failed resolve also
             // drops an earlier result.
-            Folders = await SP.RequestFileObjectSubitems(DriveID, ID, bOnlyFolders: true, Drive: Drive);
+            Folders = await SP.RequestFileObjectSubitems(DriveID, ID, Folders: true, Drive: Drive);
             RetVal = Folders != null;
 
             return RetVal;
@@ -71,7 +71,7 @@ namespace LORDALIX.MsGraph
         {
             bool RetVal = false;
 
-            Files = await SP.RequestFileObjectSubitems(DriveID, ID, bOnlyFolders: true, Drive: Drive);
+            Files = await SP.RequestFileObjectSubitems(DriveID, ID, Folders: false, Drive: Drive);
             RetVal = Files != null;
 
             return RetVal;

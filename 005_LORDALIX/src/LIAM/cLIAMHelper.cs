@@ -9,12 +9,12 @@ using System.Xml;
 
 namespace LORDALIX.LIAM
     {
-    public class cLIAMHelper
+    public static class cLIAMHelper
         {
 
         #region AddToXML
 
-        public static void AddXmlElement(XmlNode xNode, String Name, String Text)
+        public static void AddXmlElement(this XmlNode xNode, String Name, String Text)
             {
             XmlElement cT = xNode.OwnerDocument.CreateElement(Name);
             xNode.AppendChild(cT);
@@ -29,7 +29,7 @@ namespace LORDALIX.LIAM
 
         #region GetStringFromObject
 
-        public static String getStringFromObject(Object o, string Default = "")
+        public static String getStringFromObject(this Object o, string Default = "")
             {
             try
                 {
@@ -46,7 +46,7 @@ namespace LORDALIX.LIAM
         #endregion
         #region getIntFromObject(Object o, int Default = 0)
 
-        public static int getIntFromObject(Object o, int Default = 0)
+        public static int getIntFromObject(this Object o, int Default = 0)
             {
             try
                 {
@@ -73,7 +73,7 @@ namespace LORDALIX.LIAM
         #endregion
         #region getGuidFromObject(Object o)
 
-        public static System.Guid getGuidFromObject(Object o)
+        public static System.Guid getGuidFromObject(this Object o)
             {
             try
                 {

@@ -294,14 +294,14 @@ namespace LiamTestTeams
                     this.Cursor = Cursors.WaitCursor;
                     treeViewTeams.Enabled = false;
                     await tn.RemovePermissionDirect();
-                    string LastMessage = tn.getLastError();
+                    string LastDirectMessage = tn.getLastError();
 
                     await Task.Delay(100);
                     // The selected node is the permission entry being removed, so its parent is
                     // reloaded to show the list without it.
                     await UpdateNode(treeViewTeams.SelectedNode.Parent, true);
-                    if (!string.IsNullOrEmpty(LastMessage))
-                        ShowErrorMessage(LastMessage);
+                    if (!string.IsNullOrEmpty(LastDirectMessage))
+                        ShowErrorMessage(LastDirectMessage);
                     return;
                 }
 

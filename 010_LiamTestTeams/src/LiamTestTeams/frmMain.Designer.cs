@@ -42,6 +42,7 @@ namespace LiamTestTeams
             //
             this.textBoxTenant.Location = new System.Drawing.Point(95, 12);
             this.textBoxTenant.Name = "textBoxTenant";
+            this.textBoxTenant.TabIndex = 0;
             this.textBoxTenant.Size = new System.Drawing.Size(260, 20);
             //
             // labelClientAppID
@@ -55,6 +56,7 @@ namespace LiamTestTeams
             //
             this.textBoxClientAppID.Location = new System.Drawing.Point(95, 38);
             this.textBoxClientAppID.Name = "textBoxClientAppID";
+            this.textBoxClientAppID.TabIndex = 1;
             this.textBoxClientAppID.Size = new System.Drawing.Size(260, 20);
             //
             // labelClientSecret
@@ -68,6 +70,7 @@ namespace LiamTestTeams
             //
             this.textBoxClientSecret.Location = new System.Drawing.Point(95, 64);
             this.textBoxClientSecret.Name = "textBoxClientSecret";
+            this.textBoxClientSecret.TabIndex = 2;
             this.textBoxClientSecret.Size = new System.Drawing.Size(260, 20);
             this.textBoxClientSecret.UseSystemPasswordChar = true;
             //
@@ -75,6 +78,7 @@ namespace LiamTestTeams
             //
             this.buttonLogon.Location = new System.Drawing.Point(370, 62);
             this.buttonLogon.Name = "buttonLogon";
+            this.buttonLogon.TabIndex = 3;
             this.buttonLogon.Size = new System.Drawing.Size(90, 23);
             this.buttonLogon.Text = "Logon";
             this.buttonLogon.Click += new System.EventHandler(this.buttonLogon_Click);
@@ -88,6 +92,7 @@ namespace LiamTestTeams
             this.tabControlMain.Controls.Add(this.tabPageLiam);
             this.tabControlMain.Location = new System.Drawing.Point(12, 96);
             this.tabControlMain.Name = "tabControlMain";
+            this.tabControlMain.TabIndex = 4;
             this.tabControlMain.SelectedIndex = 0;
             this.tabControlMain.Size = new System.Drawing.Size(576, 325);
             //

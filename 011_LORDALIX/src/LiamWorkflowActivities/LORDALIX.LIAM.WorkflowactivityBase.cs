@@ -233,11 +233,11 @@ namespace LiamWorkflowActivities
             {
                 case eLiamProviderTypes.MsTeams:
                     return new cLiamProviderMsTeams(LiamConfiguration, ProviderData);
-                case eLiamProviderTypes.LocalFolder:
+                case eLiamProviderTypes.Ntfs:
                     return new cLiamProviderNtfs(LiamConfiguration, ProviderData);
                 case eLiamProviderTypes.ActiveDirectory:
                     return new cLiamProviderAD(LiamConfiguration, ProviderData);
-                case eLiamProviderTypes.ExchangeOnline:
+                case eLiamProviderTypes.Exchange:
                     return new cLiamProviderExchange(LiamConfiguration, ProviderData);
                 // A provider type with no case here yields null, and createProvider passes that
                 // null straight back to its caller.
@@ -396,11 +396,11 @@ namespace LiamWorkflowActivities
                                 Scope = eLiamAccessRoleScopes.Global;
                                 break;
                             case 100:
-                                AccessRole = eLiamAccessRoles.ADOwner;
+                                AccessRole = eLiamAccessRoles.ADMember;
                                 Scope = eLiamAccessRoleScopes.DomainLocal;
                                 break;
                             case 110:
-                                AccessRole = eLiamAccessRoles.ADMember;
+                                AccessRole = eLiamAccessRoles.ADOwner;
                                 Scope = eLiamAccessRoleScopes.DomainLocal;
                                 break;
                             case 200:
@@ -420,7 +420,7 @@ namespace LiamWorkflowActivities
                                 Scope = eLiamAccessRoleScopes.Universal;
                                 break;
                             case 270:
-                                AccessRole = eLiamAccessRoles.ExchangeSMBSendOnBehalf;
+                                AccessRole = eLiamAccessRoles.ExchangeSMBOwner;
                                 Scope = eLiamAccessRoleScopes.Universal;
                                 break;
                             default:

@@ -6,7 +6,7 @@ using System.Json;
 using System.Reflection;
 using LORDALIX.Logging;
 using ZalmeNo;
-using LiamAD.ADServiceGroupCreator;
+using static LiamAD.ADServiceGroupCreator;
 using LiamWorkflowActivities;
 using Matrix42.Contracts.Platform.Data;
 using Matrix42.Workflows.Contracts;
@@ -82,14 +82,14 @@ namespace LORDALIX.LIAM.Activities
                     // 2, 4 or 8 throws instead of falling back.
                     int scopeBit = (this.GroupScope.Expression != null) ? this.GroupScope.Get(context) : 8;
                     eLiamAccessRoleScopes scope = scopeBit == 2 ? eLiamAccessRoleScopes.Global :
-                                                 scopeBit == 4 ? eLiamAccessRoleScopes.Local :
+                                                 scopeBit == 4 ? eLiamAccessRoleScopes.DomainLocal :
                                                  scopeBit == 8 ? eLiamAccessRoleScopes.Universal :
                                                  throw new ArgumentOutOfRangeException("scopeBit", $"Ungültiger Gruppenbereich: {scopeBit}");
                     // An unbound GroupType defaults to 1, so the group is created as a
                     // distribution group, not a security group, unless 0 is passed.
                     int typeBit = (this.GroupType.Expression != null) ? this.GroupType.Get(context) : 1;
-                    ADGroupType type = typeBit == 1 ? ADGroupType.DistributionGroup :
-                                      typeBit == 0 ? ADGroupType.SecurityGroup :
+                    ADGroupType type = typeBit == 1 ? ADGroupType.Distribution :
+                                      typeBit == 0 ? ADGroupType.Security :
                                       throw new ArgumentOutOfRangeException("typeBit", $"Ungültiger Gruppentyp: {typeBit}");
                     // Unbound owner or member lists are passed on as null rather than as empty
                     // sequences.

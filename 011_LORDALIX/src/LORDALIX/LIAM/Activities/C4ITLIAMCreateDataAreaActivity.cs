@@ -1,6 +1,5 @@
 using LORDALIX.Logging;
 using LORDALIX.LIAM;
-using LORDALIX.LIAM.Base;
 using ZalmeNo;
 using LiamWorkflowActivities;
 using Matrix42.Contracts.Platform;

@@ -1,5 +1,4 @@
 using LORDALIX.Logging;
-using LiamExchange;
 using LiamWorkflowActivities;
 using Matrix42.Contracts.Platform.Data;
 using Matrix42.Workflows.Contracts;

@@ -1,9 +1,6 @@
 using System;
 using Matrix42.Contracts.Platform.Data;
-using Matrix42.Contracts.Platform.Security;
 using System.Data;
-using Matrix42.Contracts.Platform.Platform;
-using Matrix42.Contracts.Platform.Crypto;
 using System.Collections.Generic;
 using System.Json;
 using System.Reflection;
@@ -12,7 +9,6 @@ using System.Linq;
 using Matrix42.Contracts.Platform.General;
 using System.ComponentModel;
 using System.Activities;
-using LORDALIX.BaseClasses;
 using LORDALIX.Logging;
 using Matrix42.Workflows.Contracts;
 using LiamWorkflowActivities;
