@@ -18,7 +18,13 @@ mkdir -p stubs/mpr/bin && gcc -shared -fPIC -O2 -o stubs/mpr/bin/libmpr.so stubs
 dotnet build Liam.sln -nologo -v q
 
 # stubs/samba: the Samba AD DC (test domain of stubs/samba/settings.sh) the directory tests use.
-trap stubs/samba/stop.sh EXIT
+# The Windows Forms tests need a display: Xvfb when there is none.
+xvfb=""
+if [ -z "${DISPLAY:-}" ]; then
+  Xvfb :97 -screen 0 1024x768x24 -nolisten tcp >/dev/null 2>&1 & xvfb=$!
+  export DISPLAY=:97
+fi
+trap 'stubs/samba/stop.sh; [ -z "$xvfb" ] || kill "$xvfb"' EXIT
 stubs/samba/start.sh
 stubs/System.Management.Automation/prepare-schema.sh
 . stubs/samba/settings.sh

@@ -245,17 +245,11 @@ namespace LiamTestTeams
 
                 // Only surrounding whitespace is removed. An empty address is passed on unchecked.
                 string User = dlgInput.textBoxEmail.Text.Trim();
-                eLiamAccessRoles Role;
-                // The role comes from the list position, not from the item, so
-                // ValidPermissionRoles must list Owner, Member, Read in that order. No selection
-                // (-1) cancels silently.
-                switch (dlgInput.comboBoxRole.SelectedIndex) {
-                    case 0: Role = eLiamAccessRoles.Owner; break;
-                    case 1: Role = eLiamAccessRoles.Write; break;
-                    case 2: Role = eLiamAccessRoles.Read; break;
-                    default:
-                        return;
-                }
+                // The role is the selected item of ValidPermissionRoles. No selection (-1) cancels
+                // silently.
+                if (dlgInput.comboBoxRole.SelectedIndex < 0)
+                    return;
+                eLiamAccessRoles Role = (eLiamAccessRoles)dlgInput.comboBoxRole.SelectedItem;
 
                 this.Cursor = Cursors.WaitCursor;
                 treeViewTeams.Enabled = false;
@@ -322,15 +316,11 @@ namespace LiamTestTeams
                     return;
 
                 string User = dlgInput.textBoxEmail.Text.Trim();
-                eLiamAccessRoles Role;
-                // Only Owner and Member can be removed by value. A third entry or no selection
-                // cancels without a message.
-                switch (dlgInput.comboBoxRole.SelectedIndex) {
-                    case 0: Role = eLiamAccessRoles.Owner; break;
-                    case 1: Role = eLiamAccessRoles.Write; break;
-                    default:
-                        return;
-                }
+                // Only the first two roles of the list can be removed by value. A third entry or no
+                // selection cancels without a message.
+                if (dlgInput.comboBoxRole.SelectedIndex < 0 || dlgInput.comboBoxRole.SelectedIndex > 1)
+                    return;
+                eLiamAccessRoles Role = (eLiamAccessRoles)dlgInput.comboBoxRole.SelectedItem;
                 this.Cursor = Cursors.WaitCursor;
                 treeViewTeams.Enabled = false;
                 await tn.RemovePermissionByValue(Role, User);
