@@ -54,11 +54,12 @@ namespace LiamTestTeams
             this.Cursor = Cursors.WaitCursor;
             try
             {
-                if (await LogonAsync(ctrlTabMsTeams, new TreeNodeMsTeamsRoot(GetProviderData())))
+                cLiamProviderData Data = GetProviderData();
+                if (await LogonAsync(ctrlTabMsTeams, new TreeNodeMsTeamsRoot(Data)))
                 {
-                    Config.Tenant = textBoxTenant.Text.Trim();
-                    Config.ClientAppID = textBoxClientAppID.Text.Trim();
-                    Config.ClientSecret = textBoxClientSecret.Text.Trim();
+                    Config.Tenant = Data.Domain;
+                    Config.ClientAppID = Data.Credential.Identification;
+                    Config.ClientSecret = Data.Credential.Secret;
                     Config.Save();
                 }
                 await LogonAsync(ctrlTabLiamProvider, new TreeNodeLiamRoot(GetProviderData()));
