@@ -127,10 +127,10 @@ namespace LiamTestTeams
                                 tr.ForeColor = Color.Black;
                             else
                                 tr.ForeColor = Color.Gray;
-                            treeViewTeams.SelectedNode.Nodes.Add(tr);
+                            Node.Nodes.Add(tr);
                         }
-                        treeViewTeams.SelectedNode.Expand();
-                        treeViewTeams.SelectedNode.ForeColor = Color.Black;
+                        Node.Expand();
+                        Node.ForeColor = Color.Black;
                     }
                     catch (Exception E) {
                         cLogManager.LogException(E);

@@ -55,7 +55,7 @@ namespace Liam.Tests.TestTeams
 		static string ErrorBox(ctrlTabLiam Tab) => Field<TextBox>(Tab, "textBoxErrorMessage").Text;
 
 		[Fact]
-		public void MainWindow_LogonFillsTreeOrShowsError_SavesSettings_ExportsJson()
+		public void MainWindow_LogonFillsTreeOrShowsError_SavesSettings_ExportsJson_ReloadsANode()
 		{
 			string Export = Path.Combine(Path.GetTempPath(), "LiamTestTeams", "Finance.json");
 			File.Delete(Export);
@@ -78,6 +78,17 @@ namespace Liam.Tests.TestTeams
 				for (int i = 0; i < 300 && !Tree.Enabled; i++) await Task.Delay(100);
 				Assert.Contains("Display name: Finance", Field<TextBox>(Form.ctrlTabMsTeams, "textBoxDetails").Text);
 				Field<ToolStripMenuItem>(Form.ctrlTabMsTeams, "toolStripMenuItemGetJson").PerformClick();
+
+				// A reload of a node that is not the selected one (as the remove-permission handler
+				// reloads the parent) puts the children under that node. One window a test process:
+				// Mono's Windows Forms serves awaits on the first UI thread only.
+				TreeNode Finance = Tree.SelectedNode, Projects = Tree.Nodes.Cast<TreeNode>().Single(n => n.Text == "Projects");
+				string[] FinanceChildren = Finance.Nodes.Cast<TreeNode>().Select(n => n.Text).ToArray();
+				var UpdateNode = typeof(ctrlTabLiam).GetMethod("UpdateNode", BindingFlags.NonPublic | BindingFlags.Instance);
+				await (Task)UpdateNode.Invoke(Form.ctrlTabMsTeams, new object[] { Projects, true });
+				Assert.Same(Finance, Tree.SelectedNode);
+				Assert.Equal(new[] { "Board", "Design", "General" }, Projects.Nodes.Cast<TreeNode>().Select(n => n.Text).OrderBy(t => t));
+				Assert.Equal(FinanceChildren, Finance.Nodes.Cast<TreeNode>().Select(n => n.Text));
 			});
 
 			Assert.Contains("\"displayName\": \"Finance\"", File.ReadAllText(Export));
