@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using LORDALIX.LIAM;
+using LORDALIX.Matrix42.ServerInfo;
 using Newtonsoft.Json;
 
 namespace LiamWorkflowDiagnostics
@@ -14,6 +15,9 @@ namespace LiamWorkflowDiagnostics
         public MainWindow()
         {
             InitializeComponent();
+            // The plug-ins check the product licence; no licence string is loaded, so it stays refused.
+            if (cLORDALIXLicenseM42ESM.Instance == null)
+                new cLORDALIXLicenseM42ESM(new Guid("28757DE2-690F-4D3B-9AB7-4AB7FB630901"));
         }
 
         private async void LogonButton_Click(object sender, RoutedEventArgs e)
