@@ -115,7 +115,7 @@ namespace LORDALIX.LIAM
                 {
                     cLiamUserInfo memberEntry = new cLiamUserInfo()
                     {
-                        DisplayName = member.Properties["DisplayName"]?.Value?.ToString(),
+                        DisplayName = member.Properties["Name"]?.Value?.ToString(),
                         UserPrincipalName = member.Properties["UserPrincipalName"]?.Value?.ToString(),
                         EMail = member.Properties["PrimarySmtpAddress"]?.Value?.ToString(),
                         SID = member.Properties["Sid"]?.Value?.ToString()

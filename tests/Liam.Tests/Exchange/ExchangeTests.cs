@@ -115,7 +115,9 @@ namespace Liam.Tests.Exchange
 			Assert.Equal($"602|{Name}@liam.test", Area.UID);
 			Assert.Equal(Created.Item1.ToString(), Area.TechnicalName);
 			Assert.Equal(Groups.Select(g => g.Item2), new[] { Area.MemberGroupSid, Area.OwnerGroupIdentifier });
-			Assert.Equal(Groups[0].Item2, Assert.Single(await Area.GetOwnersAsync()).SID);
+			var Owner = Assert.Single(await Area.GetOwnersAsync());
+			Assert.Equal(Groups[0].Item2, Owner.SID);
+			Assert.Equal(Groups[0].Item3, Owner.DisplayName);
 
 			Assert.False((await Area.GrantPermissionAsync(Bob, eLiamAccessRoles.Write)).Valid);
 			Assert.True((await Area.GrantPermissionAsync(Bob, eLiamAccessRoles.Owner)).Valid);
