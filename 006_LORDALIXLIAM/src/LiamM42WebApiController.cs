@@ -367,34 +367,43 @@ where ";
                 Provider = Provider
             };
 
-            ProviderCacheByID[ID] = RetVal;
-            ProviderCacheByObjectID[ObjectID] = RetVal;
+            lock (ProviderCacheByID)
+            {
+                ProviderCacheByID[ID] = RetVal;
+                ProviderCacheByObjectID[ObjectID] = RetVal;
+            }
 
             return RetVal;
         }
 
         private static ProviderCacheEntry GetCacheByID(Guid ID)
         {
-            if (!ProviderCacheByID.TryGetValue(ID, out ProviderCacheEntry Value)) return null;
-            if (Value.ValidUntil<DateTime.UtcNow)
+            lock (ProviderCacheByID)
             {
-                ProviderCacheByID.Remove(ID);
-                ProviderCacheByObjectID.Remove(Value.ObjectID);
-                return null;
+                if (!ProviderCacheByID.TryGetValue(ID, out ProviderCacheEntry Value)) return null;
+                if (Value.ValidUntil<DateTime.UtcNow)
+                {
+                    ProviderCacheByID.Remove(ID);
+                    ProviderCacheByObjectID.Remove(Value.ObjectID);
+                    return null;
+                }
+                return Value;
             }
-            return Value;
         }
 
         private static ProviderCacheEntry GetCacheByObjectID(Guid ObjectID)
         {
-            if (!ProviderCacheByObjectID.TryGetValue(ObjectID, out ProviderCacheEntry Value)) return null;
-            if (Value.ValidUntil<DateTime.UtcNow)
+            lock (ProviderCacheByID)
             {
-                ProviderCacheByID.Remove(Value.ID);
-                ProviderCacheByObjectID.Remove(ObjectID);
-                return null;
+                if (!ProviderCacheByObjectID.TryGetValue(ObjectID, out ProviderCacheEntry Value)) return null;
+                if (Value.ValidUntil<DateTime.UtcNow)
+                {
+                    ProviderCacheByID.Remove(Value.ID);
+                    ProviderCacheByObjectID.Remove(ObjectID);
+                    return null;
+                }
+                return Value;
             }
-            return Value;
         }
 
         [Route("getVersionInfo")]
@@ -1541,7 +1550,7 @@ where ";
         }
 
         [Route("grantPermissionByEMail_Debug")]
-        [HttpGet]
+        [HttpPost]
         public async Task<cLiamPermissionResult> grantPermissionByEMail_Debug(string UID, string EMail, int AccessType)
         {
             return await grantPermissionByEMail(UID, EMail, AccessType);
@@ -1730,8 +1739,8 @@ where ";
         }
 
         [Route("encryptPassword")]
-        [HttpGet]
-        public string encryptPassword(string Password)
+        [HttpPost]
+        public string encryptPassword([FromBody] string Password)
         {
             MethodBase CM = MethodBase.GetCurrentMethod();
             cLogManager.LogMethodBegin(CM);

@@ -3,7 +3,7 @@
 // maps the attribute routes into an in-memory HttpServer, sends the one request given on the
 // command line and prints its status and body.
 // Usage: WebApiHost VERB ROUTE [JSON-BODY]
-//   e.g. WebApiHost GET "api/LORDALIXLiamWebApi/encryptPassword?Password=secret"
+//   e.g. WebApiHost POST api/LORDALIXLiamWebApi/encryptPassword '"secret"'
 using System;
 using System.IO;
 using System.Net.Http;

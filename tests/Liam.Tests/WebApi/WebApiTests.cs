@@ -45,9 +45,17 @@ namespace Liam.Tests.WebApi
 		[Fact]
 		public void EncryptPassword_GivesTextThePlatformDecrypts()
 		{
-			string encrypted = JToken.Parse(Body(Send("GET", "encryptPassword?Password=S3cret%3B"))).ToString();
+			string encrypted = JToken.Parse(Body(Send("POST", "encryptPassword", "\"S3cret;\""))).ToString();
 			Assert.True(CryptoManager.Instance.TryDecryptDBText(encrypted, out string password));
 			Assert.Equal("S3cret;", password);
+		}
+
+		[Theory]
+		[InlineData("encryptPassword?Password=S3cret%3B")]
+		[InlineData("grantPermissionByEMail_Debug?UID=x&EMail=alice%40liam.test&AccessType=1")]
+		public void SecretAndGrantingRoutes_RefuseGet(string route)
+		{
+			Assert.Equal(HttpStatusCode.MethodNotAllowed, Send("GET", route).StatusCode);
 		}
 
 		[Fact]
