@@ -251,7 +251,7 @@ namespace LiamWorkflowActivities
         /// both dictionaries point at the same entry. An existing entry for either key is
         /// overwritten, not duplicated. Each entry lives 15 minutes from insertion; for example, an
         /// entry added at 10:00:00 UTC is treated as valid until 10:15:00 UTC. These dictionaries
-        /// are static and not locked, so they are shared by every activity instance in the app
+        /// are static and locked together, as they are shared by every activity instance in the app
         /// domain.
         /// </summary>
         internal static ProviderCacheEntry AddCache(Guid ID, Guid ObjectID, cLiamProviderBase Provider)
@@ -264,38 +264,47 @@ namespace LiamWorkflowActivities
                 Provider = Provider
             };
 
-            if (ProviderCacheByID.ContainsKey(ID)) ProviderCacheByID[ID] = Entry; else ProviderCacheByID.Add(ID, Entry);
-            if (ProviderCacheByObjectID.ContainsKey(ObjectID)) ProviderCacheByObjectID[ObjectID] = Entry; else ProviderCacheByObjectID.Add(ObjectID, Entry);
+            lock (ProviderCacheByID)
+            {
+                if (ProviderCacheByID.ContainsKey(ID)) ProviderCacheByID[ID] = Entry; else ProviderCacheByID.Add(ID, Entry);
+                if (ProviderCacheByObjectID.ContainsKey(ObjectID)) ProviderCacheByObjectID[ObjectID] = Entry; else ProviderCacheByObjectID.Add(ObjectID, Entry);
+            }
 
             return Entry;
         }
 
         private static ProviderCacheEntry GetCacheByID(Guid ID)
         {
-            if (!ProviderCacheByID.TryGetValue(ID, out ProviderCacheEntry Entry)) return null;
-            // An expired entry is removed from both dictionaries, using the ID it stores for the
-            // other key. This keeps the two maps in step, so a stale entry cannot still be found
-            // through the other key.
-            if (Entry.ValidUntil < DateTime.UtcNow)
+            lock (ProviderCacheByID)
             {
-                ProviderCacheByID.Remove(ID);
-                ProviderCacheByObjectID.Remove(Entry.ObjectID);
-                return null;
+                if (!ProviderCacheByID.TryGetValue(ID, out ProviderCacheEntry Entry)) return null;
+                // An expired entry is removed from both dictionaries, using the ID it stores for the
+                // other key. This keeps the two maps in step, so a stale entry cannot still be found
+                // through the other key.
+                if (Entry.ValidUntil < DateTime.UtcNow)
+                {
+                    ProviderCacheByID.Remove(ID);
+                    ProviderCacheByObjectID.Remove(Entry.ObjectID);
+                    return null;
+                }
+                return Entry;
             }
-            return Entry;
         }
 
         private static ProviderCacheEntry GetCacheByObjectID(Guid ObjectID)
         {
-            if (!ProviderCacheByObjectID.TryGetValue(ObjectID, out ProviderCacheEntry Entry)) return null;
-            // This mirrors GetCacheByID: on expiry both keys of the entry are dropped together.
-            if (Entry.ValidUntil < DateTime.UtcNow)
+            lock (ProviderCacheByID)
             {
-                ProviderCacheByID.Remove(Entry.ID);
-                ProviderCacheByObjectID.Remove(ObjectID);
-                return null;
+                if (!ProviderCacheByObjectID.TryGetValue(ObjectID, out ProviderCacheEntry Entry)) return null;
+                // This mirrors GetCacheByID: on expiry both keys of the entry are dropped together.
+                if (Entry.ValidUntil < DateTime.UtcNow)
+                {
+                    ProviderCacheByID.Remove(Entry.ID);
+                    ProviderCacheByObjectID.Remove(ObjectID);
+                    return null;
+                }
+                return Entry;
             }
-            return Entry;
         }
 
         /// <summary>
