@@ -124,7 +124,7 @@ namespace LORDALIX.LIAM {
           NC.NamingTemplate = NC.NamingTemplate.Replace("{{" + FindTag + "}}", Tag.Value);
           NC.Wildcard = NC.Wildcard.Replace("{{" + FindTag + "}}", Tag.Value);
         }
-        GroupFilter = GroupFilter.Replace("{{" + FindTag + "}}", Tag.Value);
+        GroupFilter = GroupFilter.Replace("{{" + Tag.Key + "}}", Tag.Value);
       }
     }
   }

@@ -22,10 +22,11 @@ namespace Liam.Tests.Foundation
 		[Fact]
 		public void ReplaceCustomTags_FillsTagsAndScopeTagOnlyForMatchingScope()
 		{
-			var data = new cLiamProviderData { GroupFilter = "(cn={{PREFIX}}*)" };
+			var data = new cLiamProviderData { GroupFilter = "(cn={{PREFIX}}_{{Filesystem_GroupDomainLocalTag}}*)" };
 			data.NamingConventions.Add(Convention(eLiamAccessRoleScopes.Global));
 			data.NamingConventions.Add(Convention(eLiamAccessRoleScopes.DomainLocal));
 			data.NamingConventions.Add(Convention(eLiamAccessRoleScopes.Universal));
+			data.NamingConventions.Add(Convention(eLiamAccessRoleScopes.DomainLocal));
 			data.CustomTags["PREFIX"] = "ACME";
 			data.CustomTags["Filesystem_GroupGlobalTag"] = "G";
 			data.CustomTags["Filesystem_GroupDomainLocalTag"] = "DL";
@@ -37,7 +38,7 @@ namespace Liam.Tests.Foundation
 			Assert.Equal("ACME_{{SCOPETAG}}_RW", data.NamingConventions[2].NamingTemplate);
 			Assert.Equal("ACME area", data.NamingConventions[0].DescriptionTemplate);
 			Assert.Equal("ACME_*", data.NamingConventions[1].Wildcard);
-			Assert.Equal("(cn=ACME*)", data.GroupFilter);
+			Assert.Equal("(cn=ACME_DL*)", data.GroupFilter);
 		}
 
 		[Fact]
