@@ -311,12 +311,14 @@ namespace LiamAD
 
         private bool GroupExists(string name)
         {
-            // Lists only the direct children of the base entry and compares sAMAccountName without
-            // regard to case, so groups in sub-containers are not seen.
-            return _adBase.directoryEntry.Children.Cast<DirectoryEntry>()
-                .Any(c => string.Equals(
-                    c.Properties["sAMAccountName"]?.Value?.ToString(),
-                    name, StringComparison.OrdinalIgnoreCase));
+            // Searches the whole domain, as account names must be unique there; LDAP compares
+            // sAMAccountName without regard to case.
+            using (var root = new DirectoryEntry("LDAP://" + _provider.Domain, _user, _password, AuthenticationTypes.Secure))
+            using (var searcher = new DirectorySearcher(root))
+            {
+                searcher.Filter = $"(sAMAccountName={EscapeLdapFilterValue(name)})";
+                return searcher.FindOne() != null;
+            }
         }
 
         private void WaitReplication(string groupName, TimeSpan timeout)

@@ -76,9 +76,9 @@ namespace Liam.Tests.ActiveDirectory
 			Assert.Empty(await Area.getChildrenAsync(1));
 		}
 
-		static cLiamProviderData ServiceData()
+		static cLiamProviderData ServiceData(string GroupPath = null)
 		{
-			var Data = AdProviderTests.Data(Users);
+			var Data = AdProviderTests.Data(GroupPath ?? Users);
 			foreach (var Role in new[] { eLiamAccessRoles.ADOwner, eLiamAccessRoles.ADMember })
 				Data.NamingConventions.Add(new cLiamNamingConvention { AccessRole = Role, NamingTemplate = "{{ADGroupPrefix}}{{NAME}}{{_LOOP}}{{GROUPTYPEPOSTFIX}}" });
 			Data.CustomTags["ADGroupPrefix"] = "SVC_";
@@ -123,6 +123,9 @@ namespace Liam.Tests.ActiveDirectory
 			Assert.Equal(new[] { $"SVC_{Name}_1_O", $"SVC_{Name}_1_M" }, Second.Select(t => t.Item3));
 			Assert.Equal("-2147483640", Entry(Second[0].Item4).Properties["groupType"].Value);
 			Assert.Equal("8", Entry(Second[1].Item4).Properties["groupType"].Value);
+			// Account names are unique in the whole domain, so names taken in CN=Users are taken for another container too.
+			var Elsewhere = (await LoggedOn(ServiceData(TestDomain.GroupPath))).CreateServiceGroups(Name);
+			Assert.Equal(new[] { $"SVC_{Name}_2_O", $"SVC_{Name}_2_M" }, Elsewhere.Select(t => t.Item3));
 			Provider.NamingConventions.ForEach(nc => nc.NamingTemplate = nc.NamingTemplate.Replace("{{_LOOP}}", ""));
 			Assert.Throws<InvalidOperationException>(() => Provider.CreateServiceGroups(Name));
 		}
