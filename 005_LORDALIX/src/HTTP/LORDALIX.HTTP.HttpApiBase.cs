@@ -280,7 +280,7 @@ namespace LORDALIX.HTTP
 			{
 				if (!loginSemaphores.TryGetValue(LogonInfo.Tenant, out loginSemaphore))
 				{
-					loginSemaphore = new SemaphoreSlim(MaxConcurrentRequests, MaxConcurrentRequests);
+					loginSemaphore = new SemaphoreSlim(1, 1);
 					loginSemaphores.Add(LogonInfo.Tenant, loginSemaphore);
 				}
 			}
