@@ -335,6 +335,13 @@ namespace LORDALIX.HTTP
 
 				ResetError();
 
+				// A token renewal clears IsOnline while it runs, so wait until it ends.
+				if (!IsOnline && loginSemaphore != null)
+				{
+					await loginSemaphore.WaitAsync();
+					loginSemaphore.Release();
+				}
+
 				// Requests need a prior successful logon. Without one this returns null, and the
 				// error fields stay empty because ResetError has just cleared them.
 				if (!IsOnline) return null;

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
@@ -42,6 +43,17 @@ namespace Liam.Tests.MsGraph
 			Assert.Equal(HttpStatusCode.Unauthorized, Wrong.LastHttpErrorCode);
 			Assert.Null(Wrong.Me);
 			Assert.Null(await new cMsGraphSharepoint(Wrong).RequestTeamsListAsync());
+		}
+
+		[Fact]
+		public async Task RequestsDuringTokenRenewal_WaitForTheNewToken()
+		{
+			var SP = await Logon();
+			// the token's renewal time has come: the first request renews it, the second one arrives meanwhile
+			typeof(cMsGraphBase).GetProperty("TokenExpiresIn").SetValue(SP.Base, DateTime.UtcNow);
+			var Groups = await Task.WhenAll(SP.RequestGroupInfoAsync(Projects), SP.RequestGroupInfoAsync(Finance));
+			Assert.Equal(new[] { "Projects", "Finance" }, Groups.Select(g => g?.DisplayName));
+			Assert.True(SP.IsOnline);
 		}
 
 		[Fact]
