@@ -395,7 +395,7 @@ namespace LORDALIX.Security
             for (int n = 0; n < arr.Length; n += 64)
                 {
                 int blocksize = 64;
-                if (n + blocksize > arr.Length) blocksize = (arr.Length - n - 1);
+                if (n + blocksize > arr.Length) blocksize = (arr.Length - n);
                 byte[] arrPart = new byte[blocksize];
                 Array.Copy(arr, n, arrPart, 0, blocksize);
 
