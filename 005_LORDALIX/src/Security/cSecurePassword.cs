@@ -337,8 +337,8 @@ namespace LORDALIX.Security
 
         private static void GetSalt(byte[] Salt)
             {
-            var rng = System.Security.Cryptography.RandomNumberGenerator.Create();
-            rng.GetBytes(Salt);
+            using (var rng = System.Security.Cryptography.RandomNumberGenerator.Create())
+                rng.GetBytes(Salt);
             }
 
 
