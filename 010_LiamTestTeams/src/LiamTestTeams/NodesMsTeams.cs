@@ -86,7 +86,7 @@ namespace LiamTestTeams
 		public override int ImageIndex() { return 0; }
 
 		public override object GetJsonObject()
-		{ return Group.Result; }
+		{ return Group?.Result; }
 
 		/// <summary>
 		/// Returns the last error message from the Graph connection, or an empty string when any

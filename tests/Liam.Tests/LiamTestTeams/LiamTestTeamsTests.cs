@@ -100,7 +100,7 @@ namespace Liam.Tests.TestTeams
 		}
 
 		[Fact]
-		public async Task MsTeamsNodes_BrowseToPermissions_AddAndRemoveOne()
+		public async Task MsTeamsNodes_BrowseToPermissions_AddAndRemoveOne_RefreshAGoneTeam()
 		{
 			var Root = new TreeNodeMsTeamsRoot(new cLiamProviderData
 			{
@@ -128,6 +128,11 @@ namespace Liam.Tests.TestTeams
 			// An empty address is passed on as it is; the refusal comes from Graph.
 			Assert.False(await Permissions.AddPermission(eLiamAccessRoles.Read, ""));
 			Assert.NotEqual("", Permissions.getLastError());
+
+			// A refresh of a team that is gone from the tenant fails; its JSON view is then empty.
+			((TreeNodeMsTeamsGroup)Projects).ID = "11111111-aaaa-4aaa-8aaa-0000000000ff";
+			Assert.Null(await Projects.ResolveAsync(true));
+			Assert.Equal("null", Projects.GetJson());
 		}
 	}
 }
