@@ -395,9 +395,7 @@ namespace LiamTestTeams
 			{
 				foreach (var Role in Permission.Roles)
 				{
-					// Separators are never added between roles, so several roles run together in
-					// the text.
-					if (RolesText != "") RolesText = RolesText ?? "";
+					if (RolesText != "") RolesText += ", ";
 					RolesText += Role.ToString();
 				}
 			}
