@@ -7,7 +7,9 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Liam.Tests.Common;
 using LiamTestTeams;
+using LORDALIX.Configuration;
 using LORDALIX.LIAM;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Liam.Tests.TestTeams
@@ -133,6 +135,27 @@ namespace Liam.Tests.TestTeams
 			((TreeNodeMsTeamsGroup)Projects).ID = "11111111-aaaa-4aaa-8aaa-0000000000ff";
 			Assert.Null(await Projects.ResolveAsync(true));
 			Assert.Equal("null", Projects.GetJson());
+		}
+
+		public enum eLevel { Low = 5, High = 10 }
+
+		public class cNamedConfig
+		{
+			[RegConfig("ServerName")] public string Server = "";
+			[RegConfig] public eLevel Level = eLevel.Low;
+		}
+
+		[Fact]
+		public void ConfigRegistryHelper_LoadsWhatSaveWrote_UnderTheRegistryName_EnumsByValue()
+		{
+			const string RegPath = @"Software\Liam.Tests\ConfigRegistryHelper";
+			Registry.CurrentUser.DeleteSubKeyTree(RegPath, false);
+			cConfigRegistryHelper.Save(RegPath, new cNamedConfig { Server = "graph.liam.test", Level = eLevel.High });
+
+			var Loaded = new cNamedConfig();
+			cConfigRegistryHelper.Load(RegPath, Loaded);
+			Assert.Equal("graph.liam.test", Loaded.Server);
+			Assert.Equal(eLevel.High, Loaded.Level);
 		}
 	}
 }

@@ -365,7 +365,7 @@ namespace LORDALIX.Configuration
                                                 var lStringList = value as List<string>;
                                                 if (lStringList != null)
                                                 {
-                                                    SaveToRegStringList(RegKeyMachine3, RegKeyUser3, prop.Name, lStringList.ToArray());
+                                                    SaveToRegStringList(RegKeyMachine3, RegKeyUser3, prop.RegName, lStringList.ToArray());
                                                 }
                                                 
                                                 break;
@@ -376,7 +376,7 @@ namespace LORDALIX.Configuration
                                                 if ( lIntList != null)
                                                 {
                                                     var strList = lIntList.Select((int i) => i.ToString())?.ToArray();
-                                                    SaveToRegStringList(RegKeyMachine3, RegKeyUser3, prop.Name, strList);
+                                                    SaveToRegStringList(RegKeyMachine3, RegKeyUser3, prop.RegName, strList);
                                                 }
                                                 break;
                                             }
@@ -386,7 +386,7 @@ namespace LORDALIX.Configuration
                                                 if (lList != null)
                                                 {
                                                     var strList = lList.Select((bool i) => i ? "1" : "0")?.ToArray();
-                                                    SaveToRegStringList(RegKeyMachine3, RegKeyUser3, prop.Name, strList);
+                                                    SaveToRegStringList(RegKeyMachine3, RegKeyUser3, prop.RegName, strList);
                                                 }
                                                 break;
                                             }
@@ -407,7 +407,7 @@ namespace LORDALIX.Configuration
                                                                 strList.Add(enumValue.ToString());
                                                         }
 
-                                                        SaveToRegStringList(RegKeyMachine3, RegKeyUser3, prop.Name, strList.ToArray());
+                                                        SaveToRegStringList(RegKeyMachine3, RegKeyUser3, prop.RegName, strList.ToArray());
                                                     }
                                                 }
                                                 catch { }
@@ -428,7 +428,7 @@ namespace LORDALIX.Configuration
                                                 var lString = (string)value;
                                                 if (lString == null)
                                                     lString = "";
-                                                SaveToRegString(RegKeyMachine3, RegKeyUser3, prop.Name, lString);
+                                                SaveToRegString(RegKeyMachine3, RegKeyUser3, prop.RegName, lString);
                                                 break;
                                             }
                                         case "Int32":
@@ -436,12 +436,12 @@ namespace LORDALIX.Configuration
                                                 // The casts assume the stored value has the declared
                                                 // type; a mismatch throws and the outer catch ends
                                                 // the whole save, skipping the remaining entries.
-                                                SaveToRegInt32(RegKeyMachine3, RegKeyUser3, prop.Name, (int)value);
+                                                SaveToRegInt32(RegKeyMachine3, RegKeyUser3, prop.RegName, (int)value);
                                                 break;
                                             }
                                         case "Boolean":
                                             {
-                                                SaveToRegBoolean(RegKeyMachine3, RegKeyUser3, prop.Name, (bool)value);
+                                                SaveToRegBoolean(RegKeyMachine3, RegKeyUser3, prop.RegName, (bool)value);
                                                 break;
                                             }
                                         case "enum":
@@ -457,7 +457,7 @@ namespace LORDALIX.Configuration
                                                         // Enums are saved by member name, which matches how
                                                         // they are read back.
                                                         string strValue = value.ToString();
-                                                        SaveToRegString(RegKeyMachine3, RegKeyUser3, prop.Name, strValue);
+                                                        SaveToRegString(RegKeyMachine3, RegKeyUser3, prop.RegName, strValue);
                                                     }
                                                 }
                                                 break;
@@ -947,8 +947,8 @@ namespace LORDALIX.Configuration
                                                     // read; other underlying types keep their value.
                                                     if ( lEnumType == "Int32" )
                                                     {
-                                                        // The int passed on is the member's position from
-                                                        // ReadFromStringEnum, not its numeric value.
+                                                        // The int passed on is the member's numeric value from
+                                                        // ReadFromStringEnum.
                                                         if (ReadFromRegEnum(RegKey3, prop.RegName, prop.GetValueType(), out var lInt32))
                                                             prop.SetValue(lInt32, true);
                                                     }
@@ -1015,10 +1015,8 @@ namespace LORDALIX.Configuration
             return false;
         }
         /// <summary>
-        /// Matches an enum member name case-insensitively and returns its position in
-        /// Enum.GetValues, not its numeric value. For enum { A = 5, B = 10 }, "b" gives 1. Callers
-        /// turn that position back with Enum.ToObject, so this only round-trips for enums numbered
-        /// 0, 1, 2 and so on.
+        /// Matches an enum member name case-insensitively and returns its numeric value. For
+        /// enum { A = 5, B = 10 }, "b" gives 10, which callers turn back with Enum.ToObject.
         /// </summary>
         public static bool ReadFromStringEnum(string strVal, Type objType, out int Value)
         {
@@ -1034,7 +1032,7 @@ namespace LORDALIX.Configuration
             {
                 if (enumValue.ToString().ToUpperInvariant() == strVal.ToUpperInvariant())
                 {
-                    Value = Index;
+                    Value = Convert.ToInt32(enumValue);
                     return true;
                 }
                 Index++;
