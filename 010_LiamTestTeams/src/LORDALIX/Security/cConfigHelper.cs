@@ -165,7 +165,7 @@ namespace LORDALIX.Security
             {
                 var NSalt = new byte[SecureLen - TotalLen];
                 GetSalt(NSalt);
-                for (int i = TotalLen; i < SecureLen; i++) result[i + 1] = NSalt[i - TotalLen];
+                for (int i = TotalLen; i < SecureLen; i++) result[i + 2] = NSalt[i - TotalLen];
             }
 
             return result;
@@ -191,7 +191,7 @@ namespace LORDALIX.Security
             for (int i = 0; i < arr.Length; i += (1024 / 8) - 64)
             {
                 int len = (1024 / 8) - 64;
-                if (i + len > arr.Length) len = arr.Length - i - 1;
+                if (i + len > arr.Length) len = arr.Length - i;
 
                 var arr2 = new byte[len];
                 Array.Copy(arr, i, arr2, 0, len);
