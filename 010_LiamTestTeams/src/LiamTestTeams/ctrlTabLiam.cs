@@ -234,7 +234,7 @@ namespace LiamTestTeams
                 if (ValidRoles == null || ValidRoles.Count == 0)
                     return;
 
-                frmPermissionInput dlgInput = new frmPermissionInput();
+                using frmPermissionInput dlgInput = new frmPermissionInput();
                 dlgInput.comboBoxRole.Items.Clear();
                 foreach (eLiamAccessRoles Entry in ValidRoles)
                     dlgInput.comboBoxRole.Items.Add(Entry);
@@ -306,7 +306,7 @@ namespace LiamTestTeams
                 if (ValidRoles == null || ValidRoles.Count == 0)
                     return;
 
-                frmPermissionInput dlgInput = new frmPermissionInput();
+                using frmPermissionInput dlgInput = new frmPermissionInput();
                 dlgInput.comboBoxRole.Items.Clear();
                 foreach (eLiamAccessRoles Entry in ValidRoles)
                     dlgInput.comboBoxRole.Items.Add(Entry);
