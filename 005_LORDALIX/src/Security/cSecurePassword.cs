@@ -368,7 +368,7 @@ namespace LORDALIX.Security
                 byte[] arr2 = new byte[saltLen - arrLen];
                 GetSalt(arr2);
                 for (int n = arrLen; n < saltLen; n++)
-                    arrOut[n + 1] = arr2[n - arrLen];
+                    arrOut[n + 2] = arr2[n - arrLen];
                 }
 
             return arrOut;

@@ -136,8 +136,8 @@ namespace LORDALIX.Security
 
         private static void GetSalt(byte[] Salt)
         {
-            System.Security.Cryptography.RandomNumberGenerator lRand = System.Security.Cryptography.RandomNumberGenerator.Create();
-            lRand.GetBytes(Salt);
+            using (System.Security.Cryptography.RandomNumberGenerator lRand = System.Security.Cryptography.RandomNumberGenerator.Create())
+                lRand.GetBytes(Salt);
         }
 
         public static byte[] Salt(byte[] Data)
