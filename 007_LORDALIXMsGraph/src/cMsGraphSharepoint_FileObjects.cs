@@ -127,7 +127,7 @@ namespace LORDALIX.MsGraph
                 // now, not a list cached by an earlier call.
                 RetVal = await ResolvePermissions(SP);
                 if (!RetVal || Permissions == null)
-                    return true; // no permissions left == return true
+                    return false; // permissions could not be read, so nothing was revoked
 
                 bool Found = false;
                 foreach (cMsGraphResultPermission Entry in Permissions)

@@ -85,7 +85,7 @@ namespace Liam.Tests.MsGraph
 		}
 
 		[Fact]
-		public async Task AddAndRemoveMember()
+		public async Task AddAndRemoveMemberAndOwner()
 		{
 			var SP = await Logon();
 			var Team = await SP.RequestGroupInfoAsync(Finance);
@@ -99,6 +99,11 @@ namespace Liam.Tests.MsGraph
 			Assert.True(await SP.DeleteGroupMembership(Team, false, Dave));
 			Assert.DoesNotContain("dave@liam.test", (await Team.GetMembersAsync(SP)).Keys);
 			Assert.False(await SP.DeleteGroupMembership(Team, false, Dave));
+
+			Assert.True(await SP.AddGroupMembership(Team, true, Dave));
+			Assert.Contains("dave@liam.test", (await Team.GetOwnersAsync(SP)).Keys);
+			Assert.True(await SP.DeleteGroupMembership(Team, true, Dave));
+			Assert.DoesNotContain("dave@liam.test", (await Team.GetOwnersAsync(SP)).Keys);
 		}
 
 		[Fact]
@@ -155,6 +160,7 @@ namespace Liam.Tests.MsGraph
 			Assert.Null(await Drafts.AddPermission(SP, new[] { Role.read }, cMsGraphResultPermission.eDriveReceipientType.email, "nobody@liam.test"));
 
 			Assert.False(await Drafts.RemovePermission(SP, Role.read, Ident.ID));
+			Assert.False(await Drafts.RemovePermission(new cMsGraphSharepoint(new cMsGraphBase()), Role.write, Ident.ID));
 			Assert.True(await Drafts.RemovePermission(SP, Role.write, Ident.ID));
 			await Drafts.ResolvePermissions(SP);
 			Assert.DoesNotContain(Drafts.Permissions, p => p.ID == Added[0].ID);
