@@ -96,13 +96,13 @@ namespace LORDALIX.MsGraph
                     {
                         if (d.TryGetValue("displayName", out JToken dn))
                             DisplayName = d.displayName;
+
+                        if (d.TryGetValue("id", out JToken id))
+                            ID = d.id;
+
+                        if (d.TryGetValue("email", out JToken em))
+                            EMail = d.email;
                     }
-
-                    if (d.TryGetValue("id", out JToken id))
-                        ID = d.id;
-
-                    if (d.TryGetValue("email", out JToken em))
-                        EMail = d.email;
                 }
                 catch (Exception E) { cLogManager.LogException(E); }
             }

@@ -870,8 +870,7 @@ namespace LORDALIX.MsGraph
             public string objectId { get; set; }
 
             /// <summary>
-            /// Both alias and email recipients go into the email field, and any other type also
-            /// falls back to email. Only objectId uses its own field.
+            /// Each recipient type goes into its own field; any other type falls back to email.
             /// </summary>
             public static DriveRecipient Create(cMsGraphResultPermission.eDriveReceipientType RecipientType, string RecipientID)
             {
@@ -883,7 +882,7 @@ namespace LORDALIX.MsGraph
                         RetVal.objectId = RecipientID;
                         break;
                     case cMsGraphResultPermission.eDriveReceipientType.alias:
-                        RetVal.email = RecipientID;
+                        RetVal.alias = RecipientID;
                         break;
                     case cMsGraphResultPermission.eDriveReceipientType.email:
                     default:
