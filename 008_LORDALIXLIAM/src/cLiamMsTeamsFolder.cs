@@ -210,12 +210,12 @@ namespace LORDALIX.LIAM
                   continue;
                 }
 
-                // An identity whose ID resolves to group info is skipped, so such entries are not
-                // reported at all.
+                // An identity whose ID does not resolve to group info is skipped, so only groups
+                // the directory knows are reported.
                 if (!string.IsNullOrEmpty(Ident.ID))
                 {
                   cMsGraphResultGroup GroupInfo = await Provider.MsSharepoint.RequestGroupInfoAsync(Ident.ID);
-                  if (GroupInfo != null)
+                  if (GroupInfo == null)
                   {
                     continue;
                   }
