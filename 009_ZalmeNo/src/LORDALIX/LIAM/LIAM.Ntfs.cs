@@ -74,8 +74,9 @@ namespace LORDALIX.LIAM
                 ParentUID = GetUniqueDataAreaID(Provider.RootPath);
             }
             // Runs last because it writes the group identifiers, and OwnerRef may override the
-            // owner group later.
-            assignPermissionGroups(Provider, NtfsFolder);
+            // owner group later. It is waited for on the thread pool, so the identifiers are set
+            // and its exceptions reach the caller when the constructor returns.
+            Task.Run(() => assignPermissionGroups(Provider, NtfsFolder)).GetAwaiter().GetResult();
         }
 
         /// <summary>
@@ -168,7 +169,7 @@ namespace LORDALIX.LIAM
         /// AGDLP the addon-scope rule, while traverse ignores scope. First throws when a role has
         /// no convention.
         /// </summary>
-        private async void assignPermissionGroups(cLiamProviderNtfs Provider, cNtfsResultFolder NtfsFolder)
+        private async Task assignPermissionGroups(cLiamProviderNtfs Provider, cNtfsResultFolder NtfsFolder)
         {
             var ACLs = Provider.activeDirectoryBase.GetAccessControlList(NtfsFolder.Path);
 
@@ -212,7 +213,7 @@ namespace LORDALIX.LIAM
 
                 // Rules whose SID is not a group, such as users or local accounts, give null and
                 // are skipped.
-                var grp = System.DirectoryServices.AccountManagement.GroupPrincipal.FindByIdentity(Provider.activeDirectoryBase.adContext, System.DirectoryServices.AccountManagement.IdentityType.Sid, rule.IdentityReference.Value);
+                using (var grp = System.DirectoryServices.AccountManagement.GroupPrincipal.FindByIdentity(Provider.activeDirectoryBase.adContext, System.DirectoryServices.AccountManagement.IdentityType.Sid, rule.IdentityReference.Value))
                 if (grp != null)
                 {
                     cLogManager.DefaultLogger.LogEntry(LogLevels.Info, "Try matching: " + grp.Name);
@@ -291,7 +292,7 @@ namespace LORDALIX.LIAM
                         }
                     }
                     else
-                    if (System.Text.RegularExpressions.Regex.IsMatch(grp.SamAccountName, traverseNamingConvention.Wildcard, System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+                    if (!string.IsNullOrEmpty(traverseNamingConvention.Wildcard) && System.Text.RegularExpressions.Regex.IsMatch(grp.SamAccountName, traverseNamingConvention.Wildcard, System.Text.RegularExpressions.RegexOptions.IgnoreCase))
                     {
                         TraverseGroupIdentifier = rule.IdentityReference.Value;
                     }
