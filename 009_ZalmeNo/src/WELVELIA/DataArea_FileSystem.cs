@@ -176,13 +176,13 @@ namespace WELVELIA {
                                     createADGroups();
                                     try
                                     {
-                                        // When SetTraversePermissions runs, the token it returns
-                                        // replaces the one from createFolder, so the caller gets
-                                        // the traverse result.
+                                        // SetTraversePermissions runs only when the folder was
+                                        // created; its token then replaces the one from
+                                        // createFolder, so the caller gets the traverse result.
                                         result = createFolder();
                                         try
                                         {
-                                            result = SetTraversePermissions();
+                                            if (result.resultErrorId == 0) result = SetTraversePermissions();
                                         }
                                         catch (Exception ex)
                                         {
@@ -349,7 +349,9 @@ namespace WELVELIA {
                 }
 
                 // Iteriere rückwärts über die Verzeichnisebenen
-                for (int curLvl = lvl; curLvl >= createTraverseGroupLvl; curLvl--)
+                // The move to the parent folder is part of the loop step, so a level left with
+                // continue still moves up.
+                for (int curLvl = lvl; curLvl >= createTraverseGroupLvl; curLvl--, parent = parent.Parent)
                 {
                     cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, $"Verarbeite Ebene {curLvl}.");
                     if (parent == null)
@@ -429,7 +431,7 @@ namespace WELVELIA {
                             }
                             // The match ignores case. The first matching ACL entry wins, and the
                             // loop stops there.
-                            if (gp != null && Regex.IsMatch(gp.Name, traverseRegex, RegexOptions.IgnoreCase))
+                            if (gp != null && !string.IsNullOrEmpty(traverseRegex) && Regex.IsMatch(gp.Name, traverseRegex, RegexOptions.IgnoreCase))
                             {
                                 parentTraverseGroup = gp;
                                 cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "parentTraverseGroup gesetzt: " + parentTraverseGroup.Name);
@@ -538,8 +540,8 @@ namespace WELVELIA {
                         }
                         if (parentTraverseGroup != null)
                         {
-                            // This holds on the first level processed, which is the direct parent
-                            // of the new folder, since lvl is recomputed at the end of each pass.
+                            // This holds only on the first level processed, which is the direct
+                            // parent of the new folder.
                             if (curLvl == lvl)
                             {
                                 cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "Verarbeite SecurityGroups bei oberster Ebene.");
@@ -624,18 +626,6 @@ namespace WELVELIA {
                         else
                         {
                             cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "parentTraverseGroup ist null.");
-                        }
-                        // Wechsel in das nächsthöhere Verzeichnis
-                        parent = parent.Parent;
-                        if (parent != null)
-                        {
-                            lvl = DataArea.GetRelativePath(parent.FullName, baseFolder)
-                                .Count(n => n == Path.DirectorySeparatorChar);
-                            cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, $"Neue Ebene (lvl) nach Aktualisierung: {lvl}");
-                        }
-                        else
-                        {
-                            cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "Parent nach Aktualisierung ist null.");
                         }
                     }
                 }
