@@ -105,6 +105,9 @@ namespace ZalmeNo
                             SearchResultCollection adGroupEntryResults = adGroupEntryCheckSearcher.FindAll();
 
                             count += adGroupEntryResults.Count;
+                            adGroupEntryResults.Dispose();
+                            adGroupEntryCheckSearcher.Dispose();
+                            adGroupEntryCheck.Dispose();
                         }
                     }
                 }
@@ -150,6 +153,9 @@ namespace ZalmeNo
                     SearchResultCollection adGroupEntryResults = adGroupEntryCheckSearcher.FindAll();
 
                     count += adGroupEntryResults.Count;
+                    adGroupEntryResults.Dispose();
+                    adGroupEntryCheckSearcher.Dispose();
+                    adGroupEntryCheck.Dispose();
                 }
                 return count > 0;
             }
@@ -426,9 +432,9 @@ namespace ZalmeNo
 
 
         /// <summary>
-        /// Creates the group in the OU if its name is not found and returns the new entry; in both
-        /// cases the group's SID is stored in secGroup.UID, but null is returned when it already
-        /// existed.
+        /// Creates the group in the OU if its name is not found in the domain and returns the new
+        /// entry; in both cases the group's SID is stored in secGroup.UID, but null is returned when
+        /// it already existed (in whichever OU it was found).
         /// </summary>
         public DirectoryEntry CreateADGroup(string ouPath, IAM_SecurityGroup secGroup, List<UserPrincipal> users)
         {
@@ -482,6 +488,8 @@ namespace ZalmeNo
                         
                     // The group must be committed before it can be bound again to read its SID.
                     adDEGroup.CommitChanges();
+                    adDEGroup.Dispose();
+                    adGroupEntry.Dispose();
                     DirectoryEntry userGroupAdEntry = new DirectoryEntry("LDAP://" + domainName + "/CN =" + secGroup.Name.ToUpper() + "," +ouPath, username, new NetworkCredential("", password).Password, AuthenticationTypes.Secure | AuthenticationTypes.Sealing);
                     string SID = getSID(userGroupAdEntry);
 
@@ -492,7 +500,7 @@ namespace ZalmeNo
                 }
                 else
                 {
-                    DirectoryEntry userGroupAdEntry = new DirectoryEntry("LDAP://" + domainName + "/CN =" + secGroup.Name.ToUpper() + "," + ouPath, username, new NetworkCredential("", password).Password, AuthenticationTypes.Secure | AuthenticationTypes.Sealing);
+                    DirectoryEntry userGroupAdEntry = new DirectorySearcher(new DirectoryEntry("LDAP://" + domainName, username, new NetworkCredential("", password).Password, AuthenticationTypes.Secure | AuthenticationTypes.Sealing)) { Filter = "(&(CN=" + EscapeLdapFilterValue(secGroup.Name.ToUpper()) + ")(objectClass=group))" }.FindOne().GetDirectoryEntry();
                     string SID = getSID(userGroupAdEntry);                    
                     secGroup.UID = SID;
                 }
