@@ -91,7 +91,8 @@ namespace ZalmeNo
         }
 
         /// <summary>
-        /// Grants the account an Allow rule on the folder that child folders and files inherit.
+        /// Adds a rule of the given control type for the account on the folder that child folders
+        /// and files inherit.
         /// </summary>
         public static void AddDirectorySecurity(string baseFolderTechnicalName, string newFolderTechnicalName, SecurityIdentifier Account, FileSystemRights Rights, AccessControlType ControlType)
         {
@@ -100,9 +101,8 @@ namespace ZalmeNo
             {
                 DirectoryInfo dInfo = new DirectoryInfo(newFolderTechnicalName);
                 DirectorySecurity dSecurity = dInfo.GetAccessControl();
-                // The rule is always Allow with object and container inheritance; the ControlType
-                // argument is not applied here.
-                dSecurity.AddAccessRule(new FileSystemAccessRule(Account, Rights, InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit, PropagationFlags.None, AccessControlType.Allow));
+                // The rule has object and container inheritance.
+                dSecurity.AddAccessRule(new FileSystemAccessRule(Account, Rights, InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit, PropagationFlags.None, ControlType));
                 cLogManager.DefaultLogger.LogEntry(LogLevels.Info, String.Format("Set ACL for folder: {0} for {1}", newFolderTechnicalName, Account));
                 // Nothing reaches the disk until SetAccessControl writes the modified descriptor
                 // back.
@@ -120,8 +120,8 @@ namespace ZalmeNo
         }
 
         /// <summary>
-        /// Removes a rule matching the account, rights and control type exactly; a rule with other
-        /// inheritance flags may not match.
+        /// Removes the account's rights of the control type with the object and container
+        /// inheritance that AddDirectorySecurity gives, so child folders and files lose them too.
         /// </summary>
         public static void RemoveDirectorySecurity(string FileName, string Account, FileSystemRights Rights, AccessControlType ControlType)
         {
@@ -134,7 +134,7 @@ namespace ZalmeNo
                 DirectorySecurity dSecurity = dInfo.GetAccessControl();
 
                 // Remove the FileSystemAccessRule from the security settings. 
-                dSecurity.RemoveAccessRule(new FileSystemAccessRule(Account, Rights, ControlType));
+                dSecurity.RemoveAccessRule(new FileSystemAccessRule(Account, Rights, InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit, PropagationFlags.None, ControlType));
 
                 // Set the new access settings.
                 dInfo.SetAccessControl(dSecurity);
