@@ -188,8 +188,8 @@ namespace PELRATOR
                 this.groupWildCard_Write = Helper.ReplaceTags(((groupPermissionStrategy == PermissionGroupStrategy.AGP) ? this.groupGWriteWildcard.Replace("{{PREFIX}}", this.groupPrefix).Replace("{{SCOPETAG}}", this.groupGTag) : this.groupDLWriteWildcard.Replace("{{PREFIX}}", this.groupPrefix).Replace("{{SCOPETAG}}", this.groupDLTag)).Replace("{{GROUPTYPEPOSTFIX}}", this.groupWriteTag), this.groupCustomTags);
                 this.groupWildCard_Read = Helper.ReplaceTags(((groupPermissionStrategy == PermissionGroupStrategy.AGP) ? this.groupGReadWildcard.Replace("{{PREFIX}}", this.groupPrefix).Replace("{{SCOPETAG}}", this.groupGTag) : this.groupDLReadWildcard.Replace("{{PREFIX}}", this.groupPrefix).Replace("{{SCOPETAG}}", this.groupDLTag)).Replace("{{GROUPTYPEPOSTFIX}}", this.groupReadTag), this.groupCustomTags);
                 // Traverse has one template for both strategies; only the scope tag differs. Its
-                // default is empty, so an empty regex is produced, and an empty regex matches
-                // every name.
+                // default is empty, so an empty regex is produced; BuildRootStructure then matches
+                // no group as traverse group.
                 this.groupWildCard_Traverse = Helper.ReplaceTags(((groupPermissionStrategy == PermissionGroupStrategy.AGP) ? (this.groupTraverseWildcard.Replace("{{PREFIX}}", this.groupPrefix).Replace("{{SCOPETAG}}", this.groupGTag)) : (this.groupTraverseWildcard.Replace("{{PREFIX}}", this.groupPrefix).Replace("{{SCOPETAG}}", this.groupDLTag))).Replace("{{GROUPTYPEPOSTFIX}}", this.groupTraverseTag), this.groupCustomTags);
 
                 cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "Owner regex: " + this.groupWildCard_Owner);
@@ -231,7 +231,7 @@ namespace PELRATOR
                     if (Connection != null) Connection.Dispose();
                     
                     cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "Establishing connection to " + this.startDir + 
-                        ", User: " + this.username + ", Password: " + Helper.MaskAllButLastAndFirst(new NetworkCredential("", this.password).Password));
+                        ", User: " + this.username);
                     // The share connection must stay open for the whole traversal, because
                     // directory and ACL access under startDir goes through it. The using block
                     // disposes it when the analysis ends.
@@ -240,7 +240,7 @@ namespace PELRATOR
                         cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "Creating Domain Context: " + this.domainName);
                         // This context is used by BuildRootStructure to resolve ACL SIDs to
                         // groups, so it must exist before the traversal starts.
-                        ctx = new PrincipalContext(ContextType.Domain, this.domainName, this.username, new NetworkCredential("", this.password).Password);
+                        using (ctx = new PrincipalContext(ContextType.Domain, this.domainName, this.username, new NetworkCredential("", this.password).Password))
 
                         try
                         {
@@ -376,7 +376,7 @@ namespace PELRATOR
                                 cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, $"ACL on folder: {directory}, matching Read: {g.Name}");
                                 f.Read = rule.IdentityReference.Value;
                             }
-                            else if (Regex.IsMatch(g.SamAccountName, this.groupWildCard_Traverse, RegexOptions.IgnoreCase))
+                            else if (!string.IsNullOrEmpty(this.groupWildCard_Traverse) && Regex.IsMatch(g.SamAccountName, this.groupWildCard_Traverse, RegexOptions.IgnoreCase))
                             {
                                 cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, $"ACL on folder: {directory}, matching Traverse: {g.Name}");
                                 f.Traverse = rule.IdentityReference.Value;
@@ -471,7 +471,7 @@ namespace PELRATOR
                 string ldapPath = $"LDAP://{this.domainName}/{this.groupLDAPPath}";
                 cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "Connecting to LDAP using: Domain: " + domainName + 
                     ", LDAPPath: " + ldapPath +
-                    ", User: " + username + ", Password: " + Helper.MaskAllButLastAndFirst(new NetworkCredential("", password).Password)
+                    ", User: " + username
                     );
 
                 // This replaces any context left over from an earlier call. The context is needed
@@ -575,6 +575,8 @@ namespace PELRATOR
                                 cLogManager.DefaultLogger.LogEntry(LogLevels.Debug, "Found security group: " + sec.technicalName);
                             }
                         }
+                        groupResults.Dispose();
+                        groupSearcher.Dispose();
                     }
                 }
                 ctx.Dispose();
