@@ -15,7 +15,9 @@ namespace Liam.Tests.Ntfs
 	/// <summary>
 	/// The NTFS plug-in on a folder tree under the temp folder (the share, through the stubs/mpr
 	/// stand-in) and the seeded Samba domain. NTFS access lists cannot be read or written under Mono.
+	/// The tests read the log of the shared default logger, so no other class runs beside them.
 	/// </summary>
+	[Collection("Ntfs log")]
 	public class NtfsProviderTests
 	{
 		static readonly string Root = Path.Combine(Path.GetTempPath(), "liam-ntfs-" + Guid.NewGuid().ToString("N").Substring(0, 8));
@@ -95,12 +97,18 @@ namespace Liam.Tests.Ntfs
 		}
 
 		[Fact]
-		public async Task DataAreas_MissingShare_IsNullWithTheConnectionError()
+		public async Task DataAreas_MissingShareOrConvention_IsNullWithTheError()
 		{
 			var Ntfs = Provider(Data(RootPath: Path.Combine(Root, "missing")));
 
 			Assert.Null(await Ntfs.getDataAreasAsync());
 			Assert.Contains("Error connecting to remote share", Ntfs.GetLastErrorMessage());
+
+			var NoTraverse = Data();
+			NoTraverse.NamingConventions.RemoveAll(c => c.AccessRole == eLiamAccessRoles.Traverse);
+			Ntfs = Provider(NoTraverse);
+			Assert.Null(await Ntfs.getDataAreasAsync());
+			Assert.Contains("no matching element", Ntfs.GetLastErrorMessage());
 		}
 
 		[Fact]
@@ -171,7 +179,35 @@ namespace Liam.Tests.Ntfs
 		}
 
 		[Fact]
-		public async Task CreateDataArea_RefusedBeforeAnyGroup()
+		public void CreateADGroup_NameTakenInAnotherOu_TakesThatGroupsSid()
+		{
+			var Groups = new ZalmeNo.SecurityGroups { domainName = TestDomain.Domain, username = TestDomain.User, password = new System.Net.NetworkCredential("", TestDomain.Password).SecurePassword };
+			var First = new ZalmeNo.IAM_SecurityGroup { Name = "NT_TAKEN_" + Guid.NewGuid().ToString("N").Substring(0, 6), Scope = GroupScope.Global };
+			Assert.NotNull(Groups.CreateADGroup(TestDomain.GroupPath, First, null));
+			var Again = new ZalmeNo.IAM_SecurityGroup { Name = First.Name, Scope = GroupScope.Global };
+
+			Assert.Null(Groups.CreateADGroup("CN=Users," + TestDomain.BaseDN, Again, null));
+			Assert.Equal(First.UID, Again.UID);
+		}
+
+		[Fact]
+		public void RelevantADGroups_LogTheUserButNoPartOfThePassword()
+		{
+			var Groups = new PELRATOR.DataArea_FileSystem { domainName = TestDomain.Domain, username = TestDomain.User, Password = new System.Net.NetworkCredential("", TestDomain.Password).SecurePassword,
+				ConfigID = "1", StartDir = Share, groupLDAPPath = TestDomain.GroupPath, groupLDAPFilter = "cn=LIAM_Projects_*",
+				groupGOwnerWildcard = "_Owner$", groupGWriteWildcard = "_Member$", groupGReadWildcard = "_DL$", groupOwnerTag = "Owner", groupWriteTag = "Member", groupReadTag = "DL", groupTraverseTag = "T" };
+			var Logger = (cLogManagerFile)cLogManager.DefaultLogger;
+			Logger.MinLevel = LogLevels.Debug;
+
+			Assert.Equal(0, Groups.GetRelevantADGroupsWrapper().resultErrorId);
+			Assert.Contains("LIAM_Projects_Owner", Groups.SecGroupXML);
+			string Text = File.ReadAllText(Logger.FileName);
+			Assert.Contains("User: " + TestDomain.User, Text);
+			Assert.DoesNotContain("Password", Text);
+		}
+
+		[Fact]
+		public async Task CreateDataArea_Refused()
 		{
 			var NoPrefix = Data();
 			NoPrefix.CustomTags.Remove("PREFIX");
@@ -181,6 +217,13 @@ namespace Liam.Tests.Ntfs
 			Assert.Equal(30201, (await Provider(Data()).CreateDataAreaAsync(Existing, Share)).resultErrorId);
 			var NoShare = await Provider(Data(RootPath: Path.Combine(Root, "missing"))).CreateDataAreaAsync(Path.Combine(Root, "missing", "X"), Path.Combine(Root, "missing"));
 			Assert.Equal(30000, NoShare.resultErrorId);
+			// A missing parent folder is found after the groups are made; no folder is created.
+			string NoParent = Path.Combine(Work, "missing", "X");
+			Assert.Equal(30202, (await Provider(Data(RootPath: Work)).CreateDataAreaAsync(NoParent, Path.GetDirectoryName(NoParent))).resultErrorId);
+			Assert.False(Directory.Exists(NoParent));
 		}
 	}
+
+	[CollectionDefinition("Ntfs log", DisableParallelization = true)]
+	public class NtfsLogCollection { }
 }
