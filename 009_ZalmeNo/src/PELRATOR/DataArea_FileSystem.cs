@@ -241,7 +241,6 @@ namespace PELRATOR
                         // This context is used by BuildRootStructure to resolve ACL SIDs to
                         // groups, so it must exist before the traversal starts.
                         using (ctx = new PrincipalContext(ContextType.Domain, this.domainName, this.username, new NetworkCredential("", this.password).Password))
-
                         try
                         {
                             this.BuildRootStructure(this.startDir);
