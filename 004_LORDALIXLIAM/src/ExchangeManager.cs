@@ -1059,7 +1059,7 @@ namespace LORDALIX.LIAM
                     powerShell.Runspace = runspace;
                     powerShell.AddCommand("Get-Mailbox")
                               .AddParameter("RecipientTypeDetails", "SharedMailbox")
-                              .AddParameter("PrimarySmtpAddress", primarySmtpAddress);
+                              .AddParameter("Identity", primarySmtpAddress);
 
                     var results = InvokePowerShellWithTimeout(powerShell, PowerShellInvokeTimeout, "Get-Mailbox SharedMailbox address='" + primarySmtpAddress + "'");
                     // Only the first match is returned. Null is returned both when nothing matches
@@ -1142,7 +1142,7 @@ namespace LORDALIX.LIAM
                 {
                     powerShell.Runspace = runspace;
                     powerShell.AddCommand("Get-DistributionGroup")
-                              .AddParameter("PrimarySmtpAddress", primarySmtpAddress);
+                              .AddParameter("Identity", primarySmtpAddress);
 
                     var results = InvokePowerShellWithTimeout(powerShell, PowerShellInvokeTimeout, "Get-DistributionGroup address='" + primarySmtpAddress + "'");
                     // Only the first match is returned. Null covers both "not found" and errors.

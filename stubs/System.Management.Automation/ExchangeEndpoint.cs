@@ -4,8 +4,8 @@
 // credential. It runs only the cmdlets the Exchange plug-in calls, with the parameters it passes:
 //   New-Mailbox -Name -Alias -Shared -OrganizationalUnit [-DisplayName] [-PrimarySmtpAddress]
 //   New-DistributionGroup -Name -Alias -OrganizationalUnit [-DisplayName] [-PrimarySmtpAddress]
-//   Get-Mailbox [-RecipientTypeDetails] [-PrimarySmtpAddress] [-Filter "Property -eq|-like 'value'"]
-//   Get-DistributionGroup [-Identity] [-PrimarySmtpAddress] [-Filter "Property -eq|-like 'value'"]
+//   Get-Mailbox [-Identity] [-RecipientTypeDetails] [-Filter "Property -eq|-like 'value'"]
+//   Get-DistributionGroup [-Identity] [-Filter "Property -eq|-like 'value'"]
 //   Add-/Remove-MailboxPermission -Identity -User -AccessRights [-InheritanceType]; Get-MailboxPermission -Identity [-AccessRights]
 //   Add-/Remove-ADPermission -Identity -User -ExtendedRights [-AccessRights]; Get-ADPermission -Identity
 //   Set-DistributionGroup -Identity -ManagedBy; Add-/Remove-DistributionGroupMember -Identity -Member
@@ -43,8 +43,8 @@ namespace System.Management.Automation
         {
             ["New-Mailbox"] = new[] { "Name", "Alias", "Shared", "OrganizationalUnit", "DisplayName", "PrimarySmtpAddress" },
             ["New-DistributionGroup"] = new[] { "Name", "Alias", "OrganizationalUnit", "DisplayName", "PrimarySmtpAddress" },
-            ["Get-Mailbox"] = new[] { "RecipientTypeDetails", "PrimarySmtpAddress", "Filter" },
-            ["Get-DistributionGroup"] = new[] { "Identity", "PrimarySmtpAddress", "Filter" },
+            ["Get-Mailbox"] = new[] { "Identity", "RecipientTypeDetails", "Filter" },
+            ["Get-DistributionGroup"] = new[] { "Identity", "Filter" },
             ["Add-MailboxPermission"] = new[] { "Identity", "User", "AccessRights", "InheritanceType" },
             ["Remove-MailboxPermission"] = new[] { "Identity", "User", "AccessRights", "InheritanceType" },
             ["Get-MailboxPermission"] = new[] { "Identity", "AccessRights" },
@@ -222,9 +222,9 @@ namespace System.Management.Automation
 
         private IEnumerable<PSObject> GetRecipients(Dictionary<string, string> args, string type)
         {
-            string identity = Optional(args, "Identity"), details = Optional(args, "RecipientTypeDetails"), smtp = Optional(args, "PrimarySmtpAddress");
+            string identity = Optional(args, "Identity"), details = Optional(args, "RecipientTypeDetails");
             IEnumerable<PSObject> found = (identity != null ? new[] { FindRecipient(identity, type) } : recipients.Where(r => r.Type == type))
-                .Where(r => (details == null || Same(r.Type, details)) && (smtp == null || Same(r.Smtp, smtp)))
+                .Where(r => details == null || Same(r.Type, details))
                 .Select(Output).ToList();
             string filter = Optional(args, "Filter");
             if (filter == null) return found;
