@@ -880,7 +880,7 @@ namespace LORDALIX.LIAM
                              .AddParameter("Alias", alias)
                              .AddParameter("OrganizationalUnit", _organizationalUnit);
 
-                    powerShell.Invoke();
+                    InvokePowerShellWithTimeout(powerShell, PowerShellInvokeTimeout, "New-DistributionGroup '" + name + "'");
 
                     // Add initial members if specified
                     if (initialMembers != null)
@@ -893,7 +893,7 @@ namespace LORDALIX.LIAM
                                      .AddParameter("Member", member);
                             // Members are added one call at a time on the same runspace, in list
                             // order.
-                            powerShell.Invoke();
+                            InvokePowerShellWithTimeout(powerShell, PowerShellInvokeTimeout, "Add-DistributionGroupMember '" + name + "'");
                         }
                     }
                 }
@@ -1602,7 +1602,7 @@ namespace LORDALIX.LIAM
                     powerShell.AddCommand("Add-DistributionGroupMember")
                              .AddParameter("Identity", groupName)
                              .AddParameter("Member", member);
-                    powerShell.Invoke();
+                    InvokePowerShellWithTimeout(powerShell, PowerShellInvokeTimeout, "Add-DistributionGroupMember '" + groupName + "'");
                 }
             }
             catch (Exception ex)
@@ -1635,7 +1635,7 @@ namespace LORDALIX.LIAM
                              .AddParameter("Identity", groupName)
                              .AddParameter("Member", member)
                              .AddParameter("Confirm", false);
-                    powerShell.Invoke();
+                    InvokePowerShellWithTimeout(powerShell, PowerShellInvokeTimeout, "Remove-DistributionGroupMember '" + groupName + "'");
                 }
             }
             catch (Exception ex)
@@ -1670,7 +1670,7 @@ namespace LORDALIX.LIAM
                              .AddParameter("User", user)
                              .AddParameter("AccessRights", accessRight)
                              .AddParameter("InheritanceType", "All");
-                    powerShell.Invoke();
+                    InvokePowerShellWithTimeout(powerShell, PowerShellInvokeTimeout, "Add-MailboxPermission '" + mailboxName + "'");
                 }
             }
             catch (Exception ex)
@@ -1706,7 +1706,7 @@ namespace LORDALIX.LIAM
                              .AddParameter("AccessRights", accessRight)
                              .AddParameter("InheritanceType", "All")
                              .AddParameter("Confirm", false);
-                    powerShell.Invoke();
+                    InvokePowerShellWithTimeout(powerShell, PowerShellInvokeTimeout, "Remove-MailboxPermission '" + mailboxName + "'");
                 }
             }
             catch (Exception ex)
@@ -1819,7 +1819,7 @@ namespace LORDALIX.LIAM
                              .AddParameter("Alias", alias)
                              .AddParameter("Shared", true)
                              .AddParameter("OrganizationalUnit", _organizationalUnit);
-                    powerShell.Invoke();
+                    InvokePowerShellWithTimeout(powerShell, PowerShellInvokeTimeout, "New-Mailbox '" + name + "'");
 
                     // Add initial members with full access if specified
                     if (initialMembers != null)
@@ -1832,7 +1832,7 @@ namespace LORDALIX.LIAM
                                      .AddParameter("User", member)
                                      .AddParameter("AccessRights", "FullAccess")
                                      .AddParameter("InheritanceType", "All");
-                            powerShell.Invoke();
+                            InvokePowerShellWithTimeout(powerShell, PowerShellInvokeTimeout, "Add-MailboxPermission '" + name + "'");
                         }
                     }
                 }

@@ -15,6 +15,7 @@ namespace Liam.Tests.Exchange
 	public class ExchangeTests
 	{
 		static readonly cLiamUserInfo Bob = new cLiamUserInfo { UserPrincipalName = "bob@liam.test" };
+		static readonly cLiamUserInfo Nobody = new cLiamUserInfo { UserPrincipalName = "nobody@liam.test" };
 		static readonly string BobDn = "CN=Bob Member,CN=Users," + TestDomain.BaseDN;
 
 		static cLiamProviderData Data()
@@ -86,6 +87,7 @@ namespace Liam.Tests.Exchange
 			Assert.True((await Area.GrantPermissionAsync(Bob, eLiamAccessRoles.ExchangeSMBFullAccess)).Valid);
 			Assert.True((await Area.GrantPermissionAsync(Bob, eLiamAccessRoles.ExchangeSMBSendAs)).Valid);
 			Assert.False((await Area.GrantPermissionAsync(Bob, eLiamAccessRoles.Owner)).Valid);
+			Assert.False((await Area.GrantPermissionAsync(Nobody, eLiamAccessRoles.ExchangeSMBFullAccess)).Valid);
 			Assert.Equal("bob@liam.test", Assert.Single(await Area.GetOwnersAsync()).UserPrincipalName);
 			Assert.Equal("bob", Assert.Single(Provider.exchangeManager.GetSendAsPermissionMembers(Area.TechnicalName)).Properties["SamAccountName"].Value);
 
@@ -121,8 +123,10 @@ namespace Liam.Tests.Exchange
 
 			Assert.False((await Area.GrantPermissionAsync(Bob, eLiamAccessRoles.Write)).Valid);
 			Assert.True((await Area.GrantPermissionAsync(Bob, eLiamAccessRoles.Owner)).Valid);
+			Assert.False((await Area.GrantPermissionAsync(Nobody, eLiamAccessRoles.Owner)).Valid);
 			Assert.Contains(BobDn, Entry(Dn)["member"].Cast<string>());
 			Assert.True(await Area.RevokePermissionAsync(Bob, eLiamAccessRoles.Owner));
+			Assert.False(await Area.RevokePermissionAsync(Bob, eLiamAccessRoles.Owner));
 			Assert.DoesNotContain(BobDn, Entry(Dn)["member"].Cast<string>());
 		}
 
