@@ -930,11 +930,19 @@ namespace LORDALIX.LIAM
                     throw new InvalidOperationException($"No naming convention found for role '{accessRole}'");
 
                 // 2. Build group & description from the templates
+                _provider.CustomTags.TryGetValue("ADGroupPrefix", out var prefix);
+                _provider.CustomTags.TryGetValue(accessRole.ToString(), out var groupTypePostfix);
                 var groupName = namingConvention.NamingTemplate
-                    .Replace("{Name}", baseName);
+                    .Replace("{{ADGroupPrefix}}", prefix ?? string.Empty)
+                    .Replace("{{NAME}}", baseName)
+                    .Replace("{{_LOOP}}", string.Empty)
+                    .Replace("{{GROUPTYPEPOSTFIX}}", groupTypePostfix ?? string.Empty);
 
                 var description = namingConvention.DescriptionTemplate
-                    .Replace("{Name}", baseDescription);
+                    .Replace("{{ADGroupPrefix}}", prefix ?? string.Empty)
+                    .Replace("{{NAME}}", baseDescription)
+                    .Replace("{{_LOOP}}", string.Empty)
+                    .Replace("{{GROUPTYPEPOSTFIX}}", groupTypePostfix ?? string.Empty);
 
                 // 3. Determine the group scope flag from the convention
                 int groupScopeFlag;

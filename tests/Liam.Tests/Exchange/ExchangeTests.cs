@@ -131,6 +131,18 @@ namespace Liam.Tests.Exchange
 		}
 
 		[Fact]
+		public void SecurityGroup_NamedAndDescribedByTheConvention()
+		{
+			string Name = Unique();
+
+			Assert.True(LoggedOn().exchangeManager.CreateSecurityGroup(eLiamAccessRoles.ExchangeMLMember, Name, "List " + Name));
+
+			var Group = Entry($"CN=EX_{Name}_MLMember," + TestDomain.GroupPath);
+			Assert.Equal($"EX_{Name}_MLMember", Group["sAMAccountName"].Value);
+			Assert.Equal("List " + Name, Group["description"].Value);
+		}
+
+		[Fact]
 		public void TakenName_EndsInTheReportedError()
 		{
 			var Manager = LoggedOn().exchangeManager;
