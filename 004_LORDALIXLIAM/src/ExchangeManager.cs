@@ -598,7 +598,9 @@ namespace LORDALIX.LIAM
                         string.Format("Timeout while opening Exchange runspace after {0:0} seconds.", RunspaceOpenTimeout.TotalSeconds));
                 }
 
-                // Rethrow open-exceptions from background task, if any
+                // Rethrow open-exceptions from background task, if any, once the runspace the
+                // caller never receives is disposed
+                if (openTask.IsFaulted) runspace.Dispose();
                 openTask.GetAwaiter().GetResult();
 
                 cLogManager.LogEntry(

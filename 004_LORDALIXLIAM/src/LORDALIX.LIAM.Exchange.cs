@@ -504,7 +504,7 @@ namespace LORDALIX.LIAM
                                     displayName,
                                     sid.Value,
                                     managedByDn,
-                                    sid.Value);
+                                    ExtractObjectGuid(managedByEntry.Properties));
                             }
                         }
                     }
