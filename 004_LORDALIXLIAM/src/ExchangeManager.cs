@@ -621,6 +621,19 @@ namespace LORDALIX.LIAM
         }
 
         /// <summary>
+        /// Fills the "{{ADGroupPrefix}}", "{{NAME}}", "{{_LOOP}}" and "{{GROUPTYPEPOSTFIX}}" tokens of a
+        /// naming convention's template; a missing prefix or postfix becomes an empty string.
+        /// </summary>
+        private static string FillNamingTemplate(string template, string prefix, string name, string loopSuffix, string groupTypePostfix)
+        {
+            return template
+                .Replace("{{ADGroupPrefix}}", prefix ?? string.Empty)
+                .Replace("{{NAME}}", name)
+                .Replace("{{_LOOP}}", loopSuffix)
+                .Replace("{{GROUPTYPEPOSTFIX}}", groupTypePostfix ?? string.Empty);
+        }
+
+        /// <summary>
         /// Erzeugt (falls nötig) eine AD-Sicherheitsgruppe und gibt den Namen zurück.
         /// Falls bereits eine Gruppe mit demselben Namen und Rolle existiert, wird ein "_1", "_2"-Index angehängt.
         /// </summary>
@@ -658,18 +671,10 @@ namespace LORDALIX.LIAM
                 string loopSuffix = attempt > 0 ? $"_{attempt}" : string.Empty;
 
                 // Gruppenname nur mit NAME
-                finalGroupName = namingConvention.NamingTemplate
-                    .Replace("{{ADGroupPrefix}}", prefix ?? string.Empty)
-                    .Replace("{{NAME}}",          baseName)
-                    .Replace("{{_LOOP}}",         loopSuffix)
-                    .Replace("{{GROUPTYPEPOSTFIX}}", groupTypePostfix ?? string.Empty);
+                finalGroupName = FillNamingTemplate(namingConvention.NamingTemplate, prefix, baseName, loopSuffix, groupTypePostfix);
 
                 // Beschreibung aus DescriptionTemplate:
-                finalDescription = namingConvention.DescriptionTemplate
-                    .Replace("{{ADGroupPrefix}}",    prefix ?? string.Empty)
-                    .Replace("{{NAME}}",             baseName)
-                    .Replace("{{_LOOP}}",            loopSuffix)
-                    .Replace("{{GROUPTYPEPOSTFIX}}", groupTypePostfix ?? string.Empty);
+                finalDescription = FillNamingTemplate(namingConvention.DescriptionTemplate, prefix, baseName, loopSuffix, groupTypePostfix);
 
                 // Prüfen, ob es schon eine Gruppe mit diesem Namen gibt
                 bool exists = GetSecurityGroups(finalGroupName)
@@ -934,17 +939,9 @@ namespace LORDALIX.LIAM
                 // 2. Build group & description from the templates
                 _provider.CustomTags.TryGetValue("ADGroupPrefix", out var prefix);
                 _provider.CustomTags.TryGetValue(accessRole.ToString(), out var groupTypePostfix);
-                var groupName = namingConvention.NamingTemplate
-                    .Replace("{{ADGroupPrefix}}", prefix ?? string.Empty)
-                    .Replace("{{NAME}}", baseName)
-                    .Replace("{{_LOOP}}", string.Empty)
-                    .Replace("{{GROUPTYPEPOSTFIX}}", groupTypePostfix ?? string.Empty);
+                var groupName = FillNamingTemplate(namingConvention.NamingTemplate, prefix, baseName, string.Empty, groupTypePostfix);
 
-                var description = namingConvention.DescriptionTemplate
-                    .Replace("{{ADGroupPrefix}}", prefix ?? string.Empty)
-                    .Replace("{{NAME}}", baseDescription)
-                    .Replace("{{_LOOP}}", string.Empty)
-                    .Replace("{{GROUPTYPEPOSTFIX}}", groupTypePostfix ?? string.Empty);
+                var description = FillNamingTemplate(namingConvention.DescriptionTemplate, prefix, baseDescription, string.Empty, groupTypePostfix);
 
                 // 3. Determine the group scope flag from the convention
                 int groupScopeFlag;

@@ -14,7 +14,6 @@ namespace LiamAD
     public class ADServiceGroupCreator
     {
         private readonly cLiamProviderAD _provider;
-        private readonly cActiveDirectoryBase _adBase;
         private readonly string _ldapRoot;
         private readonly string _user;
         private readonly string _password;
@@ -22,7 +21,6 @@ namespace LiamAD
         public ADServiceGroupCreator(cLiamProviderAD provider)
         {
             _provider = provider ?? throw new ArgumentNullException(nameof(provider));
-            _adBase = provider.activeDirectoryBase;
             _ldapRoot = "LDAP://" + provider.Domain + "/" + provider.GroupPath;
             _user = provider.Credential.Identification;
             _password = new NetworkCredential(_user, provider.Credential.Secret).Password;
