@@ -6,7 +6,7 @@ cd "$(dirname "$0")/.."
 out=${LIAM_OUT:-/tmp/LiamTestTeams}
 port=${MSGRAPH_PORT:-5080}
 dotnet build stubs/MsGraph -nologo -v q -o "$out/MsGraph"
-dotnet build 010_LiamTestTeams -nologo -v q -o "$out"
+dotnet build LiamTestTeams -nologo -v q -o "$out"
 mono "$out/MsGraph/MsGraph.exe" "$port" & graph=$!
 trap 'kill $graph' EXIT
 export MSGRAPH_URL=http://127.0.0.1:$port/ MSGRAPH_LOGIN_URL=http://127.0.0.1:$port/
