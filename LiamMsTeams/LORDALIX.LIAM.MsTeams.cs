@@ -380,8 +380,8 @@ namespace LORDALIX.LIAM
                     // A member who is also an owner is left in place: the member role is only
                     // removed when the owner lookup for this user comes back null or empty, so
                     // revoking membership never strips an owner.
-                    cMsGraphCollectionUsers members = await this.Provider.MsSharepoint.RequestGroupOwnersAsync(MsTeam.ID, UserInfo.ID);
-                    if (members == null || members.Count == 0) //delete member only if not owner
+                    cMsGraphCollectionUsers owners = await this.Provider.MsSharepoint.RequestGroupOwnersAsync(MsTeam.ID, UserInfo.ID);
+                    if (owners == null || owners.Count == 0) //delete member only if not owner
                     {
                         retVal = await this.Provider.MsSharepoint.DeleteGroupMembership(MsTeam, false, UserInfo);
                     }
