@@ -315,7 +315,6 @@ namespace LORDALIX.LIAM
             }
             try
             {
-                List<cMsGraphResultPermission.ePermissionRole> Roles = new List<cMsGraphResultPermission.ePermissionRole>() { cLiamProviderMsTeams.getMsGraphRole(Role) };
                 cMsGraphResultUser UserInfo = await this.Provider.MsSharepoint.RequestUserInfoAsync(User.UserPrincipalName);
                 if (String.IsNullOrEmpty(UserInfo?.ID))
                 {
@@ -358,7 +357,6 @@ namespace LORDALIX.LIAM
             }
             try
             {
-                List<cMsGraphResultPermission.ePermissionRole> Roles = new List<cMsGraphResultPermission.ePermissionRole>() { cLiamProviderMsTeams.getMsGraphRole(Role) };
                 cMsGraphResultUser UserInfo = await this.Provider.MsSharepoint.RequestUserInfoAsync(User.UserPrincipalName);
                 // This check uses the OData id, while the grant checks the plain ID; the owner
                 // lookup below still passes UserInfo.ID.
