@@ -398,9 +398,9 @@ namespace LORDALIX.LIAM
 			// Without a separator the whole remaining UID is the last item and UID becomes empty,
 			// so repeated calls consume "a|b|c" as "a", "b", "c", then "" with UID empty. This
 			// path does not trim the returned item.
-			string channelId = UID;
+			string LastItem = UID;
 			UID = "";
-			return channelId;
+			return LastItem;
 		}
 
 		public static cMsGraphResultPermission.ePermissionRole getMsGraphRole(eLiamAccessRoles LiamRole)
