@@ -410,8 +410,8 @@ namespace LORDALIX.LIAM
 				case eLiamAccessRoles.Read: return cMsGraphResultPermission.ePermissionRole.read;
 				case eLiamAccessRoles.Owner: return cMsGraphResultPermission.ePermissionRole.owner;
 				// Any role other than reader and owner is mapped to write, and getLiamRole maps
-				// every non-read, non-owner Graph role back to eContributor, so the two mappings
-				// round-trip only for reader, owner and contributor.
+				// every non-read, non-owner Graph role back to Write, so the two mappings
+				// round-trip only for Read, Owner and Write.
 				default: return cMsGraphResultPermission.ePermissionRole.write;
 			}
 		}
