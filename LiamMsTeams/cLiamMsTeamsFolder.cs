@@ -291,22 +291,22 @@ namespace LORDALIX.LIAM
         // unset.
         if (RetVal == null) return null;
 
-        cLiamPermissionResult RetVal2 = new cLiamPermissionResult();
+        cLiamPermissionResult Result = new cLiamPermissionResult();
         if (RetVal.Count > 0)
         {
-          RetVal2.Valid = true;
+          Result.Valid = true;
           // Only the first returned permission is inspected: a sharing link supplies its own URL,
           // otherwise the folder's web URL is handed back as the reference.
           cMsGraphResultPermission Perm = RetVal[0];
           if (Perm is cMsGraphResultPermission.PermissionLink Link)
           {
-            RetVal2.UserReference = Link.WebUrl;
+            Result.UserReference = Link.WebUrl;
           }
           else 
-          RetVal2.UserReference = MsFolder.WebUrl;
+          Result.UserReference = MsFolder.WebUrl;
         }
 
-        return RetVal2;
+        return Result;
       }
       catch (Exception E)
       {
