@@ -142,10 +142,10 @@ namespace LORDALIX.LIAM
                 if (arrIDs.Length != 1) return null;
                 string TeamID = cLiamProviderMsTeams.getUidItem(ref UID);
  
-                cMsGraphResultGroup T = await Provider.MsSharepoint.RequestGroupInfoAsync(TeamID);
-                if (T == null) return null;
+                cMsGraphResultGroup MsTeam = await Provider.MsSharepoint.RequestGroupInfoAsync(TeamID);
+                if (MsTeam == null) return null;
 
-                cLiamMsTeamsTeam RetVal = new cLiamMsTeamsTeam(Provider, T);
+                cLiamMsTeamsTeam RetVal = new cLiamMsTeamsTeam(Provider, MsTeam);
                 return RetVal;
 
             }
@@ -509,10 +509,10 @@ namespace LORDALIX.LIAM
                 string ChannelID = cLiamProviderMsTeams.getUidItem(ref UID);
                 string TeamID = cLiamProviderMsTeams.getUidItem(ref UID);
 
-                cMsGraphResultChannel C = await Provider.MsSharepoint.RequestChannelInfo(TeamID, ChannelID, null);
-                if (C == null) return null;
+                cMsGraphResultChannel MsChannel = await Provider.MsSharepoint.RequestChannelInfo(TeamID, ChannelID, null);
+                if (MsChannel == null) return null;
 
-                cLiamMsTeamsChannel RetVal = new cLiamMsTeamsChannel(Provider, null, C, TeamID);
+                cLiamMsTeamsChannel RetVal = new cLiamMsTeamsChannel(Provider, null, MsChannel, TeamID);
                 return RetVal;
 
             }

@@ -140,11 +140,11 @@ namespace LORDALIX.LIAM
         // calls UID holds only the channel part, which is then passed on as ChannelUID.
         string FolderID = cLiamProviderMsTeams.getUidItem(ref UID);
         string DriveID = cLiamProviderMsTeams.getUidItem(ref UID);
-        cMsGraphResultFileObject F = await Provider.MsSharepoint.RequestFileObjectInfo(DriveID, FolderID);
-        if (F == null) return null;
+        cMsGraphResultFileObject MsFolder = await Provider.MsSharepoint.RequestFileObjectInfo(DriveID, FolderID);
+        if (MsFolder == null) return null;
         // Loaded folders have no channel object and no parent, so Level and ParentUID keep their
         // base defaults and the channel is known only through the UID text.
-        cLiamMsTeamsFolder RetVal = new cLiamMsTeamsFolder(Provider, null, null, F, UID);
+        cLiamMsTeamsFolder RetVal = new cLiamMsTeamsFolder(Provider, null, null, MsFolder, UID);
         return RetVal;
       }
       catch (Exception E)
