@@ -145,8 +145,7 @@ namespace LORDALIX.LIAM
                 cMsGraphResultGroup MsTeam = await Provider.MsSharepoint.RequestGroupInfoAsync(TeamID);
                 if (MsTeam == null) return null;
 
-                cLiamMsTeamsTeam RetVal = new cLiamMsTeamsTeam(Provider, MsTeam);
-                return RetVal;
+                return new cLiamMsTeamsTeam(Provider, MsTeam);
 
             }
             catch (Exception E)
@@ -512,8 +511,7 @@ namespace LORDALIX.LIAM
                 cMsGraphResultChannel MsChannel = await Provider.MsSharepoint.RequestChannelInfo(TeamID, ChannelID, null);
                 if (MsChannel == null) return null;
 
-                cLiamMsTeamsChannel RetVal = new cLiamMsTeamsChannel(Provider, null, MsChannel, TeamID);
-                return RetVal;
+                return new cLiamMsTeamsChannel(Provider, null, MsChannel, TeamID);
 
             }
             catch (Exception E)

@@ -340,21 +340,18 @@ namespace LORDALIX.LIAM
 					// This is a Folder: Load the given folder
 					case 4:
 						{
-							cLiamMsTeamsFolder FO = await cLiamMsTeamsFolder.Load(this, UID);
-							return FO;
+							return await cLiamMsTeamsFolder.Load(this, UID);
 						}
 					
 					// This is a channel: Load the given channel
 					case 2:
 						{
-							cLiamMsTeamsChannel CH = await cLiamMsTeamsChannel.Load(this, UID);
-							return CH;
+							return await cLiamMsTeamsChannel.Load(this, UID);
 						}
 					// This is the root authority object: Return this
 					case 1:
 						{
-							cLiamMsTeamsTeam TM = await cLiamMsTeamsTeam.Load(this, UID);
-							return TM;
+							return await cLiamMsTeamsTeam.Load(this, UID);
 						}
 
 				}
@@ -464,8 +461,7 @@ namespace LORDALIX.LIAM
 			};
 			request.SetClonableParts((MsGraph.cMsGraphSharepoint.CloneTeamRequest.ClonableTeamParts)partsToClone);
 
-			cMsGraphResultBase res = await MsSharepoint.CloneTeam(teamId, request);
-			return res;
+			return await MsSharepoint.CloneTeam(teamId, request);
 		}
     }
 }

@@ -144,8 +144,7 @@ namespace LORDALIX.LIAM
         if (MsFolder == null) return null;
         // Loaded folders have no channel object and no parent, so Level and ParentUID keep their
         // base defaults and the channel is known only through the UID text.
-        cLiamMsTeamsFolder RetVal = new cLiamMsTeamsFolder(Provider, null, null, MsFolder, UID);
-        return RetVal;
+        return new cLiamMsTeamsFolder(Provider, null, null, MsFolder, UID);
       }
       catch (Exception E)
       {
@@ -335,8 +334,7 @@ namespace LORDALIX.LIAM
 
         // Revocation is keyed on the mapped Graph role and the e-mail address, matching how
         // GrantPermissionAsync adds the permission.
-        bool RetVal = await MsFolder.RemovePermission(Provider.MsSharepoint, myRole, User.EMail);
-        return RetVal;
+        return await MsFolder.RemovePermission(Provider.MsSharepoint, myRole, User.EMail);
       }
       catch (Exception E)
       {
