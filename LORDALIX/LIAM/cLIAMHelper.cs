@@ -16,13 +16,13 @@ namespace LORDALIX.LIAM
 
         public static void AddXmlElement(this XmlNode xNode, String Name, String Text)
             {
-            XmlElement cT = xNode.OwnerDocument.CreateElement(Name);
-            xNode.AppendChild(cT);
+            XmlElement Element = xNode.OwnerDocument.CreateElement(Name);
+            xNode.AppendChild(Element);
 
             if (!String.IsNullOrEmpty(Text))
                 {
-                XmlText cP = xNode.OwnerDocument.CreateTextNode(Text);
-                cT.AppendChild(cP);
+                XmlText TextNode = xNode.OwnerDocument.CreateTextNode(Text);
+                Element.AppendChild(TextNode);
                 }
             }
         #endregion
