@@ -221,13 +221,13 @@ namespace LiamAD
 			{
 				foreach (SearchResult Found in Searcher.FindAll())
 				{
-					ResultPropertyCollection P = Found.Properties;
-					if (P["objectSid"].Count == 0)
+					ResultPropertyCollection Properties = Found.Properties;
+					if (Properties["objectSid"].Count == 0)
 						continue;
-					string Text(string Name) => P[Name].Count > 0 ? P[Name][0].ToString() : null;
-					string ID = new SecurityIdentifier((byte[])P["objectSid"][0], 0).Value;
+					string Text(string Name) => Properties[Name].Count > 0 ? Properties[Name][0].ToString() : null;
+					string ID = new SecurityIdentifier((byte[])Properties["objectSid"][0], 0).Value;
 					string DisplayName = Text("displayName") ?? Text("name");
-					if (!P["objectClass"].Cast<object>().Any(c => string.Equals(c.ToString(), "group", StringComparison.OrdinalIgnoreCase)))
+					if (!Properties["objectClass"].Cast<object>().Any(c => string.Equals(c.ToString(), "group", StringComparison.OrdinalIgnoreCase)))
 					{
 						RetVal[ID] = new cADUserResult { ID = ID, Path = Text("distinguishedName"), DisplayName = DisplayName, UserPrincipalName = Text("userPrincipalName") };
 						continue;
