@@ -106,13 +106,13 @@ namespace LORDALIX.HTTP
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
-		public void SetErrorException(string Action, Exception E, LogLevels lev = LogLevels.Error)
+		public void SetErrorException(string Action, Exception E, LogLevels Level = LogLevels.Error)
 		{
 			LastException = E;
 			// The message starts with the action so the stored error says where it happened. Only
 			// the action text is logged here.
 			LastErrorMessage = Action + ": " + E.Message;
-			cLogManager.LogEntry(Action, lev);
+			cLogManager.LogEntry(Action, Level);
 		}
 
 		/// <summary>
@@ -416,11 +416,11 @@ namespace LORDALIX.HTTP
 
 								client.DefaultRequestHeaders.UserAgent.ParseAdd("F4SD");	
 
-								StringContent CO = null;
+								StringContent RequestContent = null;
 								if (JsonData != null)
 								{
 									string strJson = JsonConvert.SerializeObject(JsonData);
-									CO = new StringContent(strJson, Encoding.UTF8, "application/json");
+									RequestContent = new StringContent(strJson, Encoding.UTF8, "application/json");
 								}
 
 								cLogManager.LogEntry($"\"####: start async http operation ({logID}): {httpMethod} , {Url}", LogLevels.Debug);
@@ -429,9 +429,9 @@ namespace LORDALIX.HTTP
 								switch (httpMethod)
 								{
 									case eHttpMethod.get: response = await client.GetAsync(Url); break;
-									case eHttpMethod.post: response = await client.PostAsync(Url, CO); break;
+									case eHttpMethod.post: response = await client.PostAsync(Url, RequestContent); break;
 									case eHttpMethod.delete: response = await client.DeleteAsync(Url); break;
-									case eHttpMethod.put: response = await client.PutAsync(Url, CO); break;
+									case eHttpMethod.put: response = await client.PutAsync(Url, RequestContent); break;
 									// An unsupported method returns null. The finally block still
 									// releases the request slot.
 									default: return null;
@@ -439,7 +439,7 @@ namespace LORDALIX.HTTP
 
 								cLogManager.LogEntry($"\"####: end async http operation ({logID}): {response.StatusCode.ToString()}", LogLevels.Debug);
 
-								LastHttpErrorCode = (response.StatusCode);
+								LastHttpErrorCode = response.StatusCode;
 
 								// A retry happens only when autoRetry is set, the status is in
 								// KnownAutoRetryErrors and fewer than autoRetryCount retries have
