@@ -43,7 +43,7 @@ namespace LORDALIX.HTTP
 
 		public string AccessToken { get; private protected set; } = null;
 		public string AccessTokenName { get; set; } = "Bearer";
-		public DateTime TokenExpiresIn { get; private protected set; } = DateTime.MinValue;
+		public DateTime TokenExpiresAt { get; private protected set; } = DateTime.MinValue;
 		public HttpStatusCode? LastHttpErrorCode { get; private protected set; } = null;
 		public Exception LastException { get; private protected set; } = null;
 		public string LastErrorMessage { get; private protected set; } = null;
@@ -163,7 +163,7 @@ namespace LORDALIX.HTTP
 					// The token counts as expired after RelogonFactor of its lifetime, so it is
 					// renewed before the server rejects it. Example: expires_in 300 with factor
 					// 0.8 gives 240 seconds.
-					TokenExpiresIn = DateTime.UtcNow + TimeSpan.FromSeconds(ExpiresIn * RelogonFactor);
+					TokenExpiresAt = DateTime.UtcNow + TimeSpan.FromSeconds(ExpiresIn * RelogonFactor);
 
 					dynamic TokenType = iToken.token_type;
 					// Only bearer tokens are accepted. For another type, AccessToken is already
@@ -216,9 +216,9 @@ namespace LORDALIX.HTTP
 			{
 				// This is checked after entering the login semaphore. Callers that waited behind a
 				// renewal see the new expiry and return without logging on again.
-				if (DateTime.UtcNow < TokenExpiresIn)
+				if (DateTime.UtcNow < TokenExpiresAt)
 				{
-					cLogManager.LogEntry($"2####: token not expired ({logID}): {TokenExpiresIn}", LogLevels.Debug);
+					cLogManager.LogEntry($"2####: token not expired ({logID}): {TokenExpiresAt}", LogLevels.Debug);
 					return true;
 				}
 				if (privLogonInfo == null)
@@ -226,7 +226,7 @@ namespace LORDALIX.HTTP
 					cLogManager.LogEntry("2####: no logon info", LogLevels.Debug);
 					return false;
 				}
-				cLogManager.LogEntry($"2####: token expired, starting relogon ({logID}):{TokenExpiresIn}", LogLevels.Debug);
+				cLogManager.LogEntry($"2####: token expired, starting relogon ({logID}):{TokenExpiresAt}", LogLevels.Debug);
 				bool RetVal = await privLogonAsync(privLogonInfo);
 				cLogManager.LogEntry($"2####: logon status ({logID}): {RetVal}", LogLevels.Debug);
 				return RetVal;

@@ -50,7 +50,7 @@ namespace Liam.Tests.MsGraph
 		{
 			var SP = await Logon();
 			// the token's renewal time has come: the first request renews it, the second one arrives meanwhile
-			typeof(cMsGraphBase).GetProperty("TokenExpiresIn").SetValue(SP.Base, DateTime.UtcNow);
+			typeof(cMsGraphBase).GetProperty("TokenExpiresAt").SetValue(SP.Base, DateTime.UtcNow);
 			var Groups = await Task.WhenAll(SP.RequestGroupInfoAsync(Projects), SP.RequestGroupInfoAsync(Finance));
 			Assert.Equal(new[] { "Projects", "Finance" }, Groups.Select(g => g?.DisplayName));
 			Assert.True(SP.IsOnline);
