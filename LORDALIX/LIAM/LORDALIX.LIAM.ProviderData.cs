@@ -30,7 +30,6 @@ namespace LORDALIX.LIAM {
       To.CustomTags = From.CustomTags;
       To.AdditionalConfiguration = From.AdditionalConfiguration;
 
-      To.CustomTags = From.CustomTags;
       To.NamingConventions = From.NamingConventions;
     }
 
