@@ -308,7 +308,7 @@ namespace LORDALIX.HTTP
 		/// <summary>
 		/// Optional for creating request headers. This replaces the default "Access Token" header.
 		/// </summary>
-		private protected virtual List<KeyValuePair<string, string>> GetRequestHeaders(cOAuthLogonInfo privLogonInfo)
+		private protected virtual List<KeyValuePair<string, string>> GetRequestHeaders(cOAuthLogonInfo LogonInfo)
 		{
 			return null;
 		}
