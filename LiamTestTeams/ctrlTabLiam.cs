@@ -36,13 +36,13 @@ namespace LiamTestTeams
                 return;
 
             foreach (var Entry in listGroups) {
-                TreeNode tr = new TreeNode(Entry.ToString()) {
+                TreeNode Node = new TreeNode(Entry.ToString()) {
                     ImageIndex = Entry.ImageIndex(),
                     SelectedImageIndex = Entry.ImageIndex(),
                     Tag = Entry,
                     ForeColor = Color.Gray
                 };
-                treeViewTeams.Nodes.Add(tr);
+                treeViewTeams.Nodes.Add(Node);
             }
         }
 
@@ -52,8 +52,7 @@ namespace LiamTestTeams
                 return;
             }
 
-            object p = treeViewTeams.SelectedNode.Tag;
-            var NodeInfo = p as TreeNodeBase;
+            var NodeInfo = treeViewTeams.SelectedNode.Tag as TreeNodeBase;
             if (NodeInfo != null) {
                 if (NodeInfo.SupportPermissionAdd())
                     toolStripMenuItemAddPermission.Enabled = true;
@@ -97,8 +96,7 @@ namespace LiamTestTeams
         private async Task UpdateNode(System.Windows.Forms.TreeNode Node, bool ResolveAlways = false) {
             try {
                 Node.Nodes.Clear();
-                object p = Node.Tag;
-                var NodeInfo = p as TreeNodeBase;
+                var NodeInfo = Node.Tag as TreeNodeBase;
                 if (NodeInfo == null) {
                     Node.Text = "- Error -";
                     Node.ImageIndex = 7;
@@ -116,7 +114,7 @@ namespace LiamTestTeams
                     treeViewTeams.BeginUpdate();
                     try {
                         foreach (TreeNodeBase Entry in SubItems) {
-                            TreeNode tr = new TreeNode(Entry.ToString()) {
+                            TreeNode ChildNode = new TreeNode(Entry.ToString()) {
                                 Tag = Entry,
                                 ImageIndex = Entry.ImageIndex(),
                                 SelectedImageIndex = Entry.ImageIndex()
@@ -124,10 +122,10 @@ namespace LiamTestTeams
                             // Auto-resolved children are shown black like loaded nodes. The others
                             // stay gray until selected.
                             if (Entry.AutoResolved())
-                                tr.ForeColor = Color.Black;
+                                ChildNode.ForeColor = Color.Black;
                             else
-                                tr.ForeColor = Color.Gray;
-                            Node.Nodes.Add(tr);
+                                ChildNode.ForeColor = Color.Gray;
+                            Node.Nodes.Add(ChildNode);
                         }
                         Node.Expand();
                         Node.ForeColor = Color.Black;
@@ -159,9 +157,9 @@ namespace LiamTestTeams
                 TreeNodeBase NodeInfo = treeViewTeams.SelectedNode.Tag as TreeNodeBase;
                 if (NodeInfo == null)
                     return;
-                string j = NodeInfo.GetJson();
+                string Json = NodeInfo.GetJson();
                 // A null or blank string exports nothing and opens no editor.
-                if (string.IsNullOrWhiteSpace(j))
+                if (string.IsNullOrWhiteSpace(Json))
                     return;
                 // Files go to a LiamTestTeams folder under the temp path. A later export of a node
                 // with the same text overwrites the file.
@@ -169,9 +167,9 @@ namespace LiamTestTeams
                 Filename = Path.Combine(Filename, "LiamTestTeams");
                 Directory.CreateDirectory(Filename);
 
-                string cf = cLogManager.BuildFileName(treeViewTeams.SelectedNode.Text, '_') + ".json";
-                Filename = Path.Combine(Filename, cf);
-                File.WriteAllText(Filename, j);
+                string NodeFilename = cLogManager.BuildFileName(treeViewTeams.SelectedNode.Text, '_') + ".json";
+                Filename = Path.Combine(Filename, NodeFilename);
+                File.WriteAllText(Filename, Json);
 
                 // Tries Notepad++ under the 64-bit, then the x86 program folder, and falls back to
                 // the Windows notepad. UseShellExecute is false, so a full executable path is
@@ -182,13 +180,13 @@ namespace LiamTestTeams
                 if (!File.Exists(SubProg))
                     SubProg = Environment.ExpandEnvironmentVariables(@"%windir%\notepad.exe");
 
-                ProcessStartInfo s = new ProcessStartInfo
+                ProcessStartInfo StartInfo = new ProcessStartInfo
                 {
                     FileName = SubProg,
                     Arguments = "\"" + Filename + "\"",
                     UseShellExecute = false
                 };
-                Process.Start(s);
+                Process.Start(StartInfo);
             }
             catch (Exception E) {
                 cLogManager.LogException(E);
@@ -199,9 +197,8 @@ namespace LiamTestTeams
             try {
                 if (treeViewTeams.SelectedNode == null)
                     return;
-                object p = treeViewTeams.SelectedNode.Tag;
-                var tn = p as TreeNodeBase;
-                if (tn == null)
+                var NodeInfo = treeViewTeams.SelectedNode.Tag as TreeNodeBase;
+                if (NodeInfo == null)
                     return;
 
                 this.Cursor = Cursors.WaitCursor;
@@ -222,15 +219,14 @@ namespace LiamTestTeams
                 if (treeViewTeams.SelectedNode == null)
                     return;
 
-                object p = treeViewTeams.SelectedNode.Tag;
-                var tn = p as TreeNodeBase;
-                if (tn == null)
+                var NodeInfo = treeViewTeams.SelectedNode.Tag as TreeNodeBase;
+                if (NodeInfo == null)
                     return;
 
-                if (!tn.SupportPermissionAdd())
+                if (!NodeInfo.SupportPermissionAdd())
                     return;
 
-                var ValidRoles = tn.ValidPermissionRoles();
+                var ValidRoles = NodeInfo.ValidPermissionRoles();
                 if (ValidRoles == null || ValidRoles.Count == 0)
                     return;
 
@@ -253,10 +249,10 @@ namespace LiamTestTeams
 
                 this.Cursor = Cursors.WaitCursor;
                 treeViewTeams.Enabled = false;
-                await tn.AddPermission(Role, User);
+                await NodeInfo.AddPermission(Role, User);
                 // The error is read before the reload, because UpdateNode resolves again and may
                 // replace getLastError.
-                string LastMessage = tn.getLastError();
+                string LastMessage = NodeInfo.getLastError();
 
                 await Task.Delay(100);
                 await UpdateNode(treeViewTeams.SelectedNode, true);
@@ -278,17 +274,16 @@ namespace LiamTestTeams
             try {
                 if (treeViewTeams.SelectedNode == null)
                     return;
-                object p = treeViewTeams.SelectedNode.Tag;
-                var tn = p as TreeNodeBase;
-                if (tn == null)
+                var NodeInfo = treeViewTeams.SelectedNode.Tag as TreeNodeBase;
+                if (NodeInfo == null)
                     return;
 
                 // Direct removal takes precedence over removal by value, and it opens no dialog.
-                if (tn.SupportPermissionRemoveDirect()) {
+                if (NodeInfo.SupportPermissionRemoveDirect()) {
                     this.Cursor = Cursors.WaitCursor;
                     treeViewTeams.Enabled = false;
-                    await tn.RemovePermissionDirect();
-                    string LastDirectMessage = tn.getLastError();
+                    await NodeInfo.RemovePermissionDirect();
+                    string LastDirectMessage = NodeInfo.getLastError();
 
                     await Task.Delay(100);
                     // The selected node is the permission entry being removed, so its parent is
@@ -299,10 +294,10 @@ namespace LiamTestTeams
                     return;
                 }
 
-                if (!tn.SupportPermissionRemoveByValue())
+                if (!NodeInfo.SupportPermissionRemoveByValue())
                     return;
 
-                var ValidRoles = tn.ValidPermissionRoles();
+                var ValidRoles = NodeInfo.ValidPermissionRoles();
                 if (ValidRoles == null || ValidRoles.Count == 0)
                     return;
 
@@ -323,8 +318,8 @@ namespace LiamTestTeams
                 eLiamAccessRoles Role = (eLiamAccessRoles)dlgInput.comboBoxRole.SelectedItem;
                 this.Cursor = Cursors.WaitCursor;
                 treeViewTeams.Enabled = false;
-                await tn.RemovePermissionByValue(Role, User);
-                string LastMessage = tn.getLastError();
+                await NodeInfo.RemovePermissionByValue(Role, User);
+                string LastMessage = NodeInfo.getLastError();
 
                 await Task.Delay(100);
                 await UpdateNode(treeViewTeams.SelectedNode, true);
@@ -367,26 +362,25 @@ namespace LiamTestTeams
             try {
                 if (treeViewTeams.SelectedNode == null)
                     return;
-                object p = treeViewTeams.SelectedNode.Tag;
-                var tn = p as TreeNodeBase;
-                if (tn == null)
+                var NodeInfo = treeViewTeams.SelectedNode.Tag as TreeNodeBase;
+                if (NodeInfo == null)
                     return;
-                string myUID = tn.GetUID();
+                string myUID = NodeInfo.GetUID();
                 if (myUID != null) {
                     // Counts as success only if the reloaded node reports the same UID. A null
                     // result, a different UID or a null UID falls through to the error box.
-                    TreeNodeBase N = await tn.LoadFromUID();
-                    if (N != null)
-                        if (N.GetUID() == myUID) {
-                            string IT = N.GetInfoText();
+                    TreeNodeBase LoadedNode = await NodeInfo.LoadFromUID();
+                    if (LoadedNode != null)
+                        if (LoadedNode.GetUID() == myUID) {
+                            string InfoText = LoadedNode.GetInfoText();
                             // Forces a fresh child load. A null list is reported in the text
                             // rather than as a failure.
-                            List<TreeNodeBase> childs = await N.ResolveAsync(true);
-                            if (childs != null)
-                                IT += string.Format("\r\n\r\nchild count: {0}", childs.Count);
+                            List<TreeNodeBase> Children = await LoadedNode.ResolveAsync(true);
+                            if (Children != null)
+                                InfoText += string.Format("\r\n\r\nchild count: {0}", Children.Count);
                             else
-                                IT += "\r\n\r\n*** Error resolving child nodes ***";
-                            MessageBox.Show(this, IT, "Result for '" + N.ToString() + "'", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                                InfoText += "\r\n\r\n*** Error resolving child nodes ***";
+                            MessageBox.Show(this, InfoText, "Result for '" + LoadedNode.ToString() + "'", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                             return;
                         }
                 }
