@@ -63,8 +63,7 @@ namespace LiamTestTeams
         // without calling the provider.
         if (ProviderBase == null) if (!Load()) return (false);
 
-        bool RetVal = await ProviderBase.LogonAsync();
-        return (RetVal);
+        return (await ProviderBase.LogonAsync());
 
       }
       catch (Exception E)
@@ -249,11 +248,10 @@ namespace LiamTestTeams
         string UID = GetUID();
         if (String.IsNullOrEmpty(UID)) return (null);
 
-        cLiamDataAreaBase R = await DataArea.Provider.LoadDataArea(UID);
-        if (R == null) return (null);
+        cLiamDataAreaBase LoadedDataArea = await DataArea.Provider.LoadDataArea(UID);
+        if (LoadedDataArea == null) return (null);
 
-        TreeNodeLiamNode RetVal = new TreeNodeLiamNode(R);
-        return (RetVal);
+        return (new TreeNodeLiamNode(LoadedDataArea));
       }
       catch (Exception E)
       {
@@ -512,8 +510,7 @@ namespace LiamTestTeams
 
         // Revokes the exact user and role this node shows; the node itself is not removed from the
         // tree here.
-        bool RetVal = await DataArea.RevokePermissionAsync(Permission.User, Permission.AccessRole);
-        return (RetVal);
+        return (await DataArea.RevokePermissionAsync(Permission.User, Permission.AccessRole));
       }
       catch (Exception E)
       {

@@ -137,8 +137,8 @@ namespace LiamTestTeams
 				// the request returns null, the old object is kept.
 				if (String.IsNullOrEmpty(Folder.Context) | ResolveAlways)
 				{
-					cMsGraphResultFileObject R = await Root.MsSharepoint.RequestFileObjectInfo(Folder.DriveID, Folder.ID, Folder.Drive);
-					if (R != null) Folder = R;
+					cMsGraphResultFileObject FileObject = await Root.MsSharepoint.RequestFileObjectInfo(Folder.DriveID, Folder.ID, Folder.Drive);
+					if (FileObject != null) Folder = FileObject;
 				}
 				// The permission list node always comes first, followed by one node per subfolder.
 				if (Folder.Folders == null) if (!await Folder.ResolveFolders(Root.MsSharepoint)) return null;
@@ -213,7 +213,7 @@ namespace LiamTestTeams
 			if ((Channel.RootFolder.Folders == null) | ResolveAlways) if (!await Channel.RootFolder.ResolveFolders(Root.MsSharepoint)) return new List<TreeNodeBase>();
 			// The capacity is the folder count, but one extra entry for the permission node is
 			// added, so the list may grow once.
-			List<TreeNodeBase> RetVal = new List<TreeNodeBase>(Channel.RootFolder.Folders.Count) { new TreeNodeMsTeamsPermissionList(Root, this, Channel.RootFolder) }; ;
+			List<TreeNodeBase> RetVal = new List<TreeNodeBase>(Channel.RootFolder.Folders.Count) { new TreeNodeMsTeamsPermissionList(Root, this, Channel.RootFolder) };
 			foreach (var Entry in Channel.RootFolder.Folders.Values)
 			{
 				TreeNodeMsTeamsFolder Item = new TreeNodeMsTeamsFolder(Root, this, Entry);
@@ -300,7 +300,7 @@ namespace LiamTestTeams
 		{
 			// Adding is offered only under a folder node. A permission list under a channel cannot
 			// add.
-			if (Parent is TreeNodeMsTeamsFolder Fo) if (Fo.Folder != null) return true;
+			if (Parent is TreeNodeMsTeamsFolder FolderNode) if (FolderNode.Folder != null) return true;
 			return false;
 		}
 		/// <summary>
@@ -319,13 +319,13 @@ namespace LiamTestTeams
 			try
 			{
 				cMsGraphResultPermission.ePermissionRole MsGraphRole = cLiamProviderMsTeams.getMsGraphRole(Role);
-				if (Parent is TreeNodeMsTeamsFolder Fo) if (Fo.Folder != null)
+				if (Parent is TreeNodeMsTeamsFolder FolderNode) if (FolderNode.Folder != null)
 					{
 						// All permissions are invitational
 						var Roles = new List<cMsGraphResultPermission.ePermissionRole>() { MsGraphRole };
 						// A null result counts as failure. Any non-null list, even an empty one,
 						// counts as success.
-						List<cMsGraphResultPermission> RetVal = await Fo.Folder.AddPermission(Root.MsSharepoint, Roles, cMsGraphResultPermission.eDriveReceipientType.email, Identity, true, false, null);
+						List<cMsGraphResultPermission> RetVal = await FolderNode.Folder.AddPermission(Root.MsSharepoint, Roles, cMsGraphResultPermission.eDriveReceipientType.email, Identity, true, false, null);
 						if (RetVal != null) return true;
 					}
 			}
@@ -339,10 +339,9 @@ namespace LiamTestTeams
 			try
 			{
 				cMsGraphResultPermission.ePermissionRole MsGraphRole = cLiamProviderMsTeams.getMsGraphRole(Role);
-				if (Parent is TreeNodeMsTeamsFolder Fo) if (Fo.Folder != null)
+				if (Parent is TreeNodeMsTeamsFolder FolderNode) if (FolderNode.Folder != null)
 					{
-						bool RetVal = await Fo.Folder.RemovePermission(Root.MsSharepoint, MsGraphRole, Identity);
-						return RetVal;
+						return await FolderNode.Folder.RemovePermission(Root.MsSharepoint, MsGraphRole, Identity);
 					}
 			}
 			catch (Exception E) { cLogManager.LogException(E, LogLevels.Error, "RemovePermissionByValue"); }
@@ -381,12 +380,12 @@ namespace LiamTestTeams
 			if (Permission == null) return "";
 			string RetVal = "Type: Permission (-unknown-)";
 			if (Permission is cMsGraphResultPermission.PermissionDirect) RetVal = "Type: Permission (direkt)";
-			else if (Permission is cMsGraphResultPermission.PermissionLink L)
+			else if (Permission is cMsGraphResultPermission.PermissionLink Link)
 			{
 				RetVal = "Type: Permission (link)";
-				RetVal += "\r\n\r\nScope: " + L?.Scope;
-				RetVal += "\r\nPrevents download: " + L?.PreventsDownload;
-				RetVal += "\r\nWEB URL: " + L?.WebUrl;
+				RetVal += "\r\n\r\nScope: " + Link?.Scope;
+				RetVal += "\r\nPrevents download: " + Link?.PreventsDownload;
+				RetVal += "\r\nWEB URL: " + Link?.WebUrl;
 			}
 			RetVal += "\r\n\r\nPermission ID: " + Permission?.ID;
 			RetVal += "\r\nIs inherited: " + Permission?.isInherited;
@@ -405,14 +404,14 @@ namespace LiamTestTeams
 				RetVal += "\r\n\r\nNo identities assigned";
 			}
 			else {
-				string ttype = "-unknown-";
+				string IdentityTypeText = "-unknown-";
 				switch (Identity?.IdentityType)
 				{
-					case cMsGraphResultPermission.cMsGraphPermissionIdentity.eIdentityType.user: ttype = "User or group"; break;
-					case cMsGraphResultPermission.cMsGraphPermissionIdentity.eIdentityType.application: ttype = "Application"; break;
-					case cMsGraphResultPermission.cMsGraphPermissionIdentity.eIdentityType.device: ttype = "Device"; break;
+					case cMsGraphResultPermission.cMsGraphPermissionIdentity.eIdentityType.user: IdentityTypeText = "User or group"; break;
+					case cMsGraphResultPermission.cMsGraphPermissionIdentity.eIdentityType.application: IdentityTypeText = "Application"; break;
+					case cMsGraphResultPermission.cMsGraphPermissionIdentity.eIdentityType.device: IdentityTypeText = "Device"; break;
 				}
-				RetVal += "\r\n\r\nIdentity type: " + ttype;
+				RetVal += "\r\n\r\nIdentity type: " + IdentityTypeText;
 				RetVal += "\r\nIdentity name: " + Identity?.DisplayName;
 				RetVal += "\r\nIdentity email: " + Identity?.EMail;
 				RetVal += "\r\nIdentity ID: " + Identity?.ID;
@@ -429,13 +428,13 @@ namespace LiamTestTeams
 				if (Permission is cMsGraphResultPermission.PermissionDirect) text = "Direct: ";
 				else if (Permission is cMsGraphResultPermission.PermissionLink) text = "Link: ";
 				text += " "+ (Identity?.DisplayName??"(no identities)") +" =";
-				string type = "";
+				string RolesText = "";
 				if (Permission.Roles != null)
 				{
-					foreach (cMsGraphResultPermission.ePermissionRole p in Permission.Roles) type += (" " + p.ToString());
+					foreach (cMsGraphResultPermission.ePermissionRole Role in Permission.Roles) RolesText += (" " + Role.ToString());
 				}
 
-				return text + type;
+				return text + RolesText;
 			}
 			catch (Exception E) { cLogManager.LogException(E, LogLevels.Error, "ToString"); }
 
@@ -475,20 +474,18 @@ namespace LiamTestTeams
 				// identity's grant is revoked.
 				if (Identity == null)
 				{
-					bool rv = await Permission.Delete(Root.MsSharepoint);
-					return rv;
+					return await Permission.Delete(Root.MsSharepoint);
 				} else {
-					cMsGraphResultPermission.eDriveReceipientType RT = cMsGraphResultPermission.eDriveReceipientType.email;
-					string RN = Identity?.EMail;
+					cMsGraphResultPermission.eDriveReceipientType RecipientType = cMsGraphResultPermission.eDriveReceipientType.email;
+					string Recipient = Identity?.EMail;
 					// The identity ID is preferred as a drive recipient. The email with the empty
 					// recipient type is the fallback when there is no ID.
 					if (!String.IsNullOrEmpty(Identity.ID))
 					{
-						RT = cMsGraphResultPermission.eDriveReceipientType.objectId;
-						RN = Identity.ID;
+						RecipientType = cMsGraphResultPermission.eDriveReceipientType.objectId;
+						Recipient = Identity.ID;
 					}
-					bool RetVal = await Permission.RevokeGrant(Root.MsSharepoint, RT, RN);
-					return RetVal;
+					return await Permission.RevokeGrant(Root.MsSharepoint, RecipientType, Recipient);
 				}
 			}
 			catch (Exception E) { cLogManager.LogException(E, LogLevels.Error, "RemovePermissionDirect"); }

@@ -57,9 +57,8 @@ namespace LiamTestTeams
       JsonSerializerSettings Settings = new JsonSerializerSettings();
       Settings.Formatting = Formatting.Indented;
 
-      dynamic Obj = GetJsonObject();
-      dynamic Json = JsonConvert.SerializeObject(Obj, Settings);
-      return Json;
+      object Obj = GetJsonObject();
+      return JsonConvert.SerializeObject(Obj, Settings);
     }
 
     public virtual object GetJsonObject()
