@@ -111,9 +111,9 @@ namespace LORDALIX.Configuration
                 foreach ( var entry in props )
                 {
                     string name = entry.Name;
-                    var configProperty2 = Attribute.GetCustomAttribute(entry, typeof(RegConfigAttribute), false) as RegConfigAttribute;
-                    if ( !string.IsNullOrEmpty(configProperty2?.RegName))
-                        name = configProperty2.RegName;
+                    var configProperty = Attribute.GetCustomAttribute(entry, typeof(RegConfigAttribute), false) as RegConfigAttribute;
+                    if ( !string.IsNullOrEmpty(configProperty?.RegName))
+                        name = configProperty.RegName;
 
                     var propType = cPropertyInfo.GetPropertyType(entry);
                     if (propType == null)
@@ -145,8 +145,8 @@ namespace LORDALIX.Configuration
                         TypeName = propType.Name,
                         data = Config,
                         fieldInfo = entry,
-                        ReadOnly = configProperty2?.ReadOnly ?? false,
-                        Attribute = configProperty2
+                        ReadOnly = configProperty?.ReadOnly ?? false,
+                        Attribute = configProperty
                     };
                     if (propType.IsEnum)
                         newEntry.TypeName = "enum";
@@ -179,9 +179,9 @@ namespace LORDALIX.Configuration
                     newPath += name;
 
                     var newRegName = entry.Name;
-                    var configProperty2 = Attribute.GetCustomAttribute(entry, typeof(RegConfigSubItemAttribute), false) as RegConfigSubItemAttribute;
-                    if (!string.IsNullOrEmpty(configProperty2?.RegName))
-                        newRegName = configProperty2.RegName;
+                    var configProperty = Attribute.GetCustomAttribute(entry, typeof(RegConfigSubItemAttribute), false) as RegConfigSubItemAttribute;
+                    if (!string.IsNullOrEmpty(configProperty?.RegName))
+                        newRegName = configProperty.RegName;
 
                     var newRegPath = RegPath;
                     if (newRegPath != "")
@@ -246,7 +246,7 @@ namespace LORDALIX.Configuration
 
             try
             {
-                var FieldInfo = ((TypeInfo)Config.GetType()).GetRuntimeFields().Where((FieldInfo prop) => Attribute.IsDefined(prop, typeof(RegConfigMetaInformation)))?.FirstOrDefault();
+                var FieldInfo = Config.GetType().GetRuntimeFields().Where((FieldInfo prop) => Attribute.IsDefined(prop, typeof(RegConfigMetaInformation)))?.FirstOrDefault();
                 if ( FieldInfo != null)
                 {
                     var FieldInfoEx = FieldInfo.GetValue(Config);
@@ -259,7 +259,7 @@ namespace LORDALIX.Configuration
                     return LastInfo;
                 }
 
-                var PropertyInfo = ((TypeInfo)Config.GetType()).GetRuntimeProperties().Where((PropertyInfo prop) => Attribute.IsDefined(prop, typeof(RegConfigMetaInformation)))?.FirstOrDefault();
+                var PropertyInfo = Config.GetType().GetRuntimeProperties().Where((PropertyInfo prop) => Attribute.IsDefined(prop, typeof(RegConfigMetaInformation)))?.FirstOrDefault();
                 if (PropertyInfo != null)
                 {
                     var PropertyInfoEx = PropertyInfo.GetValue(Config);
@@ -324,12 +324,12 @@ namespace LORDALIX.Configuration
                     return;
 
                 using (var RegKeyMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
-                using (var RegKeyMachine2 = createRegKey(RegKeyMachine, RegPath))
+                using (var RegKeyMachineConfig = createRegKey(RegKeyMachine, RegPath))
                 using (var RegKeyUser = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Default))
-                using (var RegKeyUser2 = createRegKey(RegKeyUser, RegPath))
+                using (var RegKeyUserConfig = createRegKey(RegKeyUser, RegPath))
                 {
 
-                    if (RegKeyUser2 != null)
+                    if (RegKeyUserConfig != null)
                     {
                         foreach (var prop in properties.Values)
                         {
@@ -339,10 +339,10 @@ namespace LORDALIX.Configuration
                             // When the machine subkey cannot be opened (for example without write
                             // rights), it is null and every value is written to the user hive with
                             // no comparison.
-                            using (var RegKeyMachine3 = createRegKey(RegKeyMachine2, prop.RegPath))
-                            using (var RegKeyUser3 = createRegKey(RegKeyUser2, prop.RegPath))
+                            using (var RegKeyMachineEntry = createRegKey(RegKeyMachineConfig, prop.RegPath))
+                            using (var RegKeyUserEntry = createRegKey(RegKeyUserConfig, prop.RegPath))
                             {
-                                if (RegKeyUser3 == null)
+                                if (RegKeyUserEntry == null)
                                     continue;
 
                                 if (Property != null)
@@ -365,7 +365,7 @@ namespace LORDALIX.Configuration
                                                 var lStringList = value as List<string>;
                                                 if (lStringList != null)
                                                 {
-                                                    SaveToRegStringList(RegKeyMachine3, RegKeyUser3, prop.RegName, lStringList.ToArray());
+                                                    SaveToRegStringList(RegKeyMachineEntry, RegKeyUserEntry, prop.RegName, lStringList.ToArray());
                                                 }
                                                 
                                                 break;
@@ -376,7 +376,7 @@ namespace LORDALIX.Configuration
                                                 if ( lIntList != null)
                                                 {
                                                     var strList = lIntList.Select((int i) => i.ToString())?.ToArray();
-                                                    SaveToRegStringList(RegKeyMachine3, RegKeyUser3, prop.RegName, strList);
+                                                    SaveToRegStringList(RegKeyMachineEntry, RegKeyUserEntry, prop.RegName, strList);
                                                 }
                                                 break;
                                             }
@@ -386,7 +386,7 @@ namespace LORDALIX.Configuration
                                                 if (lList != null)
                                                 {
                                                     var strList = lList.Select((bool i) => i ? "1" : "0")?.ToArray();
-                                                    SaveToRegStringList(RegKeyMachine3, RegKeyUser3, prop.RegName, strList);
+                                                    SaveToRegStringList(RegKeyMachineEntry, RegKeyUserEntry, prop.RegName, strList);
                                                 }
                                                 break;
                                             }
@@ -407,7 +407,7 @@ namespace LORDALIX.Configuration
                                                                 strList.Add(enumValue.ToString());
                                                         }
 
-                                                        SaveToRegStringList(RegKeyMachine3, RegKeyUser3, prop.RegName, strList.ToArray());
+                                                        SaveToRegStringList(RegKeyMachineEntry, RegKeyUserEntry, prop.RegName, strList.ToArray());
                                                     }
                                                 }
                                                 catch { }
@@ -428,7 +428,7 @@ namespace LORDALIX.Configuration
                                                 var lString = (string)value;
                                                 if (lString == null)
                                                     lString = "";
-                                                SaveToRegString(RegKeyMachine3, RegKeyUser3, prop.RegName, lString);
+                                                SaveToRegString(RegKeyMachineEntry, RegKeyUserEntry, prop.RegName, lString);
                                                 break;
                                             }
                                         case "Int32":
@@ -436,12 +436,12 @@ namespace LORDALIX.Configuration
                                                 // The casts assume the stored value has the declared
                                                 // type; a mismatch throws and the outer catch ends
                                                 // the whole save, skipping the remaining entries.
-                                                SaveToRegInt32(RegKeyMachine3, RegKeyUser3, prop.RegName, (int)value);
+                                                SaveToRegInt32(RegKeyMachineEntry, RegKeyUserEntry, prop.RegName, (int)value);
                                                 break;
                                             }
                                         case "Boolean":
                                             {
-                                                SaveToRegBoolean(RegKeyMachine3, RegKeyUser3, prop.RegName, (bool)value);
+                                                SaveToRegBoolean(RegKeyMachineEntry, RegKeyUserEntry, prop.RegName, (bool)value);
                                                 break;
                                             }
                                         case "enum":
@@ -457,7 +457,7 @@ namespace LORDALIX.Configuration
                                                         // Enums are saved by member name, which matches how
                                                         // they are read back.
                                                         string strValue = value.ToString();
-                                                        SaveToRegString(RegKeyMachine3, RegKeyUser3, prop.RegName, strValue);
+                                                        SaveToRegString(RegKeyMachineEntry, RegKeyUserEntry, prop.RegName, strValue);
                                                     }
                                                 }
                                                 break;
@@ -495,9 +495,9 @@ namespace LORDALIX.Configuration
             if (properties == null || properties.Count == 0)
                 return false;
 
-            if ( properties.TryGetValue(Property, out var DbEntry ) )
+            if ( properties.TryGetValue(Property, out var Entry ) )
             {
-                return DbEntry.FieldInfoEx.IsSetByUser;
+                return Entry.FieldInfoEx.IsSetByUser;
             }
             return false;
         }
@@ -512,9 +512,9 @@ namespace LORDALIX.Configuration
             if (properties == null || properties.Count == 0)
                 return enumConfigPolicy.Default;
 
-            if (properties.TryGetValue(Property, out var DbEntry))
+            if (properties.TryGetValue(Property, out var Entry))
             {
-                return DbEntry.FieldInfoEx.Policy;
+                return Entry.FieldInfoEx.Policy;
             }
             return enumConfigPolicy.Default;
         }
@@ -544,20 +544,20 @@ namespace LORDALIX.Configuration
                             cpPath += "\\";
                         cpPath += cpItem.Name;
 
-                        if (!Config.TryGetValue(cpPath, out var sbItem))
+                        if (!Config.TryGetValue(cpPath, out var prop))
                             continue;
 
                         // The policy is applied even when no value is given, so a policy alone can
                         // still lock the entry against registry loading.
                         if (ReadFromStringEnum(cpItem?.Policy, typeof(enumConfigPolicy), out var policyValue))
-                            sbItem.FieldInfoEx.Policy = (enumConfigPolicy)policyValue;
+                            prop.FieldInfoEx.Policy = (enumConfigPolicy)policyValue;
 
                         object cValue = null;
                         // A list value is only used for list entries and a single value only for
                         // scalars; a mismatch leaves the entry unchanged.
-                        if (sbItem.IsList && cpItem.ValueList != null)
+                        if (prop.IsList && cpItem.ValueList != null)
                         {
-                            switch (sbItem.TypeName)
+                            switch (prop.TypeName)
                             {
                                 case "String":
                                     // The list from the parameters is handed over as-is, not
@@ -588,7 +588,7 @@ namespace LORDALIX.Configuration
                                     }
                                 case "enum":
                                     {
-                                        var enumType = sbItem.GetValueType();
+                                        var enumType = prop.GetValueType();
                                         var listGenericType = typeof(List<>);
                                         var listType = listGenericType.MakeGenericType(new Type[] { enumType });
                                         var lList = Activator.CreateInstance(listType);
@@ -609,9 +609,9 @@ namespace LORDALIX.Configuration
 
                             }
                         }
-                        else if ( sbItem.IsList == false && cpItem.Value != null)
+                        else if ( prop.IsList == false && cpItem.Value != null)
                         {
-                            switch (sbItem.TypeName)
+                            switch (prop.TypeName)
                             {
                                 case "String":
                                     cValue = cpItem.Value;
@@ -630,7 +630,7 @@ namespace LORDALIX.Configuration
                                     }
                                 case "enum":
                                     {
-                                        var enumType = sbItem.GetValueType();
+                                        var enumType = prop.GetValueType();
                                         if (ReadFromStringEnum(cpItem.Value, enumType, out var intVal))
                                             cValue = intVal;
                                         break;
@@ -643,7 +643,7 @@ namespace LORDALIX.Configuration
                         // The second argument is true whenever a non-default policy is in force on
                         // the entry.
                         if ( cValue != null)
-                            sbItem.SetValue(cValue, sbItem.FieldInfoEx.Policy != enumConfigPolicy.Default);
+                            prop.SetValue(cValue, prop.FieldInfoEx.Policy != enumConfigPolicy.Default);
                     }
                     catch(Exception ex)
                     {
@@ -825,9 +825,9 @@ namespace LORDALIX.Configuration
         {
             try
             {
-                using (RegistryKey RegKey2 = RegKey.OpenSubKey(RegPath, false))
+                using (RegistryKey RegKeyConfig = RegKey.OpenSubKey(RegPath, false))
                 {
-                    if (RegKey2 != null)
+                    if (RegKeyConfig != null)
                     {
                         foreach (var prop in Config.Values)
                         {
@@ -842,9 +842,9 @@ namespace LORDALIX.Configuration
                             }
 
                             // A missing subkey for this entry leaves the current value untouched.
-                            using (RegistryKey RegKey3 = RegKey2.OpenSubKey(prop.RegPath, false))
+                            using (RegistryKey RegKeyEntry = RegKeyConfig.OpenSubKey(prop.RegPath, false))
                             {
-                                if (RegKey3 == null)
+                                if (RegKeyEntry == null)
                                     continue;
 
                                 if (prop.IsList)
@@ -853,13 +853,13 @@ namespace LORDALIX.Configuration
                                     {
                                         case "String":
                                             {
-                                                if (ReadFromRegStringList(RegKey3, prop.RegName, out var lStringList))
+                                                if (ReadFromRegStringList(RegKeyEntry, prop.RegName, out var lStringList))
                                                     prop.SetValue(lStringList, true);
                                                 break;
                                             }
                                         case "Int32":
                                             {
-                                                if ( ReadFromRegStringList(RegKey3,prop.RegName, out var StringList))
+                                                if ( ReadFromRegStringList(RegKeyEntry,prop.RegName, out var StringList))
                                                 {
                                                     var lIntList = new List<int>();
                                                     foreach ( var entry in StringList)
@@ -877,7 +877,7 @@ namespace LORDALIX.Configuration
                                             }
                                         case "Boolean":
                                             {
-                                                if ( ReadFromRegStringList(RegKey3, prop.RegName, out var StringList))
+                                                if ( ReadFromRegStringList(RegKeyEntry, prop.RegName, out var StringList))
                                                 {
                                                     var lBoolList = new List<bool>();
                                                     foreach ( var entry in StringList)
@@ -892,7 +892,7 @@ namespace LORDALIX.Configuration
                                             }
                                         case "enum":
                                             {
-                                                if ( ReadFromRegStringList(RegKey3,prop.RegName, out var StringList))
+                                                if ( ReadFromRegStringList(RegKeyEntry,prop.RegName, out var StringList))
                                                 {
                                                     var enumType = prop.GetValueType();
                                                     var listGenericType = typeof(List<>);
@@ -921,19 +921,19 @@ namespace LORDALIX.Configuration
                                     {
                                         case "String":
                                             {
-                                                if ( ReadFromRegString(RegKey3,prop.RegName, out var lString))
+                                                if ( ReadFromRegString(RegKeyEntry,prop.RegName, out var lString))
                                                     prop.SetValue(lString, true);
                                                 break;
                                             }
                                         case "Int32":
                                             {
-                                                if ( ReadFromRegInt32(RegKey3, prop.RegName, out var lInt32))
+                                                if ( ReadFromRegInt32(RegKeyEntry, prop.RegName, out var lInt32))
                                                     prop.SetValue(lInt32, true);
                                                 break;
                                             }
                                         case "Boolean":
                                             {
-                                                if ( ReadFromRegBoolean(RegKey3, prop.RegName, out var lBoolean))
+                                                if ( ReadFromRegBoolean(RegKeyEntry, prop.RegName, out var lBoolean))
                                                     prop.SetValue(lBoolean, true);
                                                 break;
                                             }
@@ -942,14 +942,14 @@ namespace LORDALIX.Configuration
                                                 var lEnum = prop.GetEnumValueType();
                                                 if (lEnum != null)
                                                 {
-                                                    var lEnumType = lEnum.Name;
+                                                    var lTypeName = lEnum.Name;
                                                     // Only enums whose underlying type is Int32 are
                                                     // read; other underlying types keep their value.
-                                                    if ( lEnumType == "Int32" )
+                                                    if ( lTypeName == "Int32" )
                                                     {
                                                         // The int passed on is the member's numeric value from
                                                         // ReadFromStringEnum.
-                                                        if (ReadFromRegEnum(RegKey3, prop.RegName, prop.GetValueType(), out var lInt32))
+                                                        if (ReadFromRegEnum(RegKeyEntry, prop.RegName, prop.GetValueType(), out var lInt32))
                                                             prop.SetValue(lInt32, true);
                                                     }
                                                 }
@@ -981,8 +981,7 @@ namespace LORDALIX.Configuration
                 var objValue = RegKey.GetValue(Name);
                 if (objValue is string[] strList)
                 {
-                    var NewValue = strList.Where((s) => (s != null) && !string.IsNullOrWhiteSpace(s)).Select((s) => s.Trim()).ToList();
-                    Value = NewValue;
+                    Value = strList.Where((s) => (s != null) && !string.IsNullOrWhiteSpace(s)).Select((s) => s.Trim()).ToList();
                     return true;
                 }
             }
@@ -1027,7 +1026,6 @@ namespace LORDALIX.Configuration
                 return false;
 
             var enumValues = Enum.GetValues(objType);
-            int Index = 0;
             foreach ( var enumValue in enumValues)
             {
                 if (enumValue.ToString().ToUpperInvariant() == strVal.ToUpperInvariant())
@@ -1035,7 +1033,6 @@ namespace LORDALIX.Configuration
                     Value = Convert.ToInt32(enumValue);
                     return true;
                 }
-                Index++;
             }
 
             return false;
