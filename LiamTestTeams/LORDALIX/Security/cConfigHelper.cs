@@ -15,18 +15,18 @@ namespace LORDALIX.Security
         public System.Security.Cryptography.TripleDES TDESAlgorithm;
         public static cSecurePassword Instance;
 
-        private void Init(string Passphrase, int R)
+        private void Init(string Passphrase, int Rounds)
         {
             try
             {
                 string tStr = Passphrase;
-                System.Text.UTF8Encoding pMd5Converter = new System.Text.UTF8Encoding();
+                System.Text.UTF8Encoding pUTF8Converter = new System.Text.UTF8Encoding();
 
-                for (int i = 0; i < R; i++) tStr = Convert.ToBase64String(pMd5Converter.GetBytes(tStr));
+                for (int i = 0; i < Rounds; i++) tStr = Convert.ToBase64String(pUTF8Converter.GetBytes(tStr));
 
                 using (var lMd5 = System.Security.Cryptography.MD5.Create())
                 {
-                    byte[] KeyData = lMd5.ComputeHash(pMd5Converter.GetBytes(tStr));
+                    byte[] KeyData = lMd5.ComputeHash(pUTF8Converter.GetBytes(tStr));
                     TDESAlgorithm = System.Security.Cryptography.TripleDES.Create();
                     TDESAlgorithm.Key = KeyData;
                     TDESAlgorithm.Mode = System.Security.Cryptography.CipherMode.ECB;
