@@ -211,8 +211,9 @@ namespace LORDALIX.MsGraph
             // Kept across attempts so that a thrown exception on a later poll still returns the
             // most recent response.
             cMsGraphResultBase lastResult = null;
+            const int maxAttempts = 5;
             int attempt = 1;
-            while (attempt <= 5)
+            while (attempt <= maxAttempts)
             {
                 
                 try
@@ -224,11 +225,9 @@ namespace LORDALIX.MsGraph
                     // An empty response counts as a retryable attempt, not as a failure.
                     if (result?.Result == null)
                     {
-                        // The limit of 5 is repeated in every branch, in the loop condition and in
-                        // the log texts. Changing it means changing all of them together.
-                        if (attempt == 5)
+                        if (attempt == maxAttempts)
                         {
-                            cLogManager.LogEntry($"Maximale Anzahl Versuche erreicht ({5}). Keine gültige Antwort erhalten.", LogLevels.Error);
+                            cLogManager.LogEntry($"Maximale Anzahl Versuche erreicht ({maxAttempts}). Keine gültige Antwort erhalten.", LogLevels.Error);
                             return lastResult;
                         }
                         await Task.Delay(TimeSpan.FromSeconds(30));
@@ -241,9 +240,9 @@ namespace LORDALIX.MsGraph
                     string status = result.Result.status;
                     if (status == null)
                     {
-                        if (attempt == 5)
+                        if (attempt == maxAttempts)
                         {
-                            cLogManager.LogEntry($"Maximale Anzahl Versuche erreicht ({5}). Statusfeld war null.", LogLevels.Error);
+                            cLogManager.LogEntry($"Maximale Anzahl Versuche erreicht ({maxAttempts}). Statusfeld war null.", LogLevels.Error);
                             return result;
                         }
                         await Task.Delay(TimeSpan.FromSeconds(30));
@@ -256,9 +255,9 @@ namespace LORDALIX.MsGraph
                     if (status.Equals("notStarted", StringComparison.OrdinalIgnoreCase)
                           || status.Equals("inProgress", StringComparison.OrdinalIgnoreCase))
                     {
-                        if (attempt == 5)
+                        if (attempt == maxAttempts)
                         {
-                            cLogManager.LogEntry($"Maximale Anzahl Versuche erreicht ({5}). Operation noch nicht abgeschlossen.", LogLevels.Error);
+                            cLogManager.LogEntry($"Maximale Anzahl Versuche erreicht ({maxAttempts}). Operation noch nicht abgeschlossen.", LogLevels.Error);
                             return result;
                         }
                         await Task.Delay(TimeSpan.FromSeconds(30));
@@ -290,7 +289,7 @@ namespace LORDALIX.MsGraph
                     cLogManager.LogException(ex);
                     // On the last attempt the exception is not retried. The last good response,
                     // possibly null, is returned instead.
-                    if (attempt == 5) return lastResult;
+                    if (attempt == maxAttempts) return lastResult;
                     await Task.Delay(TimeSpan.FromSeconds(30));
                 }
               
@@ -298,7 +297,7 @@ namespace LORDALIX.MsGraph
                 // continue themselves.
                 attempt++;
             }
-            cLogManager.LogEntry($"Operation nicht abgeschlossen nach {5} Versuchen.", LogLevels.Error);
+            cLogManager.LogEntry($"Operation nicht abgeschlossen nach {maxAttempts} Versuchen.", LogLevels.Error);
             return lastResult;
            
         }
