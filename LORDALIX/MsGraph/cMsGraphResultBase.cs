@@ -70,7 +70,7 @@ namespace LORDALIX.MsGraph
 
     public class cMsGraphCollectionUsers : SortedList<string, cMsGraphResultUser> // Key is UserPrincipalName
     {
-        public cMsGraphCollectionUsers(int n) : base(n)
+        public cMsGraphCollectionUsers(int Capacity) : base(Capacity)
         {
         }
 

@@ -115,7 +115,7 @@ namespace LORDALIX.MsGraph
         {
         }
 
-        public cMsGraphCollectionGroups(int n) : base(n)
+        public cMsGraphCollectionGroups(int Capacity) : base(Capacity)
         {
         }
 

@@ -19,9 +19,9 @@ namespace LORDALIX.MsGraph
         /// Role names are matched case-insensitively, and any name other than "owner" or "write" is
         /// treated as read.
         /// </summary>
-        static public ePermissionRole getRole(string s)
+        static public ePermissionRole getRole(string RoleName)
         {
-            switch (s.ToLowerInvariant())
+            switch (RoleName.ToLowerInvariant())
             {
                 case "owner":
                     return ePermissionRole.owner;
@@ -58,32 +58,32 @@ namespace LORDALIX.MsGraph
             /// </summary>
             public cMsGraphPermissionIdentity( dynamic Result )
             {
-                dynamic d = null;
+                dynamic Identity = null;
                 try
                 {
                     // A user entry wins even when a device or application entry is also present.
                     if (Result.TryGetValue("user", out JToken user))
                     {
-                        d = Result.user;
+                        Identity = Result.user;
                         IdentityType = eIdentityType.user;
                     }
                     else
                     {
                         if (Result.TryGetValue("device", out JToken device))
                         {
-                            d = Result.device;
+                            Identity = Result.device;
                             IdentityType = eIdentityType.device;
                         }
                         else
                         {
                             if (Result.TryGetValue("application", out JToken application))
                             {
-                                d = Result.application;
+                                Identity = Result.application;
                                 IdentityType = eIdentityType.application;
                             }
                             else if (Result.TryGetValue("group", out JToken group))
                             {
-                                d = Result.group;
+                                Identity = Result.group;
                                 IdentityType = eIdentityType.group;
                             }
                         }
@@ -92,16 +92,16 @@ namespace LORDALIX.MsGraph
 
                     /////////////////////////////////////////////
                     // collected result data
-                    if (d != null)
+                    if (Identity != null)
                     {
-                        if (d.TryGetValue("displayName", out JToken dn))
-                            DisplayName = d.displayName;
+                        if (Identity.TryGetValue("displayName", out JToken dn))
+                            DisplayName = Identity.displayName;
 
-                        if (d.TryGetValue("id", out JToken id))
-                            ID = d.id;
+                        if (Identity.TryGetValue("id", out JToken id))
+                            ID = Identity.id;
 
-                        if (d.TryGetValue("email", out JToken em))
-                            EMail = d.email;
+                        if (Identity.TryGetValue("email", out JToken em))
+                            EMail = Identity.email;
                     }
                 }
                 catch (Exception E) { cLogManager.LogException(E); }
@@ -117,23 +117,23 @@ namespace LORDALIX.MsGraph
         /// </summary>
         public cMsGraphResultPermission( cMsGraphResultFileObject Item, cMsGraphResultBase Result) : base( Result )
         {
-            JToken d = null;
+            JToken Value = null;
 
             try
             {
                 this.Item = Item;
 
-                if ( Result.Result.TryGetValue("roles", out d))
+                if ( Result.Result.TryGetValue("roles", out Value))
                 {
                     // The role list is replaced rather than appended to, and its capacity is taken
                     // from the array size.
                     Roles = new List<ePermissionRole>(Result.Result.roles.Count);
-                    foreach (var s in Result.Result.roles)
-                        Roles.Add(getRole(s.ToString()));
+                    foreach (var RoleName in Result.Result.roles)
+                        Roles.Add(getRole(RoleName.ToString()));
                 }
 
                 // Any "inheritedFrom" key marks the entry as inherited, whatever its value.
-                if (Result.Result.TryGetValue("inheritedFrom", out d))
+                if (Result.Result.TryGetValue("inheritedFrom", out Value))
                 {
                     isInherited = true;
 
@@ -176,29 +176,29 @@ namespace LORDALIX.MsGraph
             /// </summary>
             public PermissionLink(cMsGraphResultFileObject Item, cMsGraphResultBase Result) : base(Item, Result)
             {
-                JToken d = null;
-                dynamic l = null;
+                JToken Value = null;
+                dynamic Link = null;
                 try
                 {
-                    if (Result.Result.TryGetValue("link", out d))
+                    if (Result.Result.TryGetValue("link", out Value))
                     {
-                        l = Result.Result.link;
-                        if (l.TryGetValue("type", out JToken t))
+                        Link = Result.Result.link;
+                        if (Link.TryGetValue("type", out JToken t))
                         {
-                            Type = l.type;
+                            Type = Link.type;
                         }
-                        if (l.TryGetValue("scope", out JToken s))
+                        if (Link.TryGetValue("scope", out JToken s))
                         {
-                            Scope = l.scope;
+                            Scope = Link.scope;
                         }
-                        if (l.TryGetValue("preventsDownload", out JToken pd))
+                        if (Link.TryGetValue("preventsDownload", out JToken pd))
                         {
-                            PreventsDownload = l.preventsDownload;
+                            PreventsDownload = Link.preventsDownload;
                         }
 
-                        if (l.TryGetValue("webUrl", out JToken u))
+                        if (Link.TryGetValue("webUrl", out JToken u))
                         {
-                            WebUrl = l.webUrl;
+                            WebUrl = Link.webUrl;
                         }
                     }
 
@@ -207,15 +207,15 @@ namespace LORDALIX.MsGraph
                         // Identities is cleared before it is filled, so it holds only the link's
                         // grantees.
                         Identities.Clear();
-                        foreach (dynamic pi in Result.Result.grantedToIdentities)
+                        foreach (dynamic Grantee in Result.Result.grantedToIdentities)
                         {
                             // Each grantee is read on its own, so one bad entry is logged and
                             // skipped without dropping the rest.
                             try
                             {
-                                cMsGraphPermissionIdentity i = new cMsGraphPermissionIdentity(pi);
-                                if (i != null)
-                                    Identities.Add(i);
+                                cMsGraphPermissionIdentity Identity = new cMsGraphPermissionIdentity(Grantee);
+                                if (Identity != null)
+                                    Identities.Add(Identity);
                             }
                             catch (Exception E) { cLogManager.LogException(E); }
                         }
@@ -231,10 +231,10 @@ namespace LORDALIX.MsGraph
             /// </summary>
             static public bool Check(dynamic Result)
             {
-                JToken d = null;
+                JToken Value = null;
                 try
                 {
-                    if (Result.TryGetValue("link", out d))
+                    if (Result.TryGetValue("link", out Value))
                         return true;
                 }
                 catch (Exception E) { cLogManager.LogException(E); }
@@ -250,17 +250,17 @@ namespace LORDALIX.MsGraph
             // ////////////////////////////////////////////////////////////////////////////
             public PermissionDirect(cMsGraphResultFileObject Item, cMsGraphResultBase Result) : base(Item, Result)
             {
-                JToken d = null;
+                JToken Value = null;
 
                 try
                 {
-                    if (Result.Result.TryGetValue("grantedTo", out d))
+                    if (Result.Result.TryGetValue("grantedTo", out Value))
                     {
                         // Replaces any identities with the single grantee of this direct
                         // permission.
-                        cMsGraphPermissionIdentity p = new cMsGraphPermissionIdentity(Result.Result.grantedTo);
+                        cMsGraphPermissionIdentity Identity = new cMsGraphPermissionIdentity(Result.Result.grantedTo);
                         Identities.Clear();
-                        Identities.Add(p);
+                        Identities.Add(Identity);
                     }
                 }
                 catch (Exception E)
@@ -276,10 +276,10 @@ namespace LORDALIX.MsGraph
             /// </summary>
             static public bool Check(dynamic Result)
             {
-                JToken d = null;
+                JToken Value = null;
                 try
                 {
-                    if (Result.TryGetValue("grantedTo", out d))
+                    if (Result.TryGetValue("grantedTo", out Value))
                     {
 
                         if (Result.grantedTo.TryGetValue("user", out JToken user))

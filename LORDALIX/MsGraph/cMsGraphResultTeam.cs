@@ -56,19 +56,19 @@ namespace LORDALIX.MsGraph
 
             // Resolving the team drive and its root happens first; the channel root is only looked
             // up after both succeed.
-            cMsGraphResultChannelRoot RF = await SP.RequestChannelRoot(this);
-            if (RF != null)
-                if (!string.IsNullOrEmpty(RF.DriveID))
+            cMsGraphResultChannelRoot ChannelRoot = await SP.RequestChannelRoot(this);
+            if (ChannelRoot != null)
+                if (!string.IsNullOrEmpty(ChannelRoot.DriveID))
                 {
-                    cMsGraphResultDrive dr = null;
+                    cMsGraphResultDrive ChannelDrive = null;
                     // When the channel folder lies on the team's own drive, that drive is reused;
                     // otherwise the channel's drive is fetched separately.
-                    if (Team.Drive != null && Team.Drive.ID == RF.DriveID)
-                        dr = Team.Drive;
-                    else if (await RF.ResolveDrive(SP))
-                        dr = RF.Drive;
-                    if (dr != null)
-                        RootFolder = await SP.RequestFileObjectInfo(dr.ID, RF.ID, dr);
+                    if (Team.Drive != null && Team.Drive.ID == ChannelRoot.DriveID)
+                        ChannelDrive = Team.Drive;
+                    else if (await ChannelRoot.ResolveDrive(SP))
+                        ChannelDrive = ChannelRoot.Drive;
+                    if (ChannelDrive != null)
+                        RootFolder = await SP.RequestFileObjectInfo(ChannelDrive.ID, ChannelRoot.ID, ChannelDrive);
                 }
 
             return RootFolder != null;
@@ -82,7 +82,7 @@ namespace LORDALIX.MsGraph
         {
         }
 
-        public cMsGraphCollectionChannels(int n) : base(n)
+        public cMsGraphCollectionChannels(int Capacity) : base(Capacity)
         {
         }
 

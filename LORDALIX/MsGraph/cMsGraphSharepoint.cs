@@ -53,8 +53,8 @@ namespace LORDALIX.MsGraph
                     cMsGraphCollectionGroups RetVal = new cMsGraphCollectionGroups(Result.Count);
                     foreach (cMsGraphResultBase Entry in Result)
                     {
-                        cMsGraphResultGroup res = new cMsGraphResultGroup(Entry);
-                        RetVal.Add(res);
+                        cMsGraphResultGroup Group = new cMsGraphResultGroup(Entry);
+                        RetVal.Add(Group);
                     }
                     return RetVal;
                 }
@@ -310,12 +310,12 @@ namespace LORDALIX.MsGraph
         /// The identifier is inserted into the path without encoding, so it must already be a valid
         /// path segment, such as an object id or a user principal name.
         /// </summary>
-        public async Task<cMsGraphResultUser> RequestUserInfoAsync(string email)
+        public async Task<cMsGraphResultUser> RequestUserInfoAsync(string Identifier)
         {
             Base.ResetError();
             try
             {
-                string strRequest = constMsGraphUserInfo.Replace("{email}", email);
+                string strRequest = constMsGraphUserInfo.Replace("{email}", Identifier);
                 cMsGraphResultBase Result = await Base.RequestAsync(strRequest);
                 if (Result != null)
                     return new cMsGraphResultUser(Result);
@@ -367,11 +367,11 @@ namespace LORDALIX.MsGraph
             Base.ResetError();
             try
             {
-                string Url2 = Url.Replace("{id}", GroupID);
+                string strRequest = Url.Replace("{id}", GroupID);
                 if (!string.IsNullOrEmpty(UserId))
-                    Url2 = Url2 + "/?$filter=id eq '" + UserId.Replace("'", "''") + "'";
+                    strRequest = strRequest + "/?$filter=id eq '" + UserId.Replace("'", "''") + "'";
 
-                cMsGraphResultList Result = await Base.RequestListAsync(Url2);
+                cMsGraphResultList Result = await Base.RequestListAsync(strRequest);
                 if (Result != null)
                 {
                     // Count is only the starting capacity. Entries without a user principal name
@@ -379,10 +379,10 @@ namespace LORDALIX.MsGraph
                     cMsGraphCollectionUsers RetVal = new cMsGraphCollectionUsers(Result.Count);
                     foreach (cMsGraphResultBase Entry in Result)
                     {
-                        cMsGraphResultUser res = new cMsGraphResultUser(Entry);
+                        cMsGraphResultUser User = new cMsGraphResultUser(Entry);
                         // check if there is at least an upn to filter out not well behaved graph responses
-                        if (!string.IsNullOrEmpty(res.UserPrincipalName))
-                            RetVal.Add(res);
+                        if (!string.IsNullOrEmpty(User.UserPrincipalName))
+                            RetVal.Add(User);
                     }
                     return RetVal;
                 }
@@ -795,11 +795,11 @@ namespace LORDALIX.MsGraph
                 cMsGraphSharepoint.DriveRecipient Recipient = cMsGraphSharepoint.DriveRecipient.Create(RecipientType, RecipientID);
                 List<cMsGraphSharepoint.DriveRecipient> Recipients = new List<cMsGraphSharepoint.DriveRecipient>() { Recipient };
 
-                List<string> roles = new List<string>();
+                List<string> RoleNames = new List<string>();
                 // Role names are taken from the enum member names through ToString, so those names
                 // must match the role texts the API accepts.
-                foreach (cMsGraphResultPermission.ePermissionRole R in Roles)
-                    roles.Add(R.ToString());
+                foreach (cMsGraphResultPermission.ePermissionRole Role in Roles)
+                    RoleNames.Add(Role.ToString());
 
                 // Sign-in is forced whenever no invitation is sent, so RequireSignIn = false only
                 // takes effect together with SendInvitation = true.
@@ -808,7 +808,7 @@ namespace LORDALIX.MsGraph
 
                 cMsGraphSharepoint.AddPermissionRequest Request = new cMsGraphSharepoint.AddPermissionRequest()
                 {
-                    requireSignIn = RequireSignIn, sendInvitation = SendInvitation, message = Message, recipients = Recipients, roles = roles
+                    requireSignIn = RequireSignIn, sendInvitation = SendInvitation, message = Message, recipients = Recipients, roles = RoleNames
                 };
 
                 string strRequest = constMsGraphTeamFileObjectPermissionInvite.Replace("{driveId}", Item.DriveID).Replace("{id}", Item.ID);

@@ -14,7 +14,7 @@ namespace LORDALIX.MsGraph
         {
         }
 
-        public cMsGraphCollectionPermissions(int n) : base(n)
+        public cMsGraphCollectionPermissions(int Capacity) : base(Capacity)
         {
         }
     }
@@ -93,7 +93,7 @@ namespace LORDALIX.MsGraph
         // ----------------------------------------------------------------------------
         public async Task<List<cMsGraphResultPermission>> AddPermission(cMsGraphSharepoint SP,
             IEnumerable<cMsGraphResultPermission.ePermissionRole /*read | write*/> Roles,
-            cMsGraphResultPermission.eDriveReceipientType ReceipientType, /* objectId | email */
+            cMsGraphResultPermission.eDriveReceipientType RecipientType, /* objectId | email */
             string RecipientID, /* {objectId} or {email-address} */
             bool RequireSignIn = true,
             bool SendInvitation = false,
@@ -105,7 +105,7 @@ namespace LORDALIX.MsGraph
             {
                 // Any exception from the request is logged and reported as null, so callers see
                 // null rather than an exception.
-                RetVal = await SP.AddFileObjectPermission(this, Roles, ReceipientType, RecipientID, RequireSignIn, SendInvitation, Message);
+                RetVal = await SP.AddFileObjectPermission(this, Roles, RecipientType, RecipientID, RequireSignIn, SendInvitation, Message);
             }
             catch (Exception E)
             {
@@ -172,7 +172,7 @@ namespace LORDALIX.MsGraph
         {
         }
 
-        public cMsGraphCollectionFileObjects(int n) : base(n)
+        public cMsGraphCollectionFileObjects(int Capacity) : base(Capacity)
         {
         }
 
