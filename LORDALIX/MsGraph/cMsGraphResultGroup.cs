@@ -68,8 +68,7 @@ namespace LORDALIX.MsGraph
             {
                 // Any failure is logged and turned into a null result, so callers must check for
                 // null rather than catch.
-                cMsGraphCollectionUsers RetVal = await SP.RequestGroupMembersAsync(ID, null);
-                return RetVal;
+                return await SP.RequestGroupMembersAsync(ID, null);
             }
             catch (System.Exception E)
             {
@@ -90,8 +89,7 @@ namespace LORDALIX.MsGraph
             {
                 // Same contract as GetMembersAsync: null means the owner lookup failed or returned
                 // nothing.
-                cMsGraphCollectionUsers RetVal = await SP.RequestGroupOwnersAsync(ID, null);
-                return RetVal;
+                return await SP.RequestGroupOwnersAsync(ID, null);
             }
             catch (System.Exception E)
             {

@@ -306,8 +306,7 @@ namespace LORDALIX.MsGraph
         {
             try
             {
-                bool RetVal = await SP.DeleteFileObjectPermission( this );
-                return RetVal;
+                return await SP.DeleteFileObjectPermission( this );
             }
             catch( Exception E)
             {
@@ -328,8 +327,7 @@ namespace LORDALIX.MsGraph
             {
                 if (this is PermissionDirect)
                 {
-                    bool RetVal = await SP.DeleteFileObjectPermission(this);
-                    return RetVal;
+                    return await SP.DeleteFileObjectPermission(this);
 
                 }
                 else

@@ -432,8 +432,7 @@ namespace LORDALIX.MsGraph
                 cMsGraphResultBase Result = await Base.RequestAsync(strRequest);
                 if (Result != null)
                 {
-                    cMsGraphResultDrive RetVal = new cMsGraphResultDrive(Result);
-                    return RetVal;
+                    return new cMsGraphResultDrive(Result);
                 }
             }
             catch (Exception E)
@@ -487,8 +486,7 @@ namespace LORDALIX.MsGraph
                 cMsGraphResultBase Result = await Base.RequestAsync(strRequest);
                 if (Result != null)
                 {
-                    cMsGraphResultFileObject RetVal = new cMsGraphResultFileObject(DriveID, Result, Drive);
-                    return RetVal;
+                    return new cMsGraphResultFileObject(DriveID, Result, Drive);
                 }
             }
             catch (Exception E)
@@ -634,8 +632,7 @@ namespace LORDALIX.MsGraph
                 cMsGraphResultBase Result = await Base.RequestAsync(strRequest);
                 if (Result != null)
                 {
-                    cMsGraphResultChannel RetVal = new cMsGraphResultChannel(TeamsID, Result, Team);
-                    return RetVal;
+                    return new cMsGraphResultChannel(TeamsID, Result, Team);
                 }
             }
             catch (Exception E)
@@ -662,8 +659,7 @@ namespace LORDALIX.MsGraph
                 cMsGraphResultBase Result = await Base.RequestAsync(strRequest, false, HTTP.eHttpMethod.get, null, true);
                 if (Result != null)
                 {
-                    cMsGraphResultChannelRoot RetVal = new cMsGraphResultChannelRoot(Channel, Result);
-                    return RetVal;
+                    return new cMsGraphResultChannelRoot(Channel, Result);
                 }
             }
             catch (Exception E)
@@ -963,8 +959,7 @@ namespace LORDALIX.MsGraph
                 cMsGraphResultBase Result = await Base.RequestAsync(strRequest, true, HTTP.eHttpMethod.post, RequestData);
                 if (Result != null)
                 {
-                    cMsGraphResultPermission RetVal = new cMsGraphResultPermission(Permission.Item, Result);
-                    return RetVal;
+                    return new cMsGraphResultPermission(Permission.Item, Result);
                 }
             }
             catch (Exception E)
