@@ -1336,7 +1336,7 @@ where ";
                     return null;
                 }
 
-                Guid ConfigID = ((object)FragDataArea["DataAreaConfiguration"]).getGuidFromObject();
+                Guid ConfigID = FragDataArea["DataAreaConfiguration"].getGuidFromObject();
                 if (ConfigID == Guid.Empty)
                 {
                     cLogManager.LogEntry("DataAreaConfiguration value not found.", LogLevels.Warning);
@@ -1352,7 +1352,7 @@ where ";
                     return null;
                 }
 
-                string UID = ((object)FragDataArea["technicalName"]).getStringFromObject("");
+                string UID = FragDataArea["technicalName"].getStringFromObject("");
                 cLogManager.LogEntry("Data area UID: " + UID, LogLevels.Debug);
 
                 cLiamDataAreaBase DA = await ConfigProviderEntry.Provider.LoadDataArea(UID);
@@ -1362,7 +1362,7 @@ where ";
                     cLogManager.LogEntry("Could not find LIAM data area with UID: " + UID, LogLevels.Debug);
                     return null;
                 }
-                DA.OwnerRef = ((object)FragDataArea["ownerRef"]).getStringFromObject("");
+                DA.OwnerRef = FragDataArea["ownerRef"].getStringFromObject("");
 
                 return new cGetDataAreaResult()
                 {
@@ -1455,7 +1455,7 @@ where ";
 
                     foreach (DataRow rowAccountAD in tblAccountAD.Rows) // better be only 1
                     {
-                        Guid EOID = ((object)rowAccountAD["ID"]).getGuidFromObject();
+                        Guid EOID = rowAccountAD["ID"].getGuidFromObject();
                         if (EOID == Guid.Empty)
                         {
                             cLogManager.LogEntry("No expression object ID found for AccountAd entry", LogLevels.Warning);
@@ -1474,7 +1474,7 @@ where ";
                             continue;
                         }
 
-                        Guid OwnerID = ((object)tblAccountBase.Rows[0]["Owner"]).getGuidFromObject();
+                        Guid OwnerID = tblAccountBase.Rows[0]["Owner"].getGuidFromObject();
                         if (OwnerID == Guid.Empty)
                         {
                             cLogManager.LogEntry(string.Format("Could not get Owner ID for account class base: ObjectId={0}", EOID), LogLevels.Debug);
@@ -1488,8 +1488,8 @@ where ";
                             continue;
                         }
 
-                        Guid PersonID = ((object)spsFragment["ID"]).getGuidFromObject();
-                        Guid ObjectID = ((object)spsFragment["Expression-ObjectID"]).getGuidFromObject();
+                        Guid PersonID = spsFragment["ID"].getGuidFromObject();
+                        Guid ObjectID = spsFragment["Expression-ObjectID"].getGuidFromObject();
 
                         Guid[] selectedObjectIdObjectId = new Guid[] { ObjectID };
                         DataTable tblCommon = FragmentRequestBase.SimpleLoad(
@@ -1503,7 +1503,7 @@ where ";
                             continue;
                         }
 
-                        int State = ((object)tblCommon.Rows[0]["State"]).getIntFromObject();
+                        int State = tblCommon.Rows[0]["State"].getIntFromObject();
                         cLogManager.LogEntry(string.Format("User found: ID={0}, ObjectID={1}, State={2}", PersonID, ObjectID, State), LogLevels.Debug);
                         if (State == 2023) lstPersons.Add(PersonID); 
                         else cLogManager.LogEntry("User is not active", LogLevels.Debug);
@@ -1858,7 +1858,7 @@ where ";
                 return Guid.Empty;
             }
 
-            Guid myAccountId = ((object)FragUser["PrimaryAccount"]).getGuidFromObject();
+            Guid myAccountId = FragUser["PrimaryAccount"].getGuidFromObject();
             if (myAccountId == Guid.Empty)
                 cLogManager.LogEntry("Account value not found.", LogLevels.Warning);
             else
@@ -1878,7 +1878,7 @@ where ";
                 return Guid.Empty;
             }
 
-            Guid eoid = ((object)FragUser["Expression-ObjectId"]).getGuidFromObject();
+            Guid eoid = FragUser["Expression-ObjectId"].getGuidFromObject();
             if (eoid == Guid.Empty)
                 cLogManager.LogEntry("Account EOID value not found.", LogLevels.Warning);
             else

@@ -24,7 +24,7 @@ namespace LORDALIX.LIAM
                 expando.Add(propertyDescriptor.Name, propertyDescriptor.GetValue(value));
             }
 
-            return expando as System.Dynamic.ExpandoObject;
+            return expando;
         }
     }
 }
