@@ -706,8 +706,7 @@ where ";
                 cLogManager.LogEntry("Provider configuration (sanitized JSON, copy for diagnostics tool):", LogLevels.Info);
                 cLogManager.LogEntry(sanitizedJson, LogLevels.Info);
 
-                cLiamProviderBase RetVal = CreateProviderInstance(new cLiamConfiguration(), ProviderData);
-                return RetVal;
+                return CreateProviderInstance(new cLiamConfiguration(), ProviderData);
             }
             catch (Exception ex)
             {
@@ -1089,8 +1088,6 @@ where ";
                         UID = uid,
                         Scope = scope
                     });
-                    uid = null;
-                    scope = null;
                 }
                 return SGs;
             }
@@ -1242,15 +1239,13 @@ where ";
                 }
 
                 string ProviderID = cLIAMHelper.getUidItem(ref myUID);
-                List<LiamDataAreaEntry> RetVal = Childs.Select(ChildEntry =>
+                return Childs.Select(ChildEntry =>
                     new LiamDataAreaEntry()
                     {
                         UID = ProviderID + " | " + ChildEntry.UID,
                         DisplayName = ChildEntry.TechnicalName,
                         SupportsPermissions = ChildEntry.SupportsPermissions
                     }).ToList();
-
-                return RetVal;
             }
             catch (Exception E)
             {
@@ -1292,15 +1287,13 @@ where ";
 
                 cLogManager.LogEntry(string.Format("Number of children: {0}", lstChilds.Count), LogLevels.Debug);
 
-                List<LiamDataAreaEntry> RetVal = lstChilds.Select(ChildEntry =>
+                return lstChilds.Select(ChildEntry =>
                         new LiamDataAreaEntry()
                         {
                             UID = string.Format("{0} | {1}", DA.configId, ChildEntry.UID),
                             DisplayName = ChildEntry.TechnicalName,
                             SupportsPermissions = ChildEntry.SupportsPermissions
                         }).ToList();
-
-                return RetVal;
             }
             catch (Exception E)
             {
@@ -1587,8 +1580,7 @@ where ";
                     UserPrincipalName = UPN
                 };
 
-                var RetVal = await DA.dataArea.GrantPermissionAsync(User, (eLiamAccessRoles)AccessType);
-                return RetVal;
+                return await DA.dataArea.GrantPermissionAsync(User, (eLiamAccessRoles)AccessType);
             }
             catch (Exception E)
             {
@@ -1688,8 +1680,7 @@ where ";
                 {
                     EMail = EMail,
                 };
-                var RetVal = await DA.GrantPermissionAsync(User, (eLiamAccessRoles)AccessType);
-                return RetVal;
+                return await DA.GrantPermissionAsync(User, (eLiamAccessRoles)AccessType);
             }
             catch (Exception E)
             {
@@ -1842,8 +1833,7 @@ where ";
             if (myAccountId == Guid.Empty) return null;
             Guid eoid = GetAccountEOID(myAccountId);
             if (eoid == Guid.Empty) return null;
-            string UPN = GetUserPrincipalNameFromEOID(eoid);
-            return UPN;
+            return GetUserPrincipalNameFromEOID(eoid);
         }
 
         private Guid GetPrimaryAccountId(Guid PersonId)
