@@ -935,8 +935,8 @@ where ";
 
                 cLiamProviderBase DataProvider = createProvider(tblMain, tblBase, tblAdditionalAttributes);
                 
-                bool RetVal = await DataProvider.LogonAsync();
-                if (!RetVal) return Guid.Empty;
+                bool validLogon = await DataProvider.LogonAsync();
+                if (!validLogon) return Guid.Empty;
 
                 Guid ID = tblMain.Rows[0]["ID"].getGuidFromObject();
                 AddCache(ID, ObjectID, DataProvider);
@@ -1484,11 +1484,11 @@ where ";
                         Guid PersonID = spsFragment["ID"].getGuidFromObject();
                         Guid ObjectID = spsFragment["Expression-ObjectID"].getGuidFromObject();
 
-                        Guid[] selectedObjectIdObjectId = new Guid[] { ObjectID };
+                        Guid[] selectedPersonObjectIds = new Guid[] { ObjectID };
                         DataTable tblCommon = FragmentRequestBase.SimpleLoad(
                             ClassIDCommon,
                             "State",
-                            AsqlHelper.BuildInCondition("[Expression-ObjectID]", selectedObjectIdObjectId));
+                            AsqlHelper.BuildInCondition("[Expression-ObjectID]", selectedPersonObjectIds));
 
                         if (tblCommon?.Rows == null || tblCommon.Rows.Count == 0)
                         {
@@ -1827,9 +1827,9 @@ where ";
             }
         }
 
-        private string GetUserPrincipalName(Guid PersonId, Guid AccoundId)
+        private string GetUserPrincipalName(Guid PersonId, Guid AccountId)
         {
-            Guid myAccountId = AccoundId != Guid.Empty ? AccoundId : GetPrimaryAccountId(PersonId);
+            Guid myAccountId = AccountId != Guid.Empty ? AccountId : GetPrimaryAccountId(PersonId);
             if (myAccountId == Guid.Empty) return null;
             Guid eoid = GetAccountEOID(myAccountId);
             if (eoid == Guid.Empty) return null;
@@ -1861,14 +1861,14 @@ where ";
             Guid ClassID = SPSDataEngineSchemaReader.ClassGetIDFromName(constFragmentNameAccountBase);
             cLogManager.LogEntry(string.Format("Data area class ID: {0}", ClassID), LogLevels.Debug);
 
-            var FragUser = FragmentRequest.GetSPSFragment(ClassID, myAccountId);
-            if (FragUser == null)
+            var FragAccount = FragmentRequest.GetSPSFragment(ClassID, myAccountId);
+            if (FragAccount == null)
             {
                 cLogManager.LogEntry(string.Format("Data area fragment not found: ClassID={0}, FragmentId={1}", ClassID, myAccountId), LogLevels.Debug);
                 return Guid.Empty;
             }
 
-            Guid eoid = FragUser["Expression-ObjectId"].getGuidFromObject();
+            Guid eoid = FragAccount["Expression-ObjectId"].getGuidFromObject();
             if (eoid == Guid.Empty)
                 cLogManager.LogEntry("Account EOID value not found.", LogLevels.Warning);
             else
