@@ -90,9 +90,7 @@ namespace LORDALIX.LIAM
                     TargetGroupPath = GroupPath
                 };
 
-                bool RetVal = await activeDirectoryBase.LogonAsync(LI);
-
-                return RetVal;
+                return await activeDirectoryBase.LogonAsync(LI);
             }
             catch (Exception E)
             {
@@ -268,9 +266,7 @@ namespace LORDALIX.LIAM
 
                 // Only the path is known here, so UID, display name and ManagedBySID stay empty
                 // until loaded elsewhere.
-                cLiamAdGroupAsDataArea res = new cLiamAdGroupAsDataArea(this, new cSecurityGroupResult() { Path = UID });
-
-                return res;
+                return new cLiamAdGroupAsDataArea(this, new cSecurityGroupResult() { Path = UID });
             }
             catch (Exception E)
             {
