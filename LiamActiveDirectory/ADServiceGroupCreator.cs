@@ -79,7 +79,7 @@ namespace LiamAD
                 }
                 if (i == 50)
                 {
-                    throw new InvalidOperationException($"Kein eindeutiger Owner-Name für '{serviceName}' nach {50} Versuchen.");
+                    throw new InvalidOperationException($"Kein eindeutiger Owner-Name für '{serviceName}' nach 50 Versuchen.");
                 }
             }
 
@@ -112,7 +112,7 @@ namespace LiamAD
                 }
                 if (i == 50)
                 {
-                    throw new InvalidOperationException($"Kein eindeutiger Member-Name für '{serviceName}' nach {50} Versuchen.");
+                    throw new InvalidOperationException($"Kein eindeutiger Member-Name für '{serviceName}' nach 50 Versuchen.");
                 }
             }
             // The member group must be created after the owner group, since its managedBy value is
