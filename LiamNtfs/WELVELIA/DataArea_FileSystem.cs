@@ -62,9 +62,9 @@ namespace WELVELIA {
         /// These masks are passed unchanged to GenerateNewSecurityGroups and become the rights of
         /// the read, write and owner groups.
         /// </summary>
-        public int ReadACLPermission = 131241;
-        public int WriteACLPermission = 197055;
-        public int OwnerACLPermission = 2032127;
+        public int ReadACLPermission = (int)FileSystemRights.ReadAndExecute;
+        public int WriteACLPermission = (int)FileSystemRights.Modify;
+        public int OwnerACLPermission = (int)FileSystemRights.FullControl;
 
         public ICollection<string> ownerUserSids;
         public ICollection<string> readerUserSids;
@@ -148,7 +148,7 @@ namespace WELVELIA {
                     newFolderNode.technicalName = newFolderPath;
                     // The folder node describes only the requested path; its UID is filled in by
                     // createFolder once the directory exists.
-                    newFolderNode.targetType = 1;
+                    newFolderNode.targetType = (int)IAM_TargetType.FileSystem;
                     newFolderNode.Parent = newFolderParent;
                     newFolderNode.ParentUID = ZalmeNo.DataArea.GetUniqueDataAreaID(newFolderParent);
                     newDataArea.IAM_Folders.Add(newFolderNode);

@@ -252,7 +252,7 @@ namespace ZalmeNo
                         Name = globalOwner.NamingTemplate,
                         description = globalOwner.DescriptionTemplate,
                         technicalName = "CN=" + globalOwner.NamingTemplate + "," + ouPath,
-                        targetTyp = 1,
+                        targetTyp = (int)IAM_TargetType.FileSystem,
                         rights = (FileSystemRights)ownerACLPermission,
                         Scope = GroupScope.Global
                     };
@@ -264,7 +264,7 @@ namespace ZalmeNo
                         Name = globalWrite.NamingTemplate,
                         description = globalWrite.DescriptionTemplate,
                         technicalName = "CN=" + globalWrite.NamingTemplate + "," + ouPath,
-                        targetTyp = 1,
+                        targetTyp = (int)IAM_TargetType.FileSystem,
                         rights = (FileSystemRights)writeACLPermission,
                         Scope = GroupScope.Global
                     };
@@ -276,7 +276,7 @@ namespace ZalmeNo
                         Name = globalRead.NamingTemplate,
                         description = globalRead.DescriptionTemplate,
                         technicalName = "CN=" + globalRead.NamingTemplate + "," + ouPath,
-                        targetTyp = 1,
+                        targetTyp = (int)IAM_TargetType.FileSystem,
                         rights = (FileSystemRights)readACLPermission,
                         Scope = GroupScope.Global
                     };
@@ -292,7 +292,7 @@ namespace ZalmeNo
                             Name = localOwner.NamingTemplate,
                             description = localOwner.DescriptionTemplate,
                             technicalName = "CN=" + localOwner.NamingTemplate + "," + ouPath,
-                            targetTyp = 1,
+                            targetTyp = (int)IAM_TargetType.FileSystem,
                             rights = (FileSystemRights)ownerACLPermission,
                             Scope = GroupScope.Local
                         };
@@ -305,7 +305,7 @@ namespace ZalmeNo
                             Name = localWrite.NamingTemplate,
                             description = localWrite.DescriptionTemplate,
                             technicalName = "CN=" + localWrite.NamingTemplate + "," + ouPath,
-                            targetTyp = 1,
+                            targetTyp = (int)IAM_TargetType.FileSystem,
                             rights = (FileSystemRights)writeACLPermission,
                             Scope = GroupScope.Local
                         };
@@ -318,7 +318,7 @@ namespace ZalmeNo
                             Name = localRead.NamingTemplate,
                             description = localRead.DescriptionTemplate,
                             technicalName = "CN=" + localRead.NamingTemplate + "," + ouPath,
-                            targetTyp = 1,
+                            targetTyp = (int)IAM_TargetType.FileSystem,
                             rights = (FileSystemRights)readACLPermission,
                             Scope = GroupScope.Local
                         };
