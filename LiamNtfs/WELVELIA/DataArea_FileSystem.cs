@@ -108,14 +108,14 @@ namespace WELVELIA {
             ResultToken result = new ResultToken(MethodBase.GetCurrentMethod().ToString());
             result.resultErrorId = 0;
 
-            if (String.IsNullOrEmpty(ConfigID)) {result.resultErrorId = 30001; result.resultMessage = "Kein ConfigID gewählt "; return result; }
+            if (String.IsNullOrEmpty(ConfigID)) {result.resultErrorId = (int)ReturnValues.keinConfigID; result.resultMessage = "Kein ConfigID gewählt "; return result; }
             // The SecureString is unwrapped through NetworkCredential so that an empty password is
             // caught like an empty user or domain name.
-            if (String.IsNullOrEmpty(username) | String.IsNullOrEmpty(new System.Net.NetworkCredential(string.Empty, password).Password) | String.IsNullOrEmpty(domainName)) { result.resultErrorId = 30002; result.resultMessage = "Fehlende Anmeldeinformationen"; return result; }
+            if (String.IsNullOrEmpty(username) | String.IsNullOrEmpty(new System.Net.NetworkCredential(string.Empty, password).Password) | String.IsNullOrEmpty(domainName)) { result.resultErrorId = (int)ReturnValues.keineAnmeldeinformationen; result.resultMessage = "Fehlende Anmeldeinformationen"; return result; }
             if (String.IsNullOrEmpty(groupPrefix)) { result.resultErrorId = 30004; result.resultMessage = "Kein Gruppen Präfix angegeben"; return result; }
             if (String.IsNullOrEmpty(newFolderPath)) { result.resultErrorId = 30005; result.resultMessage = "Kein Pfad für neues Verzeichnis angegeben"; return result; }
             if (String.IsNullOrEmpty(newFolderParent)) { result.resultErrorId = 30006; result.resultMessage = "Kein Pfad für neues Übergeordnetesverzeichnis angegeben"; return result; }
-            if (String.IsNullOrEmpty(baseFolder)) { result.resultErrorId = 30007; result.resultMessage = "Kein Basisverzeichnis angegeben"; return result; }
+            if (String.IsNullOrEmpty(baseFolder)) { result.resultErrorId = (int)ReturnValues.keinStartDir; result.resultMessage = "Kein Basisverzeichnis angegeben"; return result; }
             if (ownerUserSids == null || ownerUserSids.Count == 0) { result.resultErrorId = 30008; result.resultMessage = "Kein Verantwortlicher angegeben"; return result; }
 
 
