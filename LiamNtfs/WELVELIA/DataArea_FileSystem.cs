@@ -454,7 +454,8 @@ namespace WELVELIA {
                             }
                             ZalmeNo.IAM_SecurityGroup newTraverseGroup = null;
                             string genTraverseName = Helper.ApplyTemplatePlaceholders(traverseGroupTemplate.NamingTemplate, true, normalizedRelativePath, normalizedSegments, currentDirKey);
-                            string genTraverseDescription = Helper.ApplyTemplatePlaceholders(traverseGroupTemplate.DescriptionTemplate, true, normalizedRelativePath, normalizedSegments, currentDirKey);                            int curloop = 0;
+                            string genTraverseDescription = Helper.ApplyTemplatePlaceholders(traverseGroupTemplate.DescriptionTemplate, true, normalizedRelativePath, normalizedSegments, currentDirKey);
+                            int curloop = 0;
 
                             // Generiere einen einzigartigen Namen für die TraverseGroup
                             do
@@ -789,21 +790,21 @@ namespace WELVELIA {
                 List<UserPrincipal> currentReaders = getUserPrincipalBySid(readerUserSids);
 
                 for (int i = 0; newSecurityGroups.IAM_SecurityGroups.Count > i; i++) {
-                    List<UserPrincipal> currenSidList;
+                    List<UserPrincipal> currentUsers;
 
                     // The group kind is taken from the name suffix, checked in the order owner,
                     // write, read. If tags share an ending, the earlier one wins. Groups matching
                     // none of them, such as DL groups, are created without user members.
                     if (newSecurityGroups.IAM_SecurityGroups[i].Name.ToUpper().EndsWith(groupOwnerTag.ToUpper()))
-                        currenSidList = currentOwners;
+                        currentUsers = currentOwners;
                     else if (newSecurityGroups.IAM_SecurityGroups[i].Name.ToUpper().EndsWith(groupWriteTag.ToUpper()))
-                        currenSidList = currentWriters;
+                        currentUsers = currentWriters;
                     else if (newSecurityGroups.IAM_SecurityGroups[i].Name.ToUpper().EndsWith(groupReadTag.ToUpper()))
-                        currenSidList = currentReaders;
+                        currentUsers = currentReaders;
                     else
-                        currenSidList = null;
+                        currentUsers = null;
 
-                    newSecurityGroups.CreateADGroup(groupOUPath, newSecurityGroups.IAM_SecurityGroups[i], currenSidList);
+                    newSecurityGroups.CreateADGroup(groupOUPath, newSecurityGroups.IAM_SecurityGroups[i], currentUsers);
 
                 }
 
@@ -844,10 +845,8 @@ namespace WELVELIA {
             cLogManager.LogMethodBegin(MethodBase.GetCurrentMethod());
             try {
                 // A new domain context is opened for each SID lookup.
-                PrincipalContext principal = new PrincipalContext(ContextType.Domain, domainName, username, new System.Net.NetworkCredential(string.Empty, password).Password);
-                UserPrincipal userPrincipalFound = UserPrincipal.FindByIdentity(principal, IdentityType.Sid, sid);
-
-                return userPrincipalFound;
+                PrincipalContext context = new PrincipalContext(ContextType.Domain, domainName, username, new System.Net.NetworkCredential(string.Empty, password).Password);
+                return UserPrincipal.FindByIdentity(context, IdentityType.Sid, sid);
 
             } catch (Exception ex) {
                 cLogManager.DefaultLogger.LogException(ex, LogLevels.Error);
