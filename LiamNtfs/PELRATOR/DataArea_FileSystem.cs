@@ -95,7 +95,7 @@ namespace PELRATOR
             if (string.IsNullOrEmpty(this.StartDir))
             {
                 result.resultErrorId = (int)ReturnValues.keinStartDir;
-                result.resultMessage = "Kein Startverzeichnis gewählt "; ;
+                result.resultMessage = "Kein Startverzeichnis gewählt ";
                 return result;
             }
             // The SecureString is read through NetworkCredential so that its content can be tested

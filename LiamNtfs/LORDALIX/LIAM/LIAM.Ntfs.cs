@@ -384,8 +384,7 @@ namespace LORDALIX.LIAM
             {
                 // nothing to do here at the moment
                 await Task.Delay(0);
-                List<cLiamDataAreaBase> DataAreas = new List<cLiamDataAreaBase>();
-                return DataAreas;
+                return new List<cLiamDataAreaBase>();
             }
             catch (Exception E)
             {
