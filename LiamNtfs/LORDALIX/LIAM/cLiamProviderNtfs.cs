@@ -193,7 +193,7 @@ namespace LORDALIX.LIAM
             cLogManager.LogMethodBegin(CM);
             try
             {
-                WELVELIA.DataArea_FileSystem DataArea = new WELVELIA.DataArea_FileSystem
+                WELVELIA.DataArea_FileSystem Creator = new WELVELIA.DataArea_FileSystem
                 {
                     domainName = Domain,
                     username = Credential?.Identification,
@@ -225,7 +225,7 @@ namespace LORDALIX.LIAM
                     if (Type == null)
                         continue;
 
-                    DataArea.templates.Add(new IAM_SecurityGroupTemplate
+                    Creator.templates.Add(new IAM_SecurityGroupTemplate
                     {
                         NamingTemplate = NC.NamingTemplate,
                         DescriptionTemplate = NC.DescriptionTemplate,
@@ -237,7 +237,7 @@ namespace LORDALIX.LIAM
                     });
                 }
 
-                return await Task.Run(() => DataArea.createDataArea());
+                return await Task.Run(() => Creator.createDataArea());
             }
             catch (Exception E)
             {
