@@ -6,7 +6,6 @@ using System;
 using System.DirectoryServices;
 using System.DirectoryServices.AccountManagement;
 using System.Collections.Generic;
-using System.DirectoryServices;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
