@@ -236,8 +236,8 @@ namespace LORDALIX.LIAM
 			cLogManager.LogMethodBegin(CM);
 			try
 			{
-				var ownerConventionSettings = Provider.NamingConventions.FirstOrDefault(i => (int)i.AccessRole == (int)eLiamAccessRoles.ExchangeSMBOwner);
-				var fullAccessConventionSettings = Provider.NamingConventions.FirstOrDefault(i => (int)i.AccessRole == (int)eLiamAccessRoles.ExchangeSMBFullAccess);
+				var ownerConventionSettings = Provider.NamingConventions.FirstOrDefault(namingConvention => namingConvention.AccessRole == eLiamAccessRoles.ExchangeSMBOwner);
+				var fullAccessConventionSettings = Provider.NamingConventions.FirstOrDefault(namingConvention => namingConvention.AccessRole == eLiamAccessRoles.ExchangeSMBFullAccess);
 
 				// Both conventions must exist before any lookup runs; if either is missing, all
 				// three group SIDs keep their placeholder.
