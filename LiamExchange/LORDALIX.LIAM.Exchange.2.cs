@@ -295,7 +295,6 @@ namespace LORDALIX.LIAM
 						// principals, are skipped.
 						foreach (var group in sendAsGroups)
 						{
-							var recipientType = group.Properties["RecipientType"]?.Value?.ToString();
 							var groupSamAccountName = group.Properties["SamAccountName"]?.Value?.ToString();
 							var groupSid = group.Properties["Sid"]?.Value?.ToString();
 
