@@ -152,8 +152,8 @@ namespace LORDALIX.LIAM
 			{
 				// Rechte Der Gruppe geben
 				var success = false;
-				// Only User and SendAs are handled; any other role is logged and reported as
-				// invalid without calling Exchange.
+				// Only ExchangeSMBFullAccess and ExchangeSMBSendAs are handled; any other role is
+				// logged and reported as invalid without calling Exchange.
 				switch (Role)
 				{
 					case eLiamAccessRoles.ExchangeSMBFullAccess:
