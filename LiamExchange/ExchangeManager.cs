@@ -1031,8 +1031,7 @@ namespace LORDALIX.LIAM
                         powerShell.AddParameter("Filter", filter);
                     }
 
-                    var result = InvokePowerShellWithTimeout(powerShell, PowerShellInvokeTimeout, "Get-Mailbox SharedMailbox filter='" + (filter ?? string.Empty) + "'");
-                    return result;
+                    return InvokePowerShellWithTimeout(powerShell, PowerShellInvokeTimeout, "Get-Mailbox SharedMailbox filter='" + (filter ?? string.Empty) + "'");
                 }
             }
             catch (TimeoutException tex)
@@ -1115,8 +1114,7 @@ namespace LORDALIX.LIAM
                         powerShell.AddParameter("Filter", filter);
                     }
 
-                    var result = InvokePowerShellWithTimeout(powerShell, PowerShellInvokeTimeout, "Get-DistributionGroup filter='" + (filter ?? string.Empty) + "'");
-                    return result;
+                    return InvokePowerShellWithTimeout(powerShell, PowerShellInvokeTimeout, "Get-DistributionGroup filter='" + (filter ?? string.Empty) + "'");
                 }
             }
             catch (TimeoutException tex)
