@@ -1194,17 +1194,17 @@ namespace LORDALIX.LIAM
                     if (recipientType.IndexOf("Group", StringComparison.OrdinalIgnoreCase) <= 0)
                         continue;
 
-                    var dn =
+                    var memberName =
                         memberObj.Properties["Name"]
                                 ?.Value
                                 ?.ToString();
-                    if (string.IsNullOrEmpty(dn))
+                    if (string.IsNullOrEmpty(memberName))
                         continue;
 
                     // The domain context has no explicit credentials, so the lookup runs in the
                     // current domain under the process identity.
                     using (var context = new PrincipalContext(ContextType.Domain))
-                    using (var principal = GroupPrincipal.FindByIdentity(context, IdentityType.Name, dn))
+                    using (var principal = GroupPrincipal.FindByIdentity(context, IdentityType.Name, memberName))
                     {
                         if (principal == null)
                             continue;
