@@ -1354,8 +1354,8 @@ namespace LORDALIX.LIAM
                         // SamAccountName extrahieren
                         var samAccountName = domainUser.Split('\\').Last();
 
-                        using (var ctx2 = new PrincipalContext(ContextType.Domain))
-                        using (var principal = GroupPrincipal.FindByIdentity(ctx2, samAccountName))
+                        using (var context = new PrincipalContext(ContextType.Domain))
+                        using (var principal = GroupPrincipal.FindByIdentity(context, samAccountName))
                         {
                             if (principal == null) continue;
 
@@ -1428,8 +1428,8 @@ namespace LORDALIX.LIAM
                             continue;
 
                         var samAccountName = domainUser.Split('\\').Last();
-                        using (var ctx2 = new PrincipalContext(ContextType.Domain))
-                        using (var principal = GroupPrincipal.FindByIdentity(ctx2, samAccountName))
+                        using (var context = new PrincipalContext(ContextType.Domain))
+                        using (var principal = GroupPrincipal.FindByIdentity(context, samAccountName))
                         {
                             if (principal == null) continue;
 
