@@ -1457,7 +1457,7 @@ namespace LORDALIX.LIAM
             }
         }
 
-        public IEnumerable<PSObject> GetMailboxPermissionMembers(string id)
+        public IEnumerable<PSObject> GetMailboxPermissionMembers(string mailboxIdentity)
         {
             cLogManager.LogMethodBegin(MethodBase.GetCurrentMethod());
 
@@ -1468,7 +1468,7 @@ namespace LORDALIX.LIAM
                 {
                     ps.Runspace = runspace;
                     ps.AddCommand("Get-MailboxPermission")
-                      .AddParameter("Identity", id)
+                      .AddParameter("Identity", mailboxIdentity)
                       .AddParameter("AccessRights", "FullAccess");
 
                     var rawPermissions = ps.Invoke();
