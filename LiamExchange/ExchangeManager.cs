@@ -604,7 +604,7 @@ namespace LORDALIX.LIAM
                 openTask.GetAwaiter().GetResult();
 
                 cLogManager.LogEntry(
-                    string.Format("Exchange runspace opened successfully"),
+                    "Exchange runspace opened successfully",
                     LogLevels.Debug);
 
                 return runspace;
@@ -747,7 +747,7 @@ namespace LORDALIX.LIAM
             if (!WaitForGroupReplication(finalGroupName, TimeSpan.FromMinutes(2)))
             {
                 throw new TimeoutException(
-                    $"Die AD-Gruppe '{finalGroupName}' konnte innerhalb von {2} Minuten nicht repliziert werden.");
+                    $"Die AD-Gruppe '{finalGroupName}' konnte innerhalb von 2 Minuten nicht repliziert werden.");
             }
 
             return finalGroupName;
