@@ -517,11 +517,11 @@ namespace LORDALIX.LIAM
             }
         }
 
-        private static string SecureStringToString(SecureString ss)
+        private static string SecureStringToString(SecureString secureString)
         {
             // Null gives an empty string, not an exception.
-            if (ss == null) return string.Empty;
-            IntPtr strPtr = System.Runtime.InteropServices.Marshal.SecureStringToBSTR(ss);
+            if (secureString == null) return string.Empty;
+            IntPtr strPtr = System.Runtime.InteropServices.Marshal.SecureStringToBSTR(secureString);
             try
             {
                 return System.Runtime.InteropServices.Marshal.PtrToStringBSTR(strPtr) ?? string.Empty;
