@@ -28,7 +28,7 @@ namespace LiamAD
 
         /// <summary>
         /// Create AD Owner and Member groups according to Naming Conventions.
-        /// gruppenbereich: 1 = DomainLocal, 2 = Global, 3 = Universal
+        /// gruppenbereich: 3 = DomainLocal, 2 = Global, 1 = Universal
         /// gruppentyp: 0 = Security, 1 = Distribution
         /// ownerSidList & memberSidList: z. B. ["S-1-5-21-...-1234", ...]
         /// </summary>
@@ -353,11 +353,11 @@ namespace LiamAD
             // universal.
             switch (scope)
             {
-                case eLiamAccessRoleScopes.DomainLocal:       // 1 = DomainLocal
+                case eLiamAccessRoleScopes.DomainLocal:       // 3 = DomainLocal
                     return 0x00000004;
                 case eLiamAccessRoleScopes.Global:   // 2 = Global
                     return 0x00000002;
-                case eLiamAccessRoleScopes.Universal:   // 3 = Universal
+                case eLiamAccessRoleScopes.Universal:   // 1 = Universal
                     return 0x00000008;
                 default:
                     // Any other scope value is created as domain local.
