@@ -142,7 +142,7 @@ namespace LiamWorkflowActivities
                     if (IsInitialized) return;
 
                     Assembly self = System.Reflection.Assembly.GetExecutingAssembly();
-                    cLogManagerFile lm = cLogManagerFile.CreateInstance(true, self);
+                    cLogManagerFile.CreateInstance(true, self);
 
                     MethodBase CM = MethodInfo.GetCurrentMethod();
                     cLogManager.LogMethodBegin(CM);
@@ -358,10 +358,6 @@ namespace LiamWorkflowActivities
                         string Name = cLIAMHelper.getStringFromObject(tag["Name"], "");
                         ProviderData.CustomTags[Key] = Name;
                     }
-
-                // This local list is never filled. The conventions are added to
-                // ProviderData.NamingConventions instead.
-                List<cLiamNamingConvention> NamingConventions = new List<cLiamNamingConvention>();
 
                 if (dataNamingConvention != null)
                     foreach (DataRow naming in dataNamingConvention)
