@@ -460,8 +460,7 @@ namespace LiamWorkflowActivities
                 // than staying "***".
                 ProviderData.Credential.Secret = secret;
 
-                cLiamProviderBase Provider = CreateProviderInstance(new cLiamConfiguration(), ProviderData);
-                return Provider;
+                return CreateProviderInstance(new cLiamConfiguration(), ProviderData);
             }
             catch (Exception E)
             {
@@ -1049,8 +1048,7 @@ namespace LiamWorkflowActivities
                     UserPrincipalName = UPN
                 };
 
-                cLiamPermissionResult RetVal = await DA.dataArea.GrantPermissionAsync(User, (eLiamAccessRoles)AccessType);
-                return RetVal;
+                return await DA.dataArea.GrantPermissionAsync(User, (eLiamAccessRoles)AccessType);
             }
             catch (Exception E)
             {
@@ -1195,11 +1193,9 @@ namespace LiamWorkflowActivities
                     return null;
                 }
 
-                cLiamProviderBase provider = ProviderEntry.Provider;
-                if (provider is LORDALIX.LIAM.cLiamProviderMsTeams msTeamsProvider)
+                if (ProviderEntry.Provider is LORDALIX.LIAM.cLiamProviderMsTeams msTeamsProvider)
                 {
-                    var itemCloned = await msTeamsProvider.cloneTeam(teamId, name, description, visibility, partsToClone, additionalMembers, additionalOwners);
-                    return itemCloned;
+                    return await msTeamsProvider.cloneTeam(teamId, name, description, visibility, partsToClone, additionalMembers, additionalOwners);
                 }
                 return null;
             }
@@ -1288,8 +1284,7 @@ namespace LiamWorkflowActivities
 
                 // Revokes the role given by the cast AccessType from the user identified by UPN.
                 // Any result other than true from the data area is returned as is.
-                bool RetVal = await DA.dataArea.RevokePermissionAsync(User, (eLiamAccessRoles)AccessType);
-                return RetVal;
+                return await DA.dataArea.RevokePermissionAsync(User, (eLiamAccessRoles)AccessType);
             }
             catch (Exception E)
             {
