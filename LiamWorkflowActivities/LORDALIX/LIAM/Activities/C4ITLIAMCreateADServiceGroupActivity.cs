@@ -61,8 +61,8 @@ namespace LORDALIX.LIAM.Activities
         {
             // Initialization runs once per activity instance, before any provider lookup.
             if (!IsInitialized) this.Initialize(context);
-            MethodBase m = MethodInfo.GetCurrentMethod();
-            cLogManager.LogMethodBegin(m);
+            MethodBase CurrentMethod = MethodInfo.GetCurrentMethod();
+            cLogManager.LogMethodBegin(CurrentMethod);
 
             try
             {
@@ -70,11 +70,11 @@ namespace LORDALIX.LIAM.Activities
                 // Executor and readers must be in place before getDataProvider is called.
                 this.EnsureDataProviders(context);
 
-                ProviderCacheEntry pce = this.getDataProvider(this.ConfigID.Get(context));
+                ProviderCacheEntry providerEntry = this.getDataProvider(this.ConfigID.Get(context));
                 // A missing cache entry or a provider of another type is not an error here:
                 // Success is set to false and CreatedGroups stays unset.
-                cLiamProviderAD iAM_Engine = pce?.Provider as cLiamProviderAD;
-                if (iAM_Engine != null)
+                cLiamProviderAD adProvider = providerEntry?.Provider as cLiamProviderAD;
+                if (adProvider != null)
                 {
                     string serviceName = this.ServiceName.Get(context);
                     string serviceDescription = this.Description.Get(context);
@@ -96,7 +96,7 @@ namespace LORDALIX.LIAM.Activities
                     IEnumerable<string> ownerSids = (this.OwnerSids.Expression != null) ? this.OwnerSids.Get(context) : null;
                     IEnumerable<string> memberSids = (this.MemberSids.Expression != null) ? this.MemberSids.Get(context) : null;
 
-                    var result = iAM_Engine.CreateServiceGroups(serviceName, serviceDescription, scope, type, ownerSids, memberSids);
+                    var result = adProvider.CreateServiceGroups(serviceName, serviceDescription, scope, type, ownerSids, memberSids);
 
                     // Success only reflects whether a result came back; a non-null but empty list
                     // still counts as success.
@@ -111,7 +111,7 @@ namespace LORDALIX.LIAM.Activities
             finally
             {
                 // The end of the method is logged even when a scope or type value throws.
-                cLogManager.LogMethodEnd(m);
+                cLogManager.LogMethodEnd(CurrentMethod);
             }
         }
 

@@ -41,14 +41,14 @@ namespace LORDALIX.LIAM.Activities
         protected override void Execute(NativeActivityContext context)
         {
             EnsureDataProviders(context);
-            Guid instanceID = this.ConfigID.Get(context);
-            ProviderCacheEntry pce = getDataProvider(instanceID);
+            Guid configID = this.ConfigID.Get(context);
+            ProviderCacheEntry providerEntry = getDataProvider(configID);
             // Unlike the group activity there is no type check, so a missing entry or a non-NTFS
             // provider surfaces as an exception.
-            cLiamProviderNtfs iAM_Engine = pce.Provider as cLiamProviderNtfs;
+            cLiamProviderNtfs ntfsProvider = providerEntry.Provider as cLiamProviderNtfs;
             // Blocks the workflow thread until the asynchronous creation finishes, because Execute
             // itself is synchronous.
-            ZalmeNo.ResultToken result = iAM_Engine.CreateDataAreaAsync(NewFolderPath.Get(context), ParentFolderPath.Get(context)).GetAwaiter().GetResult();
+            ZalmeNo.ResultToken result = ntfsProvider.CreateDataAreaAsync(NewFolderPath.Get(context), ParentFolderPath.Get(context)).GetAwaiter().GetResult();
             // Serializing with Newtonsoft and reparsing turns the result object into a System.Json
             // value for the output argument.
             ResultToken.Set(context, JsonValue.Parse(Newtonsoft.Json.JsonConvert.SerializeObject(result)));

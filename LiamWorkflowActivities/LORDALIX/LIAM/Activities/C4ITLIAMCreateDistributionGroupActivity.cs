@@ -69,13 +69,11 @@ namespace LORDALIX.LIAM.Activities
                 // values.
                 ErrorCode.Set(context, string.Empty);
                 ErrorMessage.Set(context, string.Empty);
-                // This local shadows the dataProvider field filled by EnsureDataProviders. It
-                // holds the per-config provider looked up by ConfigID, not the platform data
-                // reader.
-                var dataProvider = getDataProvider(ConfigID.Get(context));
+                // The cache entry of the provider looked up by ConfigID, not the platform data reader.
+                var providerEntry = getDataProvider(ConfigID.Get(context));
                 // Only an Exchange provider can create distribution groups. A missing config and a
                 // non-Exchange config both end in WF_PROVIDER_INVALID.
-                if (dataProvider != null && dataProvider.Provider is cLiamProviderExchange exchangeProvider)
+                if (providerEntry != null && providerEntry.Provider is cLiamProviderExchange exchangeProvider)
                 {
                     string resultErrorCode;
                     string resultErrorMessage;

@@ -68,12 +68,11 @@ namespace LORDALIX.LIAM.Activities
                 // from an earlier execution.
                 ErrorCode.Set(context, string.Empty);
                 ErrorMessage.Set(context, string.Empty);
-                // This local shadows the dataProvider field. It is the provider bound to ConfigID,
-                // and it must be an Exchange provider to continue.
-                var dataProvider = getDataProvider(ConfigID.Get(context));
+                // The cache entry of the provider bound to ConfigID; it must hold an Exchange provider to continue.
+                var providerEntry = getDataProvider(ConfigID.Get(context));
                 // A null provider and a non-Exchange provider are both reported as
                 // WF_PROVIDER_INVALID without calling Exchange.
-                if (dataProvider != null && dataProvider.Provider is cLiamProviderExchange exchangeProvider)
+                if (providerEntry != null && providerEntry.Provider is cLiamProviderExchange exchangeProvider)
                 {
                     string resultErrorCode;
                     string resultErrorMessage;
