@@ -649,7 +649,7 @@ namespace LiamWorkflowActivities
                 return lstDataAreas.Select(DataArea =>
                 {
                     cLiamNtfsFolder ntfsFolder = DataArea as cLiamNtfsFolder;
-                    cLiamAdGroupAsDataArea adGroupFolder = DataArea as cLiamAdGroupAsDataArea;
+                    cLiamAdGroupAsDataArea adGroupArea = DataArea as cLiamAdGroupAsDataArea;
                     cLiamExchangeSharedMailbox exchangeMailbox = DataArea as cLiamExchangeSharedMailbox;
                     cLiamExchangeDistributionGroup exchangeDistributionGroup = DataArea as cLiamExchangeDistributionGroup;
 
@@ -657,7 +657,7 @@ namespace LiamWorkflowActivities
                     // mailbox, Exchange distribution group, AD group, NTFS folder.
                     string owner = exchangeMailbox?.OwnerGroupIdentifier
                                    ?? exchangeDistributionGroup?.OwnerGroupIdentifier
-                                    ?? adGroupFolder?.ManagedBySID
+                                    ?? adGroupArea?.ManagedBySID
                                     ?? ntfsFolder?.OwnerGroupIdentifier
                                     ?? string.Empty;
 
@@ -666,7 +666,7 @@ namespace LiamWorkflowActivities
                     // an AD group area, and the write group for a folder.
                     string write = exchangeMailbox != null ? exchangeMailbox.FullAccessGroupSid
                                  : exchangeDistributionGroup != null ? exchangeDistributionGroup.MemberGroupSid
-                                 : adGroupFolder?.UID ?? ntfsFolder?.WriteGroupIdentifier ?? string.Empty;
+                                 : adGroupArea?.UID ?? ntfsFolder?.WriteGroupIdentifier ?? string.Empty;
 
                     // Only mailboxes and folders have a read group. For a mailbox the send-as
                     // group is reported as read.
@@ -679,7 +679,7 @@ namespace LiamWorkflowActivities
                     // DateTime.MinValue in round-trip format, "0001-01-01T00:00:00.0000000",
                     // rather than an empty string.
                     string createdDate = ntfsFolder?.CreatedDate ?? DateTime.MinValue.ToString("o");
-                    string description = (adGroupFolder?.Description) ?? string.Empty;
+                    string description = (adGroupArea?.Description) ?? string.Empty;
 
                     return new DataAreaEntry()
                     {

@@ -108,9 +108,9 @@ namespace LORDALIX.LIAM.Activities
                     // Only an Exchange provider exposes its own error code. Every other provider
                     // type falls back to the generic logon-failed code, while its last error
                     // message is still passed on.
-                    var providerLDAP = createdProvider as cLiamProviderExchange;
-                    if (providerLDAP != null)
-                        ErrorCode.Set(context, providerLDAP.GetLastErrorCode());
+                    var exchangeProvider = createdProvider as cLiamProviderExchange;
+                    if (exchangeProvider != null)
+                        ErrorCode.Set(context, exchangeProvider.GetLastErrorCode());
                     else
                         ErrorCode.Set(context, "WF_PROVIDER_LOGON_FAILED");
                 }
