@@ -59,7 +59,7 @@ namespace LORDALIX.LIAM.Activities
 
         protected override void Execute(NativeActivityContext context)
         {
-            // Initialization runs once per activity instance, before any provider lookup.
+            // Initialization runs once per process, before any provider lookup.
             if (!IsInitialized) this.Initialize(context);
             MethodBase CurrentMethod = MethodInfo.GetCurrentMethod();
             cLogManager.LogMethodBegin(CurrentMethod);
