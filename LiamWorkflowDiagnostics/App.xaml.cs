@@ -3,7 +3,7 @@ using System.Windows;
 namespace LiamWorkflowDiagnostics
 {
     /// <summary>
-    /// App.xaml の相互作用ロジック
+    /// Interaction logic for App.xaml
     /// </summary>
     public partial class App : Application
     {
