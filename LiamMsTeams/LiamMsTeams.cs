@@ -348,7 +348,7 @@ namespace LORDALIX.LIAM
 						{
 							return await cLiamMsTeamsChannel.Load(this, UID);
 						}
-					// This is the root authority object: Return this
+					// This is a team: Load the given team
 					case 1:
 						{
 							return await cLiamMsTeamsTeam.Load(this, UID);
